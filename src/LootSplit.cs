@@ -1,0 +1,217 @@
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+namespace Computer.AutoLootbag
+{
+  /// <summary>
+  /// Picks which players get a share of a drop, and reads boss-drop settings from the plugin
+  /// "com.computer.qol" when that plugin is loaded.
+  /// </summary>
+  internal static class LootSplit
+  {
+    /// <summary>
+    /// Scratch lists reused by every Near call. Index i in counted matches index i in distances.
+    /// Both are cleared first, so only the returned list outlives a call.
+    /// </summary>
+    private static readonly System.Collections.Generic.List<Receiver> counted = new System.Collections.Generic.List<Receiver>();
+    private static readonly System.Collections.Generic.List<float> distances = new System.Collections.Generic.List<float>();
+    /// <summary>
+    /// The text the leftAlone set was last built from. The set is rebuilt only when the setting's
+    /// text changes.
+    /// </summary>
+    private static string leftAloneFrom;
+    private static System.Collections.Generic.HashSet<string> leftAlone = new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
+    /// <summary>
+    /// Returns the players who may receive loot at this point, sorted by player id.
+    /// LootRules.Sharers decides who is in range and sets nearestOnly.
+    /// </summary>
+    internal static System.Collections.Generic.List<Receiver> Near(UnityEngine.Vector3 at, float range, out bool nearestOnly)
+    {
+      LootSplit.counted.Clear();
+      LootSplit.distances.Clear();
+      foreach (Player allPlayer in Player.GetAllPlayers())
+      {
+        if ((UnityEngine.Object) allPlayer != (UnityEngine.Object) null && !((Character) allPlayer).IsDead())
+        {
+          long playerId = allPlayer.GetPlayerID();
+          // Id 0 is used throughout as "no player", so such a player is never a receiver.
+          if (playerId != 0L)
+          {
+            Receiver receiver = (Receiver) null;
+            if ((UnityEngine.Object) allPlayer == (UnityEngine.Object) Player.m_localPlayer)
+            {
+              // The local player counts only while the bag is switched on and the store is ready.
+              if (Plugin.UseBag.Value && BagStore.Ready)
+                receiver = new Receiver()
+                {
+                  Id = playerId,
+                  Local = true
+                };
+            }
+            else
+            {
+              ZNetView component;
+              if (((UnityEngine.Component) allPlayer).TryGetComponent<ZNetView>(out component) && component.IsValid())
+              {
+                ZDO zdo = component.GetZDO();
+                // A remote player counts only if its ZDO flag is exactly 3. Its ZDO owner must
+                // also be another session that LootNet reports reachable, because that owner is
+                // the peer the share is sent to.
+                long num = zdo != null && zdo.GetInt("ComputerAutoLootbag_on", 0) == 3 ? zdo.GetOwner() : 0L;
+                if (num != 0L && num != ZDOMan.GetSessionID() && LootNet.Reachable(num))
+                  receiver = new Receiver()
+                  {
+                    Id = playerId,
+                    Peer = num
+                  };
+              }
+            }
+            if (receiver != null)
+            {
+              UnityEngine.Vector3 position = ((UnityEngine.Component) allPlayer).transform.position;
+              // The distance is horizontal and kept squared, with height ignored. For example,
+              // offsets of 3 and 4 store 25.
+              float num1 = position.x - at.x;
+              float num2 = position.z - at.z;
+              LootSplit.counted.Add(receiver);
+              LootSplit.distances.Add(num1 * num1 + num2 * num2);
+            }
+          }
+        }
+      }
+      System.Collections.Generic.List<Receiver> newReceivers = new System.Collections.Generic.List<Receiver>();
+      foreach (int sharerIndex in LootRules.Sharers(LootSplit.distances, range, out nearestOnly))
+        newReceivers.Add(LootSplit.counted[sharerIndex]);
+      // Sorting by id makes the order independent of the order Player.GetAllPlayers returns.
+      newReceivers.Sort((System.Comparison<Receiver>) ((a, b) => a.Id.CompareTo(b.Id)));
+      return newReceivers;
+    }
+    /// <summary>
+    /// A label for diagnostics only. It never throws and falls back to "unknown".
+    /// </summary>
+    internal static string Earner(long id)
+    {
+      try
+      {
+        if (id == 0L)
+          return "none";
+        Player player = Player.GetPlayer(id);
+        if ((UnityEngine.Object) player == (UnityEngine.Object) null)
+          return "unknown player";
+        bool flag = (UnityEngine.Object) player == (UnityEngine.Object) Player.m_localPlayer;
+        ZNetView component = ((UnityEngine.Component) player).GetComponent<ZNetView>();
+        // The local player's keep flag comes from its own config, and a remote player's from its
+        // ZDO.
+        bool noShare = flag ? Plugin.DoNotShare.Value : (UnityEngine.Object) component != (UnityEngine.Object) null && component.IsValid() && component.GetZDO().GetBool("ComputerAutoLootbag_doNotShare_v1", false);
+        return player.GetPlayerName() + (noShare ? " (keeps)" : " (shares)");
+      }
+      catch (System.Exception)
+      {
+        return "unknown";
+      }
+    }
+    /// <summary>
+    /// True when the loot is the earner's alone. The receiver can still be null then (owner dead,
+    /// bag off, peer unreachable), meaning nobody can take it. False for id 0, an unknown player,
+    /// or a player who shares.
+    /// </summary>
+    internal static bool PrivateOwner(long id, out Receiver receiver)
+    {
+      receiver = (Receiver) null;
+      if (id == 0L)
+        return false;
+      Player player = Player.GetPlayer(id);
+      if ((UnityEngine.Object) player == (UnityEngine.Object) null)
+        return false;
+      bool flag = (UnityEngine.Object) player == (UnityEngine.Object) Player.m_localPlayer;
+      ZNetView component = ((UnityEngine.Component) player).GetComponent<ZNetView>();
+      bool noShare = flag ? Plugin.DoNotShare.Value : (UnityEngine.Object) component != (UnityEngine.Object) null && component.IsValid() && component.GetZDO().GetBool("ComputerAutoLootbag_doNotShare_v1", false);
+      if (!LootRules.PrivateLoot(id, noShare, false))
+        return false;
+      // A dead owner keeps the loot private but gets no receiver.
+      if (((Character) player).IsDead())
+        return true;
+      if (flag)
+      {
+        if (BagStore.Ready && Plugin.UseBag.Value)
+          receiver = new Receiver()
+          {
+            Id = id,
+            Local = true
+          };
+      }
+      else if ((UnityEngine.Object) component != (UnityEngine.Object) null && component.IsValid() && component.GetZDO().GetInt("ComputerAutoLootbag_on", 0) == 3 && component.GetZDO().GetOwner() != 0L && LootNet.Reachable(component.GetZDO().GetOwner()))
+        receiver = new Receiver()
+        {
+          Id = id,
+          Peer = component.GetZDO().GetOwner()
+        };
+      return true;
+    }
+    /// <summary>
+    /// Uses the other plugin's range when present. Otherwise the range is the larger of 100 and
+    /// ShareRange, so 40 gives 100 and 150 gives 150.
+    /// </summary>
+    internal static float KeyRange()
+    {
+      try
+      {
+        ConfigFile configFile = LootSplit.QolConfig();
+        ConfigEntry<float> configEntry;
+        if (configFile != null && configFile.TryGetEntry<float>("Boss drops", "Boss key items player range", out configEntry))
+          return configEntry.Value;
+      }
+      catch (System.Exception ex)
+      {
+        Faults.Report("LootSplit.KeyRange", ex);
+      }
+      return UnityEngine.Mathf.Max(100f, Plugin.ShareRange.Value);
+    }
+    internal static bool KeyLeftAlone(string name)
+    {
+      // Used when the other plugin or its entry is missing. A null setting is read as an empty
+      // list.
+      string s = "DragonTear";
+      try
+      {
+        ConfigFile configFile = LootSplit.QolConfig();
+        ConfigEntry<string> configEntry;
+        if (configFile != null && configFile.TryGetEntry<string>("Boss drops", "Boss key items left alone", out configEntry))
+          s = configEntry.Value ?? "";
+      }
+      catch (System.Exception ex)
+      {
+        Faults.Report("LootSplit.KeyLeftAlone", ex);
+      }
+      if (!string.Equals(s, LootSplit.leftAloneFrom, System.StringComparison.Ordinal))
+      {
+        LootSplit.leftAloneFrom = s;
+        LootSplit.leftAlone = LootRules.Names(s);
+      }
+      return LootSplit.leftAlone.Contains(name);
+    }
+    internal static bool TrophiesPerPlayer()
+    {
+      try
+      {
+        ConfigFile configFile = LootSplit.QolConfig();
+        ConfigEntry<bool> configEntry;
+        if (configFile != null && configFile.TryGetEntry<bool>("Boss drops", "Boss trophies one per player nearby", out configEntry))
+          return configEntry.Value;
+      }
+      catch (System.Exception ex)
+      {
+        Faults.Report("LootSplit.TrophiesPerPlayer", ex);
+      }
+      return false;
+    }
+    /// <summary>
+    /// Null when the plugin is not loaded or has no live instance.
+    /// </summary>
+    private static ConfigFile QolConfig()
+    {
+      PluginInfo pluginInfo;
+      return !Chainloader.PluginInfos.TryGetValue("com.computer.qol", out pluginInfo) || !((UnityEngine.Object) pluginInfo.Instance != (UnityEngine.Object) null) ? (ConfigFile) null : pluginInfo.Instance.Config;
+    }
+  }
+}
