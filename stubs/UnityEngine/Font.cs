@@ -1,0 +1,17 @@
+// Stand-in for Unity's Font: a named font asset (IMGUI styles refer to it).
+namespace UnityEngine
+{
+    public class Font : Object
+    {
+        public Font()
+        {
+        }
+
+        public Font(string name)
+        {
+            this.name = name;
+        }
+
+        public int fontSize { get; set; }
+    }
+}

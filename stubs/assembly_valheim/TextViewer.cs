@@ -1,0 +1,43 @@
+// Stand-in for the game's TextViewer: the window that shows a longer text (a rune stone, a tutorial). Escape closes it.
+using UnityEngine;
+
+public class TextViewer : MonoBehaviour
+{
+    public static TextViewer instance;
+
+    private bool m_visible;
+    private string m_topic = "";
+    private string m_text = "";
+
+    private void Awake()
+    {
+        instance = this;
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public bool IsVisible() => m_visible;
+
+    public string GetText() => m_topic.Length > 0 ? m_topic + "\n" + m_text : m_text;
+
+    public void ShowText(string topic, string text)
+    {
+        m_topic = topic ?? "";
+        m_text = text ?? "";
+        m_visible = true;
+    }
+
+    public void Hide() => m_visible = false;
+
+    private void Update()
+    {
+        if (m_visible && ZInput.GetKeyDown(KeyCode.Escape))
+        {
+            Hide();
+            ZInput.UseEscape();
+        }
+    }
+}
