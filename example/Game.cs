@@ -282,7 +282,10 @@ public sealed class Game
     static IEnumerable<(string kind, string text, Rect rect)> Drawn() =>
         Frames.Drawn.Select(d => (d.Kind, d.Text ?? "", d.Rect))
             .Concat(Frames.Ui().Where(u => u.Kind == "text").Select(u => ("ui", u.Text ?? "", u.Rect)))
-            .Where(d => d.Item2.Length > 0 || d.Item1 == "button");
+            // A uGUI button without a caption goes by its object's name.
+            .Concat(Frames.Ui().Where(u => u.Kind == "image" && u.GameObject.GetComponent<UnityEngine.UI.Button>())
+                .Select(u => ("button", u.GameObject.name, u.Rect)))
+            .Where(d => d.Item1 != "texture" && (d.Item2.Length > 0 || d.Item1 == "button"));
 
     static Vector2 Center(Rect rect) => new(rect.x + rect.width / 2f, rect.y + rect.height / 2f);
 
@@ -317,12 +320,13 @@ public sealed class Game
             line.Clear();
         }
         // A line holds what is centred at about the same height; a shadow drawn under its text shows once.
-        foreach (var item in Drawn().Where(d => d.kind != "texture" && d.text.Length > 0).OrderBy(d => d.rect.center.y))
+        foreach (var item in Drawn().Where(d => d.text.Length > 0).OrderBy(d => d.rect.center.y))
         {
             if (line.Count > 0 && item.rect.center.y - line[0].rect.center.y > 12f) Flush();
             if (!line.Any(d => d.text == item.text && Mathf.Abs(d.rect.x - item.rect.x) < 4f)) line.Add(item);
         }
         Flush();
+        if (Menu.IsVisible()) text.AppendLine("  (the game menu is open)");
         foreach (Minimap.PinData pin in Minimap.instance.m_pins)
             text.AppendLine("  map pin: " + pin.m_name + " at " + pin.m_pos.x.ToString("F0") + " " + pin.m_pos.z.ToString("F0"));
         return text.Length == 0 ? "  (nothing)" : text.ToString().TrimEnd();
@@ -352,7 +356,7 @@ public sealed class Game
         if (!info.Instance.Config.ContainsKey(key)) return "No setting " + setting;
         ConfigEntryBase entry = info.Instance.Config[key];
         entry.BoxedValue = TomlTypeConverter.ConvertToValue(value, entry.SettingType);
-        return setting + " = " + entry.GetSerializedValue();
+        return setting + " = " + TomlTypeConverter.ConvertToString(entry.BoxedValue, entry.SettingType);
     }
 
     string Admin(bool on)

@@ -33,7 +33,7 @@ public sealed class Session(string folder)
             _ => games.Do(game, string.Join(" ", words)),
         };
         if (said.Length > 0) output.AppendLine(said);
-        games.Frames(0.3f, 0.05f);
+        games.Frames(1.6f, 0.1f);
         foreach (string each in new[] { "A", "B" }.Where(games.Has))
         {
             string news = games.Do(each, "news");
@@ -44,7 +44,7 @@ public sealed class Session(string folder)
 
     string Wait(float seconds)
     {
-        games.Frames(seconds, 1f);
+        games.Frames(seconds, 1f / 3f);
         return "";
     }
 }

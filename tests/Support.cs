@@ -29,6 +29,17 @@ static class Support
     internal static Type GameType(string game, string assembly, string type) =>
         AssemblyLoadContext.All.Last(c => c.Name == "game " + game).Assemblies.First(a => a.GetName().Name == assembly).GetType(type, true);
 
+    // A field of the local player, or a static method of the game, in the newest copy of a game.
+    internal static object Field(string game, string type, string field)
+    {
+        Type player = GameType(game, "assembly_valheim", type);
+        object local = player.GetField("m_localPlayer").GetValue(null);
+        return player.GetField(field).GetValue(local);
+    }
+
+    internal static void Call(string game, string type, string method) =>
+        GameType(game, "assembly_valheim", type).GetMethod(method).Invoke(null, null);
+
     internal static string Run(this Session session, params string[] lines) =>
         string.Join("\n", lines.Select(session.Run));
 }

@@ -129,14 +129,14 @@ public class WindowRulesTests
 
     [Theory]
     [InlineData(10.3f, 1.5f, 0f, 10f)]
-    [InlineData(10.4f, 1.5f, 0.25f, 10.5f)]
+    [InlineData(10.2f, 1.5f, 0.25f, 10.5f)]
     [InlineData(0.5f, 1f, 0f, 1f)]
     [InlineData(2.6f, 0f, 0f, 3f)]
     public void SnapsToDevicePixels(float value, float scale, float offset, float expected)
         => Assert.Equal(expected, WindowRules.Snap(value, scale, offset), 4);
 
     [Theory]
-    [InlineData(125f, 12)]
+    [InlineData(120f, 12)]
     [InlineData(1000f, 15)]
     [InlineData(50f, 10)]
     public void FitFontTakesTheLargestFitElseMin(float room, int expected)

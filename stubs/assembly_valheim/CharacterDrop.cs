@@ -35,7 +35,9 @@ public class CharacterDrop : MonoBehaviour
     public void SetDropsEnabled(bool enabled) => m_dropsEnabled = enabled;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void OnDeath()
+    private void OnDeath() => OnDeathWork();
+
+    private void OnDeathWork()
     {
         if (!m_dropsEnabled) return;
         List<KeyValuePair<GameObject, int>> drops = GenerateDropList();
@@ -63,7 +65,10 @@ public class CharacterDrop : MonoBehaviour
     // Puts the loot on the ground, spread over dropArea around centerPos. cheated: the kill was not earned
     // (the items are marked so).
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void DropItems(List<KeyValuePair<GameObject, int>> drops, Vector3 centerPos, float dropArea, bool cheated)
+    public static void DropItems(List<KeyValuePair<GameObject, int>> drops, Vector3 centerPos, float dropArea, bool cheated) =>
+        DropItemsWork(drops, centerPos, dropArea, cheated);
+
+    private static void DropItemsWork(List<KeyValuePair<GameObject, int>> drops, Vector3 centerPos, float dropArea, bool cheated)
     {
         if (drops == null) return;
         foreach (KeyValuePair<GameObject, int> drop in drops)

@@ -15,7 +15,9 @@ public class DropOnDestroyed : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnDestroyed()
+    public void OnDestroyed() => OnDestroyedWork();
+
+    private void OnDestroyedWork()
     {
         List<GameObject> drops = m_dropWhenDestroyed.GetDropList();
         WorldDrops.Spawn(drops, transform.position + Vector3.up * m_spawnYOffset);

@@ -36,7 +36,9 @@ public class DropTable
     public bool IsEmpty() => m_drops.Count == 0;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public List<GameObject> GetDropList()
+    public List<GameObject> GetDropList() => GetDropListWork();
+
+    private List<GameObject> GetDropListWork()
     {
         if (UnityEngine.Random.value > m_dropChance) return new List<GameObject>();
         int amount = UnityEngine.Random.Range(m_dropMin, m_dropMax + 1);

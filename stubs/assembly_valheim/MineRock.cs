@@ -25,7 +25,9 @@ public class MineRock : MonoBehaviour, IDestructible
     public void Damage(HitData hit) => Damageable.Send(m_nview, hit, RPC_Hit);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void RPC_Hit(long sender, HitData hit)
+    private void RPC_Hit(long sender, HitData hit) => RPC_HitWork(sender, hit);
+
+    private void RPC_HitWork(long sender, HitData hit)
     {
         if (!m_nview || !m_nview.IsValid() || !m_nview.IsOwner() || hit == null) return;
         if (hit.m_toolTier < m_minToolTier) return;

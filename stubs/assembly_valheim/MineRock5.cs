@@ -59,7 +59,9 @@ public class MineRock5 : MonoBehaviour, IDestructible
 
     // True when the part broke.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool DamageArea(int hitAreaIndex, HitData hit)
+    private bool DamageArea(int hitAreaIndex, HitData hit) => DamageAreaWork(hitAreaIndex, hit);
+
+    private bool DamageAreaWork(int hitAreaIndex, HitData hit)
     {
         if (hitAreaIndex < 0 || hitAreaIndex >= m_areaCount || hit.m_toolTier < m_minToolTier) return false;
         float health = GetAreaHealth(hitAreaIndex);

@@ -48,7 +48,9 @@ public class Pickable : MonoBehaviour, Interactable
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void RPC_Pick(long sender)
+    private void RPC_Pick(long sender) => RPC_PickWork(sender);
+
+    private void RPC_PickWork(long sender)
     {
         if (!m_nview.IsOwner() || GetPicked()) return;
         SetPicked(true);
@@ -72,7 +74,9 @@ public class Pickable : MonoBehaviour, Interactable
 
     // Drops stack pieces of the prefab beside the plant, each drop (offset) a little further along.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Drop(GameObject prefab, int offset, int stack)
+    private void Drop(GameObject prefab, int offset, int stack) => DropWork(prefab, offset, stack);
+
+    private void DropWork(GameObject prefab, int offset, int stack)
     {
         Vector3 at = transform.position + Vector3.up * m_spawnOffset + Vector3.right * (0.3f * offset);
         if (prefab.TryGetComponent(out ItemDrop _)) ItemDrop.DropItem(prefab, stack, at);

@@ -31,7 +31,9 @@ public class Ragdoll : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Setup(Vector3 velocity, CharacterDrop characterDrop)
+    public void Setup(Vector3 velocity, CharacterDrop characterDrop) => SetupWork(velocity, characterDrop);
+
+    private void SetupWork(Vector3 velocity, CharacterDrop characterDrop)
     {
         transform.position += velocity * 0.1f;
         m_destroyAt = Time.time + m_ttl;
@@ -56,7 +58,9 @@ public class Ragdoll : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void SpawnLoot(Vector3 center)
+    private void SpawnLoot(Vector3 center) => SpawnLootWork(center);
+
+    private void SpawnLootWork(Vector3 center)
     {
         ZDO zdo = m_nview.GetZDO();
         int count = zdo.GetInt(s_dropCount, 0);

@@ -25,7 +25,9 @@ public class TreeBase : MonoBehaviour, IDestructible
     public void Damage(HitData hit) => Damageable.Send(m_nview, hit, RPC_Damage);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void RPC_Damage(long sender, HitData hit)
+    private void RPC_Damage(long sender, HitData hit) => RPC_DamageWork(sender, hit);
+
+    private void RPC_DamageWork(long sender, HitData hit)
     {
         if (!m_nview || !m_nview.IsValid() || !m_nview.IsOwner() || hit == null) return;
         if (hit.m_toolTier < m_minToolTier) return;

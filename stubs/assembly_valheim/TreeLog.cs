@@ -36,7 +36,9 @@ public class TreeLog : MonoBehaviour, IDestructible
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Destroy(HitData hitData)
+    private void Destroy(HitData hitData) => DestroyWork(hitData);
+
+    private void DestroyWork(HitData hitData)
     {
         Vector3 at = transform.position + Vector3.up * 0.5f;
         var dropped = new List<GameObject>();

@@ -3,12 +3,14 @@
 // - when a client joins, the server sends it those settings of every plug-in (Chainloader.PluginInfos);
 //   the client raises OnSyncingConfiguration, applies the ones that are admin-only on its side, then
 //   raises OnConfigurationSynchronized;
-// - the server tells each client whether its player is an admin (SetAdmin on the server);
+// - who is an admin is the game's admin list (ZNet.SetAdmin on the server, which tells the client):
+//   PlayerIsAdmin follows ZNet.LocalPlayerIsAdmin, and the server takes settings only from admins;
 // - SynchronizeChangedConfig sends the admin-only settings that changed since the last sync: an admin
 //   client's go to the server, which applies them and passes them on to the other clients; the
 //   server's own go to every client.
-// Jotunn's Main plug-in calls Update every frame; it registers the routed calls on each new ZNet and
-// notices clients joining and leaving. PackConfig/ApplyConfig are the traffic itself.
+// Jotunn's Main plug-in calls Update every frame; it registers the routed calls on each new ZNet,
+// notices clients joining and leaving and, on the server, sends its own changed settings (set in game
+// or reloaded from the file) to the clients. PackConfig/ApplyConfig are the traffic itself.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,7 +22,6 @@ namespace Jotunn.Managers
     public class SynchronizationManager
     {
         private const string ConfigRpc = "Jotunn_ConfigSync";
-        private const string AdminRpc = "Jotunn_AdminStatus";
 
         private static SynchronizationManager instance;
         public static SynchronizationManager Instance => instance ??= new SynchronizationManager();
@@ -34,17 +35,15 @@ namespace Jotunn.Managers
         /// <summary>Raised when PlayerIsAdmin changes.</summary>
         public static event Action OnAdminStatusChanged;
 
-        /// <summary>True on the server; on a client, what the server last said about its player.</summary>
+        /// <summary>True on the server; on a client, whether the server's admin list names its player.</summary>
         public bool PlayerIsAdmin { get; private set; }
 
         // The text of each admin-only setting as last sent or received, to find what changed.
         private readonly Dictionary<ConfigEntryBase, string> lastSynced = new Dictionary<ConfigEntryBase, string>();
-        // Server side: the sessions whose players are admins, and the clients already sent their settings.
-        private readonly HashSet<long> admins = new HashSet<long>();
+        // Server side: the clients already sent their settings.
         private readonly HashSet<long> knownPeers = new HashSet<long>();
         private ZNet seenNet;
         private ZRoutedRpc registeredOn;
-        private bool hadServer;
 
         private SynchronizationManager()
         {
@@ -61,53 +60,32 @@ namespace Jotunn.Managers
                 seenNet = net;
                 knownPeers.Clear();
                 lastSynced.Clear();
-                hadServer = false;
                 if (net != null && net.IsServer()) RecordBaseline();
-                SetPlayerIsAdmin(net != null && net.IsServer());
             }
+            // ZNet drops a client's admin status when it loses its server.
+            SetPlayerIsAdmin(net != null && net.LocalPlayerIsAdmin());
             ZRoutedRpc rpc = ZRoutedRpc.instance;
             if (rpc != null && rpc != registeredOn)
             {
                 registeredOn = rpc;
                 rpc.Register<ZPackage>(ConfigRpc, RPC_Config);
-                rpc.Register<bool>(AdminRpc, RPC_AdminStatus);
             }
-            if (net == null) return;
-            if (net.IsServer()) WatchClients(net);
-            else
-            {
-                // A client that lost its server is no admin any more.
-                bool hasServer = net.GetServerPeer() != null;
-                if (hadServer && !hasServer) SetPlayerIsAdmin(false);
-                hadServer = hasServer;
-            }
+            if (net == null || !net.IsServer()) return;
+            WatchClients(net);
+            SynchronizeChangedConfig();
         }
 
-        // A newly joined client gets every admin-only setting and its admin status.
+        // A newly joined client gets every admin-only setting.
         private void WatchClients(ZNet net)
         {
             List<ZNetPeer> peers = net.GetPeers();
             foreach (ZNetPeer peer in peers)
             {
                 if (!knownPeers.Add(peer.m_uid)) continue;
-                Send(peer.m_uid, AdminRpc, admins.Contains(peer.m_uid));
                 Send(peer.m_uid, ConfigRpc, PackConfig(true, AdminOnlyEntries()));
             }
             knownPeers.RemoveWhere(uid => peers.All(p => p.m_uid != uid));
         }
-
-        // ---- admins (server side) ----
-
-        /// <summary>On the server: makes the player of the given session an admin or not, and tells it.</summary>
-        public void SetAdmin(long peerUid, bool isAdmin)
-        {
-            bool changed = isAdmin ? admins.Add(peerUid) : admins.Remove(peerUid);
-            ZNet net = ZNet.instance;
-            if (changed && net != null && net.IsServer() && net.GetPeer(peerUid) != null)
-                Send(peerUid, AdminRpc, isAdmin);
-        }
-
-        public bool IsAdmin(long peerUid) => admins.Contains(peerUid);
 
         private void SetPlayerIsAdmin(bool isAdmin)
         {
@@ -121,7 +99,8 @@ namespace Jotunn.Managers
 
         /// <summary>
         /// Sends the admin-only settings that changed since the last sync: from an admin client to the
-        /// server, from the server to every client. Nothing is sent by a non-admin client or without a link.
+        /// server, from the server to every client. Nothing is sent by a non-admin client or without a link;
+        /// a server without clients only takes note, as a joining client gets every setting.
         /// </summary>
         public void SynchronizeChangedConfig()
         {
@@ -131,10 +110,11 @@ namespace Jotunn.Managers
                 .Where(e => !lastSynced.TryGetValue(e.Entry, out string text) || text != Serialize(e.Entry))
                 .ToList();
             if (changed.Count == 0) return;
+            int receivers = 1;
             if (net.IsServer())
             {
                 List<ZNetPeer> peers = net.GetPeers();
-                if (peers.Count == 0) return;
+                receivers = peers.Count;
                 ZPackage pkg = PackConfig(false, changed);
                 foreach (ZNetPeer peer in peers) Send(peer.m_uid, ConfigRpc, pkg);
             }
@@ -150,7 +130,7 @@ namespace Jotunn.Managers
                 Send(server.m_uid, ConfigRpc, PackConfig(false, changed));
             }
             foreach (var (_, entry) in changed) lastSynced[entry] = Serialize(entry);
-            Logger.LogInfo("Sent " + changed.Count + " changed admin-only setting(s).");
+            if (receivers > 0) Logger.LogInfo("Sent " + changed.Count + " changed admin-only setting(s).");
         }
 
         // ---- the traffic ----
@@ -222,7 +202,7 @@ namespace Jotunn.Managers
                 if (net.GetServerPeer()?.m_uid == sender) ApplyConfig(pkg);
                 return;
             }
-            if (!admins.Contains(sender))
+            if (!net.IsAdmin(sender))
             {
                 // Refused: the client gets the server's values of what it tried to change.
                 Logger.LogWarning("Settings from " + sender + " refused: that player is not an admin.");
@@ -243,13 +223,6 @@ namespace Jotunn.Managers
             // Passed on to the other clients.
             foreach (ZNetPeer peer in net.GetPeers())
                 if (peer.m_uid != sender) Send(peer.m_uid, ConfigRpc, new ZPackage(bytes));
-        }
-
-        private void RPC_AdminStatus(long sender, bool isAdmin)
-        {
-            ZNet net = ZNet.instance;
-            if (net == null || net.IsServer() || net.GetServerPeer()?.m_uid != sender) return;
-            SetPlayerIsAdmin(isAdmin);
         }
 
         // ---- helpers ----
