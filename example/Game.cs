@@ -126,8 +126,10 @@ public sealed class Game
         Item("Torch", "Torch", 1, ItemDrop.ItemData.ItemType.Tool); Item("HardAntler", "Hard antler", 50);
         Item("TrophyBoar", "Boar trophy", 20, ItemDrop.ItemData.ItemType.Trophy);
         Item("TrophyEikthyr", "Eikthyr trophy", 20, ItemDrop.ItemData.ItemType.Trophy);
+        // Only the server's world knows it, as an item of a mod installed on one side.
+        if (name == "A") Item("Amber", "Amber", 20);
 
-        var tomb = Make("Player_tombstone", typeof(ZNetView), typeof(Container), typeof(TombStone));
+        var tomb = Make("Player_tombstone", typeof(ZNetView), typeof(TombStone), typeof(Container));
         var grave = tomb.GetComponent<Container>();
         (grave.m_name, grave.m_width, grave.m_height, grave.m_checkGuardStone) = ("Grave", 8, 4, false);
         Make("Player", typeof(ZNetView), typeof(Player)).GetComponent<Player>().m_tombstone = tomb;

@@ -12,17 +12,33 @@ public sealed class Session(string folder)
 {
     readonly Launcher games = new(folder);
 
+    // Commands joined by ';' happen in the same moment: the games run no frames between them.
     public string Run(string line)
     {
         int hash = line.IndexOf('#');
-        string[] words = (hash < 0 ? line : line[..hash]).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var output = new StringBuilder();
+        foreach (string part in (hash < 0 ? line : line[..hash]).Split(';'))
+        {
+            string said = Command(part.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+            if (said.Length > 0) output.AppendLine(said);
+        }
+        games.Frames(1.6f, 0.1f);
+        foreach (string each in new[] { "A", "B" }.Where(games.Has))
+        {
+            string news = games.Do(each, "news");
+            if (news.Length > 0) output.AppendLine(news);
+        }
+        return output.ToString().TrimEnd();
+    }
+
+    string Command(string[] words)
+    {
         if (words.Length == 0) return "";
         string game = "A";
         if (words[0] is "A" or "B") { game = words[0]; words = words[1..]; }
         if (words.Length == 0) return "";
         if (!games.Has(game) && words[0] != "join") return "B is not running; type join.";
-        var output = new StringBuilder();
-        string said = words[0] switch
+        return words[0] switch
         {
             "join" => games.Join(),
             "leave" => games.Leave(),
@@ -32,14 +48,6 @@ public sealed class Session(string folder)
             "admin" => games.Do("A", string.Join(" ", words)),
             _ => games.Do(game, string.Join(" ", words)),
         };
-        if (said.Length > 0) output.AppendLine(said);
-        games.Frames(1.6f, 0.1f);
-        foreach (string each in new[] { "A", "B" }.Where(games.Has))
-        {
-            string news = games.Do(each, "news");
-            if (news.Length > 0) output.AppendLine(news);
-        }
-        return output.ToString().TrimEnd();
     }
 
     string Wait(float seconds)

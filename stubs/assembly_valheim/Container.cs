@@ -1,6 +1,6 @@
 // Stand-in for the game's Container: a chest, a cart's load or a tombstone's inventory. Every change of its
 // inventory is saved into its ZDO (s_items, the bytes Inventory.Save writes); Load reads them back when they differ
-// from what it last saw. Interact opens it on the inventory screen; while open it counts as in use (s_inUse). A
+// from what it last saw. Interact takes it over and opens it on the inventory screen; while open it counts as in use (s_inUse). A
 // private chest opens only for the player who built it.
 using System;
 using UnityEngine;
@@ -76,6 +76,8 @@ public class Container : MonoBehaviour, Interactable
             player.Message(MessageHud.MessageType.Center, "You can't open that");
             return false;
         }
+        // The opener's game takes the container over while it is open, as the owner hands it on in the game.
+        if (m_nview && m_nview.IsValid() && !m_nview.IsOwner()) m_nview.ClaimOwnership();
         Load();
         InventoryGui.instance.Show(this);
         return true;
