@@ -158,10 +158,12 @@ public sealed class Game
 
         var wall = Make("wood_wall", typeof(ZNetView), typeof(Piece), typeof(Destructible), typeof(DropOnDestroyed));
         wall.GetComponent<DropOnDestroyed>().m_dropWhenDestroyed = Table(("Wood", 2, 2));
+        wall.GetComponent<Piece>().m_name = "Wood wall";
         foreach (var (chest, label) in new[] { ("piece_chest_wood", "Chest"), ("Computer_Storage_Heart", "Storage Heart") })
         {
-            var box = Make(chest, typeof(ZNetView), typeof(Piece), typeof(Container)).GetComponent<Container>();
-            (box.m_name, box.m_width, box.m_height) = (label, 5, 2);
+            var box = Make(chest, typeof(ZNetView), typeof(Piece), typeof(Container));
+            box.GetComponent<Piece>().m_name = label;
+            (box.GetComponent<Container>().m_name, box.GetComponent<Container>().m_width) = (label, 5);
         }
     }
 
@@ -193,9 +195,10 @@ public sealed class Game
                 case "pick": return Use(Find(words[1]), false);
                 case "use": return Use(Find(words[1]), words.Length > 2 && words[2] == "shift");
                 case "walk": Me.TeleportTo(new Vector3(Number(words[1]), 0f, Number(words[2])), 0f); return "";
-                case "key": return Key(words);
-                case "hover": Frames.MouseTo(Center(Spot(rest, false))); return "";
-                case "click": return Click(rest);
+                // Input takes effect in a frame of its own, so what a later command in the same moment sees follows it.
+                case "key": return Key(words) + Step();
+                case "hover": Frames.MouseTo(Center(Spot(rest, false))); return Step();
+                case "click": return Click(rest) + Step();
                 case "screen": return Screen();
                 case "inventory": return Inventory(words[1]);
                 case "die": Me.Damage(new HitData(100000f)); return "";
@@ -213,6 +216,12 @@ public sealed class Game
         {
             return "Cannot do that: " + error.Message;
         }
+    }
+
+    static string Step()
+    {
+        Frames.Run(0.02f);
+        return "";
     }
 
     static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
@@ -268,7 +277,11 @@ public sealed class Game
         if (shift) { Frames.HoldKey(KeyCode.LeftShift); Frames.Run(0.02f); }
         bool done = use.Interact(Me, false, shift);
         if (shift) Frames.ReleaseKey(KeyCode.LeftShift);
-        return done ? "" : "Nothing happens.";
+        if (!done) return "Nothing happens.";
+        // An opened container shows what it holds.
+        if (!target.TryGetComponent(out Container box) || !InventoryGui.IsVisible()) return "";
+        var items = box.GetInventory().GetAllItems().GroupBy(i => i.m_dropPrefab.name).Select(g => g.Key + " x" + g.Sum(i => i.m_stack)).ToList();
+        return box.m_name + ": " + (items.Count == 0 ? "empty" : string.Join(", ", items));
     }
 
     static string Key(string[] words)

@@ -40,6 +40,19 @@ static class Support
     internal static void Call(string game, string type, string method) =>
         GameType(game, "assembly_valheim", type).GetMethod(method).Invoke(null, null);
 
+    // The example in a process of its own, for a job that looks the other mods up across the whole process.
+    internal static string Alone(params string[] lines)
+    {
+        var start = new System.Diagnostics.ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "example.dll"))
+            { RedirectStandardInput = true, RedirectStandardOutput = true };
+        using var example = System.Diagnostics.Process.Start(start);
+        example.StandardInput.Write(string.Join("\n", lines) + "\n");
+        example.StandardInput.Close();
+        string output = example.StandardOutput.ReadToEnd();
+        example.WaitForExit();
+        return output;
+    }
+
     internal static string Run(this Session session, params string[] lines) =>
-        string.Join("\n", lines.Select(session.Run));
+        string.Join("\n", lines.Select(session.Run).Where(output => output.Length > 0));
 }
