@@ -234,6 +234,19 @@ public class PlayerJobTests
     }
 
     [Fact]
+    public void ABagRecoveredIntoAFullBagStaysSealedUntilUnsealed()
+    {
+        var game = Start();
+        game.Run("set Loot bag/Max per item 10", "api give Wood 10", "walk 50 50", "die", "respawn", "api give Wood 10");
+        Assert.Contains("active bag full", game.Run("walk 50 50"));
+        Assert.Contains("Recovered Computer Lootbag (10 pieces; timers paused) | Unseal", game.Run("key J", "screen"));
+        Assert.Contains("Your active bag is full", game.Run("click Unseal"));
+        game.Run("click Delete row Wood", "click Delete", "click Unseal");
+        Assert.Equal("  Wood x10", game.Run("bag"));
+        Assert.DoesNotContain("Unseal", game.Run("screen"));
+    }
+
+    [Fact]
     public void OtherModsGiveAndCountThroughTheApi()
     {
         var game = Start();

@@ -25,18 +25,12 @@ public class Destructible : MonoBehaviour, IDestructible
         Damageable.Register(m_nview, RPC_Damage);
     }
 
-    public float GetHealth() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
-
     public void Damage(HitData hit) => Damageable.Send(m_nview, hit, RPC_Damage);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_Damage(long sender, HitData hit)
     {
-        if (m_destroyed || !m_nview || !m_nview.IsValid() || !m_nview.IsOwner() || hit == null) return;
-        if (hit.m_toolTier < m_minToolTier) return;
-        float health = GetHealth() - hit.GetTotalDamage();
-        m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        if (health <= 0f) Destroy(hit);
+        if (!m_destroyed && Damageable.Strike(m_nview, hit, m_minToolTier, m_health)) Destroy(hit);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

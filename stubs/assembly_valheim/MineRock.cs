@@ -20,8 +20,6 @@ public class MineRock : MonoBehaviour, IDestructible
         Damageable.Register(m_nview, RPC_Hit);
     }
 
-    public float GetHealth() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
-
     public void Damage(HitData hit) => Damageable.Send(m_nview, hit, RPC_Hit);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -29,11 +27,7 @@ public class MineRock : MonoBehaviour, IDestructible
 
     private void RPC_HitWork(long sender, HitData hit)
     {
-        if (!m_nview || !m_nview.IsValid() || !m_nview.IsOwner() || hit == null) return;
-        if (hit.m_toolTier < m_minToolTier) return;
-        float health = GetHealth() - hit.GetTotalDamage();
-        m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        if (health > 0f) return;
+        if (!Damageable.Strike(m_nview, hit, m_minToolTier, m_health)) return;
         Vector3 at = hit.m_point != Vector3.zero ? hit.m_point : transform.position + Vector3.up * 0.5f;
         List<GameObject> drops = m_dropItems.GetDropList();
         WorldDrops.Spawn(drops, at);

@@ -20,8 +20,6 @@ public class TreeBase : MonoBehaviour, IDestructible
         Damageable.Register(m_nview, RPC_Damage);
     }
 
-    public float GetHealth() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
-
     public void Damage(HitData hit) => Damageable.Send(m_nview, hit, RPC_Damage);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -29,11 +27,7 @@ public class TreeBase : MonoBehaviour, IDestructible
 
     private void RPC_DamageWork(long sender, HitData hit)
     {
-        if (!m_nview || !m_nview.IsValid() || !m_nview.IsOwner() || hit == null) return;
-        if (hit.m_toolTier < m_minToolTier) return;
-        float health = GetHealth() - hit.GetTotalDamage();
-        m_nview.GetZDO().Set(ZDOVars.s_health, health);
-        if (health > 0f) return;
+        if (!Damageable.Strike(m_nview, hit, m_minToolTier, m_health)) return;
         if (m_logPrefab) Instantiate(m_logPrefab, transform.position + Vector3.up, transform.rotation);
         List<GameObject> drops = m_dropWhenDestroyed.GetDropList();
         WorldDrops.Spawn(drops, transform.position + Vector3.up * 0.5f);
