@@ -1,4 +1,4 @@
-// Stand-in for BepInEx's BepInDependency attribute: another plug-in that must (or may) load first.
+// Stand-in for BepInEx's BepInDependency attribute: another plug-in that must load first.
 using System;
 
 namespace BepInEx
@@ -11,8 +11,6 @@ namespace BepInEx
         {
             /// <summary>The plug-in is not loaded without the dependency.</summary>
             HardDependency = 1,
-            /// <summary>The dependency only has to load first when it is there.</summary>
-            SoftDependency = 2,
         }
 
         public string DependencyGUID { get; }

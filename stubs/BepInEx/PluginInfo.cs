@@ -7,8 +7,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public IEnumerable<BepInDependency> Dependencies { get; internal set; }
-        /// <summary>The file of the plug-in's assembly (empty for an assembly loaded from memory).</summary>
-        public string Location { get; internal set; }
         /// <summary>The live plug-in component; null once it is unloaded.</summary>
         public BaseUnityPlugin Instance { get; internal set; }
         internal System.Type PluginType { get; set; }

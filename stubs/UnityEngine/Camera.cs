@@ -1,7 +1,6 @@
 // Stand-in for Unity's Camera: projects world points to screen pixels (origin at the bottom left) and back,
 // perspective or orthographic, looking along its transform's forward axis.
 using System;
-using System.Linq;
 
 namespace UnityEngine
 {
@@ -9,23 +8,11 @@ namespace UnityEngine
     {
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public float depth { get; set; }
-        public int cullingMask { get; set; } = -1;
 
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
-        public float aspect => (float)pixelWidth / pixelHeight;
-
-        // The first enabled camera tagged MainCamera, as in Unity.
-        public static Camera main =>
-            Object.Find(typeof(Camera), false).Cast<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
-
-        public static Camera current => main;
-
-        public static Camera[] allCameras => Object.Find(typeof(Camera), false).Cast<Camera>().Where(c => c.enabled).ToArray();
 
         // Pixels per world unit at distance 1 (perspective) or at any distance (orthographic).
         private float Focal => orthographic
@@ -61,12 +48,6 @@ namespace UnityEngine
             }
             Vector3 far = ScreenToWorldPoint(new Vector3(position.x, position.y, 1f));
             return new Ray(transform.position, far - transform.position);
-        }
-
-        public Vector3 WorldToViewportPoint(Vector3 position)
-        {
-            Vector3 s = WorldToScreenPoint(position);
-            return new Vector3(s.x / pixelWidth, s.y / pixelHeight, s.z);
         }
     }
 }

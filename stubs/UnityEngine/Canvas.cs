@@ -3,21 +3,16 @@ namespace UnityEngine
 {
     public enum RenderMode
     {
-        ScreenSpaceOverlay = 0,
-        ScreenSpaceCamera = 1,
-        WorldSpace = 2
+        ScreenSpaceOverlay = 0
     }
 
     public sealed class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
         public Camera worldCamera { get; set; }
-        public float planeDistance { get; set; } = 100f;
         public float scaleFactor { get; set; } = 1f;
         public float referencePixelsPerUnit { get; set; } = 100f;
-        public bool pixelPerfect { get; set; }
 
         // The nearest enclosing canvas above this one, if any.
         private Canvas ParentCanvas
@@ -46,7 +41,5 @@ namespace UnityEngine
                 return c;
             }
         }
-
-        public Rect pixelRect => new Rect(0f, 0f, Screen.width, Screen.height);
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Color32: an RGBA colour with byte channels, convertible to and from Color.
+// Stand-in for Unity's Color32: an RGBA colour with byte channels.
 using System;
 
 namespace UnityEngine
@@ -17,11 +17,6 @@ namespace UnityEngine
             this.b = b;
             this.a = a;
         }
-
-        private static byte ToByte(float f) => (byte)Mathf.Round(Mathf.Clamp01(f) * 255f);
-
-        public static implicit operator Color32(Color c) => new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
-        public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
 
         public bool Equals(Color32 other) => r == other.r && g == other.g && b == other.b && a == other.a;
         public override bool Equals(object obj) => obj is Color32 other && Equals(other);

@@ -1,8 +1,7 @@
 // Stand-in for Unity's player loop, the host's side. One call runs a frame: Time advances, queued input
 // takes effect, uGUI clicks are delivered, Start/Update/LateUpdate run, then OnGUI gets a Layout event before
-// each queued input event (mouse down/up, scroll wheel, keys) and before a final Repaint, whose drawing is
-// kept in Drawn. The host queues input for the next frame with PressKey/HoldKey/ReleaseKey, MouseTo, Click,
-// Scroll and ClickUi.
+// each queued input event (mouse down/up, keys) and before a final Repaint, whose drawing is kept in Drawn.
+// The host queues input for the next frame with PressKey/HoldKey/ReleaseKey, MouseTo and Click.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -18,9 +17,7 @@ namespace UnityEngine
             Hold,
             Release,
             MouseTo,
-            Click,
-            Scroll,
-            ClickUi
+            Click
         }
 
         private struct Queued
@@ -29,8 +26,6 @@ namespace UnityEngine
             public KeyCode Key;
             public Vector2 Point;
             public int Button;
-            public float Delta;
-            public Button Target;
         }
 
         private static readonly List<Queued> Queue = new List<Queued>();
@@ -85,23 +80,8 @@ namespace UnityEngine
         // A click does not select or focus anything.
         public static void Click(Vector2 guiPoint, int button = 0) => Queue.Add(new Queued { Kind = Kind.Click, Point = guiPoint, Button = button });
 
-        // delta in wheel notches, positive scrolling down (the content moves up): Event.delta.y is delta,
-        // Input.mouseScrollDelta.y is -delta.
-        public static void Scroll(Vector2 guiPoint, float delta) => Queue.Add(new Queued { Kind = Kind.Scroll, Point = guiPoint, Delta = delta });
-
         // What uGUI shows now (active, enabled graphics under a canvas), back to front.
         public static List<UiItem> Ui() => UiRaycast.Items();
-
-        // The object of the topmost uGUI graphic at a screen point (top-left origin) that takes clicks, or null.
-        public static GameObject UiAt(Vector2 guiPoint) => UiRaycast.Hit(guiPoint)?.gameObject;
-
-        // A left click on a uGUI button: its onClick runs in the next frame, with GetMouseButtonUp(0) true.
-        public static void ClickUi(Button button)
-        {
-            if (button == null)
-                throw new ArgumentNullException(nameof(button));
-            Queue.Add(new Queued { Kind = Kind.ClickUi, Target = button });
-        }
 
         // --- The frame ---
 
@@ -178,48 +158,14 @@ namespace UnityEngine
 
         private static Event NewEvent(EventType type, Vector2 screenPoint)
         {
-            var e = new Event { type = type, live = true, screenMouse = screenPoint };
-            e.rawType = type;
-            e.modifiers = Modifiers();
-            return e;
-        }
-
-        private static EventModifiers Modifiers()
-        {
-            EventModifiers m = EventModifiers.None;
-            if (Input.Held.Contains(KeyCode.LeftShift) || Input.Held.Contains(KeyCode.RightShift))
-                m |= EventModifiers.Shift;
-            if (Input.Held.Contains(KeyCode.LeftControl) || Input.Held.Contains(KeyCode.RightControl))
-                m |= EventModifiers.Control;
-            if (Input.Held.Contains(KeyCode.LeftAlt) || Input.Held.Contains(KeyCode.RightAlt))
-                m |= EventModifiers.Alt;
-            return m;
-        }
-
-        private static char Character(KeyCode key)
-        {
-            int code = (int)key;
-            if (key == KeyCode.Return || key == KeyCode.KeypadEnter)
-                return '\n';
-            if (key == KeyCode.Tab)
-                return '\t';
-            if (code >= 32 && code < 127)
-                return (Input.Held.Contains(KeyCode.LeftShift) || Input.Held.Contains(KeyCode.RightShift)) && char.IsLetter((char)code)
-                    ? char.ToUpperInvariant((char)code) : (char)code;
-            if (key >= KeyCode.Keypad0 && key <= KeyCode.Keypad9)
-                return (char)('0' + (key - KeyCode.Keypad0));
-            return '\0';
+            return new Event { type = type, live = true, screenMouse = screenPoint };
         }
 
         // Applies the queued input to this frame's Input state and builds the GUI events in order.
         private static List<Event> TakeInput(out List<Button> uiClicks)
         {
             Input.Down.Clear();
-            Input.Up.Clear();
-            Input.MouseDown.Clear();
             Input.MouseUp.Clear();
-            Input.ScrollThisFrame = Vector2.zero;
-            Input.TypedThisFrame = "";
             LastMouseDown = null;
             var events = new List<Event>();
             uiClicks = new List<Button>();
@@ -227,10 +173,7 @@ namespace UnityEngine
             foreach (KeyCode key in ReleaseNextFrame)
             {
                 if (Input.Held.Remove(key))
-                {
-                    Input.Up.Add(key);
                     events.Add(KeyEvent(EventType.KeyUp, key));
-                }
             }
             ReleaseNextFrame.Clear();
 
@@ -250,18 +193,12 @@ namespace UnityEngine
                         {
                             Input.Down.Add(q.Key);
                             events.Add(KeyEvent(EventType.KeyDown, q.Key));
-                            char c = Character(q.Key);
-                            if (c != '\0')
-                                Input.TypedThisFrame += c;
                         }
                         break;
                     case Kind.Release:
                         ReleaseNextFrame.Remove(q.Key);
                         if (Input.Held.Remove(q.Key))
-                        {
-                            Input.Up.Add(q.Key);
                             events.Add(KeyEvent(EventType.KeyUp, q.Key));
-                        }
                         break;
                     case Kind.MouseTo:
                         Input.MouseGui = q.Point;
@@ -276,35 +213,17 @@ namespace UnityEngine
                             if (hit != null)
                                 uiClicks.Add(hit);
                         }
-                        Input.MouseDown.Add(q.Button);
                         Input.MouseUp.Add(q.Button);
                         if (q.Button == 0)
                             LastMouseDown = q.Point;
                         Event down = NewEvent(EventType.MouseDown, q.Point);
                         down.button = q.Button;
-                        down.clickCount = 1;
                         Event up = NewEvent(EventType.MouseUp, q.Point);
                         up.button = q.Button;
-                        up.clickCount = 1;
                         events.Add(down);
                         events.Add(up);
                         break;
                     }
-                    case Kind.Scroll:
-                    {
-                        Input.MouseGui = q.Point;
-                        Input.ScrollThisFrame += new Vector2(0f, -q.Delta);
-                        Event wheel = NewEvent(EventType.ScrollWheel, q.Point);
-                        wheel.delta = new Vector2(0f, q.Delta);
-                        events.Add(wheel);
-                        break;
-                    }
-                    case Kind.ClickUi:
-                        if (q.Target && q.Target.transform is RectTransform rt && rt.TryGetScreenRect(out Rect onScreen))
-                            Input.MouseGui = onScreen.center;
-                        Input.MouseUp.Add(0);
-                        uiClicks.Add(q.Target);
-                        break;
                 }
             }
             return events;
@@ -314,7 +233,6 @@ namespace UnityEngine
         {
             Event e = NewEvent(type, Input.MouseGui);
             e.keyCode = key;
-            e.character = type == EventType.KeyDown ? Character(key) : '\0';
             return e;
         }
 
@@ -347,7 +265,7 @@ namespace UnityEngine
                     if (!mono.isActiveAndEnabled)
                         continue;
                     Event.current = e;
-                    GUI.BeginCall(mono);
+                    GUI.BeginCall();
                     try
                     {
                         Messages.Send(mono, "OnGUI");
@@ -368,37 +286,6 @@ namespace UnityEngine
                 .OrderByDescending(p => p.item.Depth).ThenBy(p => p.index).Select(p => p.item).ToList();
             GUI.Recorded.Clear();
             Event.current = null;
-        }
-
-        // Destroys every object and clears the loop's state, as when a game starts afresh.
-        public static void Reset()
-        {
-            foreach (Object o in Object.Live.ToArray())
-            {
-                if (o.destroyed)
-                    continue;
-                if (o is GameObject go && go.transform.parent == null)
-                    go.DestroyNow();
-            }
-            foreach (Object o in Object.Live.ToArray())
-                if (!o.destroyed && !(o is Component))
-                    o.DestroyNow();
-            Object.Live.Clear();
-            Object.PendingDestroy.Clear();
-            MonoBehaviour.All.Clear();
-            Queue.Clear();
-            ReleaseNextFrame.Clear();
-            LastDepth.Clear();
-            drawn = new List<DrawnItem>();
-            Errors.Clear();
-            LastMouseDown = null;
-            Input.Reset();
-            Time.Reset();
-            Random.InitState(1);
-            GUIUtility.Reset();
-            GUI.skin = null;
-            Event.current = null;
-            UnityEngine.EventSystems.EventSystem.current = null;
         }
     }
 }

@@ -28,29 +28,14 @@ namespace UnityEngine
             wordWrap = other.wordWrap;
             richText = other.richText;
             clipping = other.clipping;
-            imagePosition = other.imagePosition;
-            contentOffset = other.contentOffset;
             fixedWidth = other.fixedWidth;
             fixedHeight = other.fixedHeight;
-            stretchWidth = other.stretchWidth;
-            stretchHeight = other.stretchHeight;
             normal = other.normal.Copy();
-            hover = other.hover.Copy();
-            active = other.active.Copy();
-            focused = other.focused.Copy();
-            onNormal = other.onNormal.Copy();
-            onHover = other.onHover.Copy();
-            onActive = other.onActive.Copy();
-            onFocused = other.onFocused.Copy();
             padding = other.padding.Copy();
             margin = other.margin.Copy();
-            border = other.border.Copy();
-            overflow = other.overflow.Copy();
         }
 
         public static GUIStyle none => noneStyle ??= new GUIStyle { name = "none" };
-
-        public static implicit operator GUIStyle(string str) => GUI.skin.FindStyle(str) ?? new GUIStyle(GUI.skin.label);
 
         public string name { get; set; } = "";
         public Font font { get; set; }
@@ -60,34 +45,19 @@ namespace UnityEngine
         public bool wordWrap { get; set; }
         public bool richText { get; set; } = true;
         public TextClipping clipping { get; set; }
-        public ImagePosition imagePosition { get; set; }
-        public Vector2 contentOffset { get; set; }
         public float fixedWidth { get; set; }
         public float fixedHeight { get; set; }
-        public bool stretchWidth { get; set; } = true;
-        public bool stretchHeight { get; set; }
 
         public GUIStyleState normal { get; set; } = new GUIStyleState();
-        public GUIStyleState hover { get; set; } = new GUIStyleState();
-        public GUIStyleState active { get; set; } = new GUIStyleState();
-        public GUIStyleState focused { get; set; } = new GUIStyleState();
-        public GUIStyleState onNormal { get; set; } = new GUIStyleState();
-        public GUIStyleState onHover { get; set; } = new GUIStyleState();
-        public GUIStyleState onActive { get; set; } = new GUIStyleState();
-        public GUIStyleState onFocused { get; set; } = new GUIStyleState();
 
         public RectOffset padding { get; set; } = new RectOffset();
         public RectOffset margin { get; set; } = new RectOffset();
-        public RectOffset border { get; set; } = new RectOffset();
-        public RectOffset overflow { get; set; } = new RectOffset();
 
         internal float EffectiveFontSize => fontSize > 0 ? fontSize : font != null && font.fontSize > 0 ? font.fontSize : DefaultFontSize;
 
         internal float CharWidth => EffectiveFontSize * ((fontStyle & FontStyle.Bold) != 0 ? 0.55f : 0.5f);
 
         public float lineHeight => EffectiveFontSize * 1.2f;
-
-        public bool isHeightDependantOnWidth => wordWrap && fixedHeight == 0f;
 
         // Size of the content on one line per explicit line break (no wrapping), padding included.
         public Vector2 CalcSize(GUIContent content)
@@ -120,15 +90,6 @@ namespace UnityEngine
             string text = content?.text ?? "";
             int lines = wordWrap ? WrapLines(text, width - padding.horizontal).Count : Math.Max(1, text.Split('\n').Length);
             return lines * lineHeight + padding.vertical;
-        }
-
-        public void CalcMinMaxWidth(GUIContent content, out float minWidth, out float maxWidth)
-        {
-            maxWidth = CalcSize(content).x;
-            float longestWord = 0f;
-            foreach (string word in (content?.text ?? "").Split(new[] { ' ', '\n' }, StringSplitOptions.RemoveEmptyEntries))
-                longestWord = Math.Max(longestWord, word.Length * CharWidth);
-            minWidth = wordWrap ? longestWord + padding.horizontal : maxWidth;
         }
 
         // The text broken into lines that fit the width: at spaces when possible, inside a word when it alone is too long.

@@ -1,11 +1,10 @@
-// Stand-in for Unity's GUIStyleState: a style's look in one state (text colour, background).
+// Stand-in for Unity's GUIStyleState: a style's look in one state (its text colour).
 namespace UnityEngine
 {
     public class GUIStyleState
     {
         public Color textColor { get; set; } = Color.black;
-        public Texture2D background { get; set; }
 
-        internal GUIStyleState Copy() => new GUIStyleState { textColor = textColor, background = background };
+        internal GUIStyleState Copy() => new GUIStyleState { textColor = textColor };
     }
 }

@@ -11,10 +11,6 @@ namespace UnityEngine
         private bool active = true;
         private bool dying;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name) : this(name, Type.EmptyTypes)
         {
         }
@@ -34,13 +30,9 @@ namespace UnityEngine
 
         public Transform transform => components.Count > 0 ? components[0] as Transform : null;
 
-        public GameObject gameObject => this;
-
         public int layer { get; set; }
 
         public string tag { get; set; } = "Untagged";
-
-        public bool CompareTag(string other) => tag == other;
 
         public bool activeSelf => active;
 
@@ -120,51 +112,21 @@ namespace UnityEngine
             return null;
         }
 
-        public Component GetComponent(string type) =>
-            components.FirstOrDefault(c => !c.destroyed && c.GetType().Name == type);
-
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();
             return component != null;
         }
 
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
-            return component != null;
-        }
-
         public T[] GetComponents<T>() => GetComponents(typeof(T)).Cast<T>().ToArray();
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponents<T>());
-        }
 
         public Component[] GetComponents(Type type) =>
             components.Where(c => !c.destroyed && type.IsInstanceOfType(c)).ToArray();
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-
-        public Component GetComponentInChildren(Type type, bool includeInactive) =>
-            Walk(includeInactive).SelectMany(go => go.GetComponents(type)).FirstOrDefault();
-
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive) =>
             Walk(includeInactive).SelectMany(go => go.GetComponents<T>()).ToArray();
-
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponentsInChildren<T>(includeInactive));
-        }
 
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
 
@@ -180,17 +142,6 @@ namespace UnityEngine
             return default;
         }
 
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-        {
-            var found = new List<T>();
-            for (Transform t = transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy)
-                    found.AddRange(t.gameObject.GetComponents<T>());
-            return found.ToArray();
-        }
-
         // This object and its descendants, depth first; inactive ones (and what is under them) only when asked.
         internal IEnumerable<GameObject> Walk(bool includeInactive)
         {
@@ -200,30 +151,6 @@ namespace UnityEngine
             foreach (Transform child in transform.children.ToArray())
                 foreach (GameObject go in child.gameObject.Walk(includeInactive))
                     yield return go;
-        }
-
-        public static GameObject Find(string name)
-        {
-            if (name == null)
-                return null;
-            if (name.Contains("/"))
-            {
-                string[] parts = name.Trim('/').Split('/');
-                foreach (Object o in Live.ToArray())
-                {
-                    if (o is GameObject root && !root.destroyed && root.activeInHierarchy && root.transform.parent == null && root.name == parts[0])
-                    {
-                        Transform found = parts.Length == 1 ? root.transform : root.transform.Find(string.Join("/", parts.Skip(1)));
-                        if (found != null && found.gameObject.activeInHierarchy)
-                            return found.gameObject;
-                    }
-                }
-                return null;
-            }
-            foreach (Object o in Live.ToArray())
-                if (o is GameObject go && !go.destroyed && go.activeInHierarchy && go.name == name)
-                    return go;
-            return null;
         }
 
         internal override void DestroyNow()

@@ -4,49 +4,30 @@ namespace UnityEngine
     public enum TextAnchor
     {
         UpperLeft = 0,
-        UpperCenter = 1,
-        UpperRight = 2,
         MiddleLeft = 3,
         MiddleCenter = 4,
-        MiddleRight = 5,
-        LowerLeft = 6,
-        LowerCenter = 7,
-        LowerRight = 8
+        MiddleRight = 5
     }
 
     public enum FontStyle
     {
         Normal = 0,
-        Bold = 1,
-        Italic = 2,
-        BoldAndItalic = 3
+        Bold = 1
     }
 
     public enum TextClipping
     {
-        Overflow = 0,
-        Clip = 1
+        Overflow = 0
     }
 
     public enum ScaleMode
     {
         StretchToFill = 0,
-        ScaleAndCrop = 1,
         ScaleToFit = 2
     }
 
     public enum FocusType
     {
-        Native = 0,
-        Keyboard = 1,
         Passive = 2
-    }
-
-    public enum ImagePosition
-    {
-        ImageLeft = 0,
-        ImageAbove = 1,
-        ImageOnly = 2,
-        TextOnly = 3
     }
 }

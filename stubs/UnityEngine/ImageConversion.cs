@@ -11,8 +11,6 @@ namespace UnityEngine
     {
         private static readonly byte[] Signature = { 137, 80, 78, 71, 13, 10, 26, 10 };
 
-        public static bool LoadImage(Texture2D tex, byte[] data) => LoadImage(tex, data, false);
-
         public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable)
         {
             if (tex == null || data == null)

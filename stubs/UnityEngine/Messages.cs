@@ -40,10 +40,6 @@ namespace UnityEngine
             {
                 method.Invoke(target, null);
             }
-            catch (TargetInvocationException e) when (e.InnerException is ExitGUIException)
-            {
-                // GUIUtility.ExitGUI ends the OnGUI call on purpose.
-            }
             catch (TargetInvocationException e)
             {
                 Frames.Report(e.InnerException ?? e, target);

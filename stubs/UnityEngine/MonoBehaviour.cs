@@ -16,9 +16,5 @@ namespace UnityEngine
         }
 
         internal static void Unregister(MonoBehaviour mono) => All.Remove(mono);
-
-        public bool useGUILayout { get; set; } = true;
-
-        public static void print(object message) => Debug.Log(message);
     }
 }

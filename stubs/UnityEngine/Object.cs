@@ -1,5 +1,5 @@
 // Stand-in for Unity's Object: the base of every engine object. A destroyed object compares equal to null,
-// as in Unity; Destroy/Instantiate/FindObjectsOfType work over the objects this stand-in keeps alive.
+// as in Unity; Destroy/Instantiate/FindObjectsByType work over the objects this stand-in keeps alive.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -112,31 +112,16 @@ namespace UnityEngine
 
         // --- Instantiate ---
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
-
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)Instantiate((Object)original, position, rotation);
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)Instantiate((Object)original, position, rotation, parent);
-
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent, false);
-
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-            (T)Instantiate((Object)original, parent, worldPositionStays);
-
-        public static Object Instantiate(Object original) => Clone(original, null, false, null);
-
-        public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false, null);
 
         public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) =>
             Clone(original, parent, instantiateInWorldSpace, null);
 
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) =>
             Clone(original, null, true, (position, rotation));
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) =>
-            Clone(original, parent, true, (position, rotation));
 
         private static Object Clone(Object original, Transform parent, bool worldPositionStays, (Vector3 position, Quaternion rotation)? place)
         {
@@ -193,22 +178,6 @@ namespace UnityEngine
 
         // --- Finding objects ---
 
-        public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T), false);
-
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)FindObjectOfType(typeof(T), includeInactive);
-
-        public static Object FindObjectOfType(Type type) => FindObjectOfType(type, false);
-
-        public static Object FindObjectOfType(Type type, bool includeInactive) => Find(type, includeInactive).FirstOrDefault();
-
-        public static T[] FindObjectsOfType<T>() where T : Object => Find(typeof(T), false).Cast<T>().ToArray();
-
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Find(typeof(T), includeInactive).Cast<T>().ToArray();
-
-        public static Object[] FindObjectsOfType(Type type) => Find(type, false).ToArray();
-
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive) => Find(type, includeInactive).ToArray();
-
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
 
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
@@ -218,10 +187,6 @@ namespace UnityEngine
                 found = found.OrderBy(o => o.instanceId);
             return found.ToArray();
         }
-
-        public static T FindFirstObjectByType<T>() where T : Object => (T)Find(typeof(T), false).OrderBy(o => o.instanceId).FirstOrDefault();
-
-        public static T FindAnyObjectByType<T>() where T : Object => (T)Find(typeof(T), false).FirstOrDefault();
 
         // Live objects of a type; game objects and components only when in an active hierarchy unless asked.
         internal static IEnumerable<Object> Find(Type type, bool includeInactive)
@@ -256,14 +221,6 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61
     }
 }

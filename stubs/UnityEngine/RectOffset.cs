@@ -1,4 +1,4 @@
-// Stand-in for Unity's RectOffset: padding/margin/border widths on four sides.
+// Stand-in for Unity's RectOffset: padding/margin widths on four sides.
 namespace UnityEngine
 {
     public class RectOffset
@@ -22,10 +22,6 @@ namespace UnityEngine
 
         public int horizontal => left + right;
         public int vertical => top + bottom;
-
-        public Rect Add(Rect rect) => new Rect(rect.x - left, rect.y - top, rect.width + horizontal, rect.height + vertical);
-
-        public Rect Remove(Rect rect) => new Rect(rect.x + left, rect.y + top, rect.width - horizontal, rect.height - vertical);
 
         internal RectOffset Copy() => new RectOffset(left, right, top, bottom);
 

@@ -5,20 +5,6 @@ namespace UnityEngine
 {
     public sealed class RectTransform : Transform
     {
-        public enum Axis
-        {
-            Horizontal = 0,
-            Vertical = 1
-        }
-
-        public enum Edge
-        {
-            Left = 0,
-            Right = 1,
-            Top = 2,
-            Bottom = 3
-        }
-
         private Vector2 anchorMinValue = new Vector2(0.5f, 0.5f);
         private Vector2 anchorMaxValue = new Vector2(0.5f, 0.5f);
         private Vector2 pivotValue = new Vector2(0.5f, 0.5f);
@@ -58,16 +44,6 @@ namespace UnityEngine
         {
             get => anchored;
             set => anchored = value;
-        }
-
-        public Vector3 anchoredPosition3D
-        {
-            get => new Vector3(anchored.x, anchored.y, z);
-            set
-            {
-                anchored = new Vector2(value.x, value.y);
-                z = value.z;
-            }
         }
 
         public Vector2 offsetMin
@@ -177,31 +153,6 @@ namespace UnityEngine
                 return base.localScale;
             }
             set => base.localScale = value;
-        }
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            Rect parent = ParentRect;
-            Vector2 delta = sizeDeltaValue;
-            int i = (int)axis;
-            delta[i] = size - (i == 0 ? parent.width * (anchorMaxValue.x - anchorMinValue.x) : parent.height * (anchorMaxValue.y - anchorMinValue.y));
-            sizeDeltaValue = delta;
-        }
-
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            float anchor = end ? 1f : 0f;
-            Vector2 min = anchorMinValue, max = anchorMaxValue, delta = sizeDeltaValue, pos = anchored;
-            min[axis] = anchor;
-            max[axis] = anchor;
-            delta[axis] = size;
-            pos[axis] = end ? -inset - size * (1f - pivotValue[axis]) : inset + size * pivotValue[axis];
-            anchorMinValue = min;
-            anchorMaxValue = max;
-            sizeDeltaValue = delta;
-            anchored = pos;
         }
 
         // Corners in this transform's space: bottom-left, top-left, top-right, bottom-right.

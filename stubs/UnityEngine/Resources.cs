@@ -1,5 +1,4 @@
 // Stand-in for Unity's Resources: finds every loaded object of a type, inactive and hidden ones included.
-using System;
 using System.Linq;
 
 namespace UnityEngine
@@ -7,7 +6,5 @@ namespace UnityEngine
     public static class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Find(typeof(T), true).Cast<T>().ToArray();
-
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.Find(type, true).ToArray();
     }
 }

@@ -8,22 +8,8 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
-        public static double timeAsDouble => time;
-        public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
-
-        internal static void Reset()
-        {
-            time = 0f;
-            deltaTime = 0f;
-            unscaledTime = 0f;
-            unscaledDeltaTime = 0f;
-            realtimeSinceStartup = 0f;
-            frameCount = 0;
-            timeScale = 1f;
-        }
     }
 }

@@ -1,11 +1,9 @@
 // Stand-in for Unity's Transform: position, rotation and scale of a GameObject in a parent/child hierarchy.
-using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform parentRef;
         internal List<Transform> children = new List<Transform>();
@@ -37,35 +35,16 @@ namespace UnityEngine
             localPosition = old.localPosition;
         }
 
-        // For the cloner: a fresh hierarchy for a copied transform.
-        internal void ResetHierarchy()
-        {
-            parentRef = null;
-            children = new List<Transform>();
-        }
-
         public virtual Vector3 localPosition
         {
             get => localPos;
             set => localPos = value;
         }
 
-        public Quaternion localRotation
-        {
-            get => localRot;
-            set => localRot = value;
-        }
-
         public virtual Vector3 localScale
         {
             get => localScl;
             set => localScl = value;
-        }
-
-        public Vector3 localEulerAngles
-        {
-            get => localRot.eulerAngles;
-            set => localRot = Quaternion.Euler(value);
         }
 
         public Vector3 position
@@ -80,25 +59,10 @@ namespace UnityEngine
             set => localRot = parentRef != null ? Quaternion.Inverse(parentRef.rotation) * value : value;
         }
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
-        }
-
         public Vector3 lossyScale => parentRef != null ? Vector3.Scale(parentRef.lossyScale, localScale) : localScale;
 
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
-
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            this.position = position;
-            this.rotation = rotation;
-        }
-
-        public void Translate(Vector3 translation) => position += translation;
 
         public Vector3 TransformPoint(Vector3 point)
         {
@@ -113,10 +77,6 @@ namespace UnityEngine
             Vector3 s = localScale;
             return new Vector3(Div(r.x, s.x), Div(r.y, s.y), Div(r.z, s.z));
         }
-
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         private static float Div(float a, float b) => b != 0f ? a / b : 0f;
 
@@ -142,8 +102,6 @@ namespace UnityEngine
         public int childCount => children.Count;
 
         public Transform GetChild(int index) => children[index];
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -177,14 +135,6 @@ namespace UnityEngine
             parent?.children.Add(this);
         }
 
-        public bool IsChildOf(Transform parent)
-        {
-            for (Transform t = this; t != null; t = t.parentRef)
-                if (t == parent)
-                    return true;
-            return false;
-        }
-
         public int GetSiblingIndex() => parentRef != null ? parentRef.children.IndexOf(this) : 0;
 
         public void SetSiblingIndex(int index)
@@ -195,34 +145,5 @@ namespace UnityEngine
             list.Remove(this);
             list.Insert(Mathf.Clamp(index, 0, list.Count), this);
         }
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        // A child by name, or a path of names separated by '/'.
-        public Transform Find(string n)
-        {
-            if (n == null)
-                return null;
-            Transform current = this;
-            foreach (string part in n.Split('/'))
-            {
-                if (part.Length == 0)
-                    continue;
-                current = current.children.FirstOrDefault(c => !c.destroyed && c.name == part);
-                if (current == null)
-                    return null;
-            }
-            return current;
-        }
-
-        public void DetachChildren()
-        {
-            foreach (Transform child in children.ToArray())
-                child.SetParent(null, true);
-        }
-
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
     }
 }

@@ -14,7 +14,6 @@ namespace UnityEngine
         {
             public UI.Graphic Graphic;
             public Rect Rect;
-            public int Order;
             public bool Blocks;
         }
 
@@ -25,30 +24,26 @@ namespace UnityEngine
             var roots = Object.Find(typeof(Canvas), false).Cast<Canvas>()
                 .Where(c => c.isActiveAndEnabled && c.isRootCanvas)
                 .OrderBy(c => c.sortingOrder).ThenBy(c => c.GetInstanceID()).ToList();
-            int order = 0;
             foreach (Canvas canvas in roots)
-                Walk(canvas.transform, 1f, true, result, ref order);
+                Walk(canvas.transform, true, result);
             return result;
         }
 
-        private static void Walk(Transform t, float alpha, bool blocks, List<Shown> result, ref int order)
+        private static void Walk(Transform t, bool blocks, List<Shown> result)
         {
             GameObject go = t.gameObject;
             if (!go.activeInHierarchy)
                 return;
             CanvasGroup group = go.GetComponent<CanvasGroup>();
             if (group != null && group.enabled)
-            {
-                alpha = group.ignoreParentGroups ? group.alpha : alpha * group.alpha;
                 blocks = group.ignoreParentGroups ? group.blocksRaycasts : blocks && group.blocksRaycasts;
-            }
             foreach (Component c in go.components)
             {
                 if (c is UI.Graphic g && g.isActiveAndEnabled && t is RectTransform rt && rt.TryGetScreenRect(out Rect rect))
-                    result.Add(new Shown { Graphic = g, Rect = rect, Order = order++, Blocks = blocks && g.raycastTarget });
+                    result.Add(new Shown { Graphic = g, Rect = rect, Blocks = blocks && g.raycastTarget });
             }
             foreach (Transform child in t.children.ToArray())
-                Walk(child, alpha, blocks, result, ref order);
+                Walk(child, blocks, result);
         }
 
         internal static List<UiItem> Items()
@@ -56,17 +51,16 @@ namespace UnityEngine
             var items = new List<UiItem>();
             foreach (Shown s in Collect())
             {
-                Color color = s.Graphic.VisibleColor;
                 switch (s.Graphic)
                 {
                     case TMP_Text text:
-                        items.Add(new UiItem("text", text.text, s.Rect, color, text.gameObject, s.Order));
+                        items.Add(new UiItem("text", text.text, s.Rect, text.gameObject));
                         break;
                     case Image image:
-                        items.Add(new UiItem("image", image.sprite ? image.sprite.name : "", s.Rect, color, image.gameObject, s.Order));
+                        items.Add(new UiItem("image", image.sprite ? image.sprite.name : "", s.Rect, image.gameObject));
                         break;
                     case RawImage raw:
-                        items.Add(new UiItem("rawimage", raw.texture ? raw.texture.name : "", s.Rect, color, raw.gameObject, s.Order));
+                        items.Add(new UiItem("rawimage", raw.texture ? raw.texture.name : "", s.Rect, raw.gameObject));
                         break;
                 }
             }

@@ -3,14 +3,11 @@
 // left the creature dies (OnDeath): it leaves its body (a Ragdoll) if it has one, tells whoever listens on
 // m_onDeath (its CharacterDrop drops the loot there), and is removed from the world.
 using System;
-using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Character : MonoBehaviour, IDestructible
 {
-    private static readonly List<Character> s_characters = new List<Character>();
-
     public string m_name = "";
     public bool m_boss;
     public float m_health = 10f;
@@ -28,7 +25,6 @@ public class Character : MonoBehaviour, IDestructible
     protected virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        s_characters.Add(this);
         if (m_nview && m_nview.IsValid())
         {
             m_nview.Register<ZPackage>("RPC_Damage", (sender, pkg) => RPC_Damage(sender, HitData.Unpack(pkg)));
@@ -37,16 +33,7 @@ public class Character : MonoBehaviour, IDestructible
         }
     }
 
-    protected virtual void OnDestroy()
-    {
-        s_characters.Remove(this);
-    }
-
-    public static List<Character> GetAllCharacters() => s_characters;
-
     public ZDOID GetZDOID() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
-
-    public float GetMaxHealth() => m_health;
 
     public float GetHealth() =>
         m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
@@ -65,10 +52,6 @@ public class Character : MonoBehaviour, IDestructible
         m_dead = dead;
         if (m_nview && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_dead, dead);
     }
-
-    public bool IsOwner() => m_nview && m_nview.IsValid() && m_nview.IsOwner();
-
-    public bool IsBoss() => m_boss;
 
     // Strikes the creature: the game that owns it takes the hit.
     public void Damage(HitData hit)

@@ -19,10 +19,6 @@ public class Chat : MonoBehaviour
 
     public bool HasFocus() => m_focused;
 
-    public void Focus() => m_focused = true;
-
-    public void Unfocus() => m_focused = false;
-
     private void Update()
     {
         if (m_focused && ZInput.GetKeyDown(KeyCode.Escape))

@@ -19,10 +19,6 @@ public class Console : MonoBehaviour
 
     public static bool IsVisible() => instance && instance.m_visible;
 
-    public void Show() => m_visible = true;
-
-    public void Hide() => m_visible = false;
-
     private void Update()
     {
         if (ZInput.GetKeyDown(KeyCode.F5)) m_visible = !m_visible;

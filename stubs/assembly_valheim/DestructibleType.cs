@@ -2,8 +2,6 @@
 // counts as tree loot).
 public enum DestructibleType
 {
-    None,
     Default,
-    Tree,
-    Character
+    Tree
 }

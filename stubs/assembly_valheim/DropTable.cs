@@ -33,8 +33,6 @@ public class DropTable
     public float m_dropChance = 1f;
     public bool m_oneOfEach;
 
-    public bool IsEmpty() => m_drops.Count == 0;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public List<GameObject> GetDropList() => GetDropListWork();
 

@@ -8,8 +8,6 @@ using UnityEngine;
 
 public class Inventory
 {
-    private readonly string m_name;
-    private readonly Sprite m_bkg;
     private readonly int m_width;
     private readonly int m_height;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
@@ -18,14 +16,10 @@ public class Inventory
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name ?? "";
-        m_bkg = bkg;
         m_width = Math.Max(1, w);
         m_height = Math.Max(1, h);
     }
 
-    public string GetName() => m_name;
-    public Sprite GetBkg() => m_bkg;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
 
@@ -157,48 +151,11 @@ public class Inventory
         }
     }
 
-    public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
-
     public bool RemoveItem(ItemDrop.ItemData item)
     {
         if (!m_inventory.Remove(item)) return false;
         Changed(true, false);
         return true;
-    }
-
-    // Takes amount pieces off that item's stack; the stack goes when it is empty.
-    public bool RemoveItem(ItemDrop.ItemData item, int amount)
-    {
-        if (!m_inventory.Contains(item) || amount <= 0) return false;
-        item.m_stack -= Math.Min(amount, item.m_stack);
-        if (item.m_stack <= 0) m_inventory.Remove(item);
-        Changed(true, false);
-        return true;
-    }
-
-    // Takes up to amount pieces of the item with that shared name, from the smallest stacks first.
-    public int RemoveItem(string name, int amount)
-    {
-        int removed = 0;
-        var stacks = m_inventory.FindAll(i => i.m_shared.m_name == name);
-        stacks.Sort((a, b) => a.m_stack.CompareTo(b.m_stack));
-        foreach (ItemDrop.ItemData item in stacks)
-        {
-            if (removed >= amount) break;
-            int take = Math.Min(amount - removed, item.m_stack);
-            item.m_stack -= take;
-            removed += take;
-            if (item.m_stack <= 0) m_inventory.Remove(item);
-        }
-        if (removed > 0) Changed(true, false);
-        return removed;
-    }
-
-    public void RemoveAll()
-    {
-        if (m_inventory.Count == 0) return;
-        m_inventory.Clear();
-        Changed(true, false);
     }
 
     // Moves every item of the other inventory here, each into the same cell when it is free.

@@ -18,7 +18,6 @@ public class InventoryGui : MonoBehaviour
     public SplitDialog m_splitDialog;
 
     private Container m_currentContainer;
-    private int m_activeGroup;
 
     private void Awake()
     {
@@ -51,8 +50,6 @@ public class InventoryGui : MonoBehaviour
 
     public static bool IsVisible() => instance && instance.m_inventoryRoot && instance.m_inventoryRoot.gameObject.activeSelf;
 
-    public bool IsContainerOpen() => m_currentContainer;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Show(Container container, int activeGroup = 1)
     {
@@ -60,7 +57,6 @@ public class InventoryGui : MonoBehaviour
         if (!player || player.IsDead()) return;
         if (m_currentContainer && m_currentContainer != container) m_currentContainer.SetInUse(false);
         m_currentContainer = container;
-        m_activeGroup = activeGroup;
         if (container) container.SetInUse(true);
         m_container.gameObject.SetActive(container);
         m_crafting.gameObject.SetActive(!container);

@@ -126,16 +126,10 @@ public class ItemDrop : MonoBehaviour, Interactable
     {
         public enum ItemType
         {
-            None,
             Material,
             Consumable,
-            Weapon,
-            Shield,
-            Armor,
-            Ammo,
             Tool,
             Trophy,
-            Misc,
         }
 
         [Serializable]
@@ -143,10 +137,8 @@ public class ItemDrop : MonoBehaviour, Interactable
         {
             // The shown name, a localisation key such as "$item_wood".
             public string m_name = "";
-            public string m_description = "";
             public ItemType m_itemType = ItemType.Material;
             public int m_maxStackSize = 1;
-            public float m_weight = 1f;
             public bool m_questItem;
             public Sprite[] m_icons = new Sprite[0];
         }

@@ -1,6 +1,5 @@
-// Stand-in for the game's Localization: turns "$token" words into the player's language. A token with a known
-// translation is replaced by it; an unknown one is shown as its key text without the "$".
-using System.Collections.Generic;
+// Stand-in for the game's Localization: turns "$token" words into the player's language. The stand-in knows no
+// translations, so a token is shown as its key text without the "$".
 using System.Text;
 
 public class Localization
@@ -8,17 +7,6 @@ public class Localization
     private static Localization s_instance;
 
     public static Localization instance => s_instance ??= new Localization();
-
-    private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
-
-    public void AddWord(string key, string value)
-    {
-        if (string.IsNullOrEmpty(key)) return;
-        m_translations[key.TrimStart('$')] = value ?? "";
-    }
-
-    public bool TryTranslate(string word, out string translated) =>
-        m_translations.TryGetValue((word ?? "").TrimStart('$'), out translated);
 
     public string Localize(string text)
     {
@@ -37,7 +25,7 @@ public class Localization
             int end = i + 1;
             while (end < text.Length && (char.IsLetterOrDigit(text[end]) || text[end] == '_')) end++;
             string word = text.Substring(i + 1, end - i - 1);
-            result.Append(m_translations.TryGetValue(word, out string translated) ? translated : word);
+            result.Append(word);
             i = end;
         }
         return result.ToString();

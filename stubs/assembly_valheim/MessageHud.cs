@@ -1,6 +1,5 @@
-// Stand-in for the game's MessageHud: the messages the game shows the player. A TopLeft message joins the corner
-// list (the last few stay listed), a Center message shows in the middle of the screen for a few seconds. Every
-// message shown is kept in m_shown, in order, for the host to read.
+// Stand-in for the game's MessageHud: the messages the game shows the player. A Center message shows in the middle
+// of the screen for a few seconds. Every message shown is kept in m_shown, in order, for the host to read.
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -17,19 +16,14 @@ public class MessageHud : MonoBehaviour
     {
         public MessageType m_type;
         public string m_text;
-        public int m_amount;
-        public Sprite m_icon;
-        public float m_time;
     }
 
     public static MessageHud instance;
 
     public TMP_Text m_messageText;
     public float m_centerDuration = 4f;
-    public int m_maxCornerLines = 5;
 
     public readonly List<Message> m_shown = new List<Message>();
-    private readonly List<string> m_corner = new List<string>();
     private float m_centerUntil;
 
     private void Awake()
@@ -52,24 +46,13 @@ public class MessageHud : MonoBehaviour
         if (string.IsNullOrEmpty(text)) return;
         text = Localization.instance.Localize(text);
         string line = amount > 1 ? text + " x" + amount : text;
-        m_shown.Add(new Message { m_type = type, m_text = text, m_amount = amount, m_icon = icon, m_time = Time.time });
+        m_shown.Add(new Message { m_type = type, m_text = text });
         if (type == MessageType.Center)
         {
             if (m_messageText) m_messageText.text = line;
             m_centerUntil = Time.time + m_centerDuration;
         }
-        else
-        {
-            m_corner.Add(line);
-            while (m_corner.Count > m_maxCornerLines) m_corner.RemoveAt(0);
-        }
     }
-
-    // The lines in the top-left corner now, oldest first.
-    public List<string> GetCornerLines() => new List<string>(m_corner);
-
-    // The centre message now, or an empty text.
-    public string GetCenterText() => m_messageText && Time.time < m_centerUntil ? m_messageText.text : "";
 
     private void Update()
     {

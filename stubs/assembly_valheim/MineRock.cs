@@ -7,7 +7,6 @@ using UnityEngine;
 
 public class MineRock : MonoBehaviour, IDestructible
 {
-    public string m_name = "Rock";
     public float m_health = 40f;
     public int m_minToolTier;
     public DropTable m_dropItems = new DropTable();

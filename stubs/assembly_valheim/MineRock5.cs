@@ -7,7 +7,6 @@ using UnityEngine;
 
 public class MineRock5 : MonoBehaviour, IDestructible
 {
-    public string m_name = "Deposit";
     public float m_health = 30f;
     public int m_minToolTier;
     public int m_areaCount = 3;

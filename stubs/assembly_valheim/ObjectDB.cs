@@ -36,13 +36,4 @@ public class ObjectDB : MonoBehaviour
         }
         return m_itemByHash.TryGetValue(hash, out GameObject found) && found ? found : null;
     }
-
-    // The item (its ItemDrop data) with that shared name, e.g. "$item_wood".
-    public ItemDrop.ItemData GetItemBySharedName(string sharedName)
-    {
-        foreach (GameObject item in m_items)
-            if (item && item.TryGetComponent(out ItemDrop drop) && drop.m_itemData.m_shared.m_name == sharedName)
-                return drop.m_itemData;
-        return null;
-    }
 }

@@ -9,7 +9,6 @@ public class Pickable : MonoBehaviour, Interactable
 {
     private static readonly int s_pickedTime = "picked_time".GetStableHashCode();
 
-    public string m_overrideName = "";
     public GameObject m_itemPrefab;
     public int m_amount = 1;
     public DropTable m_extraDrops = new DropTable();

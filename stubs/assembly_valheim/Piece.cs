@@ -28,8 +28,6 @@ public class Piece : MonoBehaviour
 
     public bool IsPlacedByPlayer() => GetCreator() != 0L;
 
-    public bool IsCreator() => Player.m_localPlayer && GetCreator() == Player.m_localPlayer.GetPlayerID();
-
     // Every piece within radius of the point, added to the list.
     public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces)
     {

@@ -28,11 +28,10 @@ public class Player : Humanoid
         s_players.Add(this);
     }
 
-    protected override void OnDestroy()
+    private void OnDestroy()
     {
         s_players.Remove(this);
         if (m_localPlayer == this) m_localPlayer = null;
-        base.OnDestroy();
     }
 
     private void Update()

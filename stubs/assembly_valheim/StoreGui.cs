@@ -1,4 +1,4 @@
-// Stand-in for the game's StoreGui: the trader's screen, shown for a trader and closed with Escape.
+// Stand-in for the game's StoreGui: the trader's screen, closed with Escape.
 using UnityEngine;
 
 public class StoreGui : MonoBehaviour
@@ -6,7 +6,6 @@ public class StoreGui : MonoBehaviour
     public static StoreGui instance;
 
     private bool m_visible;
-    private string m_trader = "";
 
     private void Awake()
     {
@@ -19,14 +18,6 @@ public class StoreGui : MonoBehaviour
     }
 
     public static bool IsVisible() => instance && instance.m_visible;
-
-    public string GetTraderName() => m_trader;
-
-    public void Show(string trader)
-    {
-        m_trader = trader ?? "";
-        m_visible = true;
-    }
 
     public void Hide() => m_visible = false;
 

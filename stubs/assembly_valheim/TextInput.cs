@@ -1,6 +1,5 @@
-// Stand-in for the game's TextInput: the box that asks the player for a text (a sign, a portal tag). It shows a
-// topic, takes the text, and hands it to the asker on Enter; Escape cancels.
-using System;
+// Stand-in for the game's TextInput: the box that asks the player for a text (a sign, a portal tag). Enter or
+// Escape closes it.
 using UnityEngine;
 
 public class TextInput : MonoBehaviour
@@ -8,9 +7,6 @@ public class TextInput : MonoBehaviour
     public static TextInput instance;
 
     private bool m_visible;
-    private string m_topic = "";
-    private string m_text = "";
-    private Action<string> m_onDone;
 
     private void Awake()
     {
@@ -24,22 +20,9 @@ public class TextInput : MonoBehaviour
 
     public static bool IsVisible() => instance && instance.m_visible;
 
-    public string GetTopic() => m_topic;
-
-    public void RequestText(string topic, string text, Action<string> onDone)
-    {
-        m_topic = topic ?? "";
-        m_text = text ?? "";
-        m_onDone = onDone;
-        m_visible = true;
-    }
-
-    public void SetText(string text) => m_text = text ?? "";
-
     public void Hide()
     {
         m_visible = false;
-        m_onDone = null;
     }
 
     private void Update()
@@ -52,10 +35,7 @@ public class TextInput : MonoBehaviour
         }
         else if (ZInput.GetKeyDown(KeyCode.Return) || ZInput.GetKeyDown(KeyCode.KeypadEnter))
         {
-            Action<string> done = m_onDone;
-            string text = m_text;
             Hide();
-            done?.Invoke(text);
         }
     }
 }

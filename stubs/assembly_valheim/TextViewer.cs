@@ -6,8 +6,6 @@ public class TextViewer : MonoBehaviour
     public static TextViewer instance;
 
     private bool m_visible;
-    private string m_topic = "";
-    private string m_text = "";
 
     private void Awake()
     {
@@ -20,15 +18,6 @@ public class TextViewer : MonoBehaviour
     }
 
     public bool IsVisible() => m_visible;
-
-    public string GetText() => m_topic.Length > 0 ? m_topic + "\n" + m_text : m_text;
-
-    public void ShowText(string topic, string text)
-    {
-        m_topic = topic ?? "";
-        m_text = text ?? "";
-        m_visible = true;
-    }
 
     public void Hide() => m_visible = false;
 

@@ -13,11 +13,4 @@ public static class Utils
         int clone = name.IndexOf("(Clone)", StringComparison.Ordinal);
         return (clone >= 0 ? name.Substring(0, clone) : name).Trim();
     }
-
-    // Horizontal distance (height ignored).
-    public static float DistanceXZ(Vector3 a, Vector3 b)
-    {
-        float dx = a.x - b.x, dz = a.z - b.z;
-        return Mathf.Sqrt(dx * dx + dz * dz);
-    }
 }

@@ -2,7 +2,7 @@
 using System;
 
 [Serializable]
-public struct Vector2i : IEquatable<Vector2i>
+public struct Vector2i
 {
     public int x;
     public int y;
@@ -12,13 +12,4 @@ public struct Vector2i : IEquatable<Vector2i>
         this.x = x;
         this.y = y;
     }
-
-    public static Vector2i zero => new Vector2i(0, 0);
-
-    public bool Equals(Vector2i other) => x == other.x && y == other.y;
-    public override bool Equals(object obj) => obj is Vector2i other && Equals(other);
-    public override int GetHashCode() => x * 397 ^ y;
-    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
-    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
-    public override string ToString() => "(" + x + ", " + y + ")";
 }

@@ -10,10 +10,5 @@ public class Wagon : MonoBehaviour
 
     private void Awake() => m_nview = GetComponent<ZNetView>();
 
-    public void SetPulledBy(long playerID)
-    {
-        if (m_nview && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set(s_pulledBy, playerID);
-    }
-
     public bool InUse() => m_nview && m_nview.IsValid() && m_nview.GetZDO().GetLong(s_pulledBy, 0L) != 0L;
 }

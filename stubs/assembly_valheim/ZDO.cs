@@ -17,8 +17,6 @@ public class ZDO
     private readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
-    private readonly Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
-    private readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
     private readonly Dictionary<int, byte[]> m_byteArrays = new Dictionary<int, byte[]>();
 
     // The manager this ZDO lives in; null for a loose ZDO (made outside a network session).
@@ -40,7 +38,6 @@ public class ZDO
 
     // ---- owner ----
     public long GetOwner() => m_owner;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner != 0L && m_owner == ZDOMan.GetSessionID();
 
     public void SetOwner(long uid)
@@ -110,20 +107,6 @@ public class ZDO
         Changed();
     }
 
-    public void Set(int hash, Vector3 value)
-    {
-        if (m_vec3.TryGetValue(hash, out Vector3 old) && old == value) return;
-        m_vec3[hash] = value;
-        Changed();
-    }
-
-    public void Set(int hash, Quaternion value)
-    {
-        if (m_quats.TryGetValue(hash, out Quaternion old) && old == value) return;
-        m_quats[hash] = value;
-        Changed();
-    }
-
     // The array is copied in, so a later change to the caller's array does not change the ZDO behind its back.
     public void Set(int hash, byte[] value)
     {
@@ -138,9 +121,6 @@ public class ZDO
     public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
 
     // ---- getters by hash ----
     public int GetInt(int hash, int defaultValue = 0) => m_ints.TryGetValue(hash, out int v) ? v : defaultValue;
@@ -148,8 +128,6 @@ public class ZDO
     public long GetLong(int hash, long defaultValue = 0L) => m_longs.TryGetValue(hash, out long v) ? v : defaultValue;
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats.TryGetValue(hash, out float v) ? v : defaultValue;
     public string GetString(int hash, string defaultValue = "") => m_strings.TryGetValue(hash, out string v) ? v : defaultValue;
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vec3.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quats.TryGetValue(hash, out Quaternion v) ? v : defaultValue;
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_byteArrays.TryGetValue(hash, out byte[] v) ? v : defaultValue;
 
     // ---- getters by name ----
@@ -158,9 +136,6 @@ public class ZDO
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
 
     // ---- the wire form: the whole state, as another game needs it to make or update its copy ----
     public void Serialize(ZPackage pkg)
@@ -179,10 +154,6 @@ public class ZDO
         foreach (var e in m_floats) { pkg.Write(e.Key); pkg.Write(e.Value); }
         pkg.Write(m_strings.Count);
         foreach (var e in m_strings) { pkg.Write(e.Key); pkg.Write(e.Value); }
-        pkg.Write(m_vec3.Count);
-        foreach (var e in m_vec3) { pkg.Write(e.Key); pkg.Write(e.Value); }
-        pkg.Write(m_quats.Count);
-        foreach (var e in m_quats) { pkg.Write(e.Key); pkg.Write(e.Value); }
         pkg.Write(m_byteArrays.Count);
         foreach (var e in m_byteArrays) { pkg.Write(e.Key); pkg.Write(e.Value); }
     }
@@ -205,13 +176,7 @@ public class ZDO
         for (int n = pkg.ReadInt(); n > 0; n--) { int k = pkg.ReadInt(); m_floats[k] = pkg.ReadSingle(); }
         m_strings.Clear();
         for (int n = pkg.ReadInt(); n > 0; n--) { int k = pkg.ReadInt(); m_strings[k] = pkg.ReadString(); }
-        m_vec3.Clear();
-        for (int n = pkg.ReadInt(); n > 0; n--) { int k = pkg.ReadInt(); m_vec3[k] = pkg.ReadVector3(); }
-        m_quats.Clear();
-        for (int n = pkg.ReadInt(); n > 0; n--) { int k = pkg.ReadInt(); m_quats[k] = pkg.ReadQuaternion(); }
         m_byteArrays.Clear();
         for (int n = pkg.ReadInt(); n > 0; n--) { int k = pkg.ReadInt(); m_byteArrays[k] = pkg.ReadByteArray(); }
     }
-
-    public override string ToString() => "ZDO " + m_uid + " prefab " + m_prefab + " owner " + m_owner;
 }

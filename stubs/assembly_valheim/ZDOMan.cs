@@ -39,10 +39,6 @@ public class ZDOMan
         return m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
     }
 
-    public List<ZDO> GetAllZDOs() => new List<ZDO>(m_objectsByID.Values);
-
-    public int NrOfObjects() => m_objectsByID.Count;
-
     // Removes the ZDO here and tells the other games to remove their copies.
     public void DestroyZDO(ZDO zdo)
     {

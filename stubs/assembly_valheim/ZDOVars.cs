@@ -13,6 +13,4 @@ public static class ZDOVars
     public static readonly int s_quality = "quality".GetStableHashCode();
     public static readonly int s_picked = "picked".GetStableHashCode();
     public static readonly int s_inUse = "InUse".GetStableHashCode();
-    public static readonly int s_spawnTime = "spawntime".GetStableHashCode();
-    public static readonly int s_timeOfDeath = "timeOfDeath".GetStableHashCode();
 }

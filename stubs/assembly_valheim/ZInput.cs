@@ -28,8 +28,6 @@ public class ZInput
 
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
 
-    public static bool GetKeyUp(KeyCode key, bool logWarning = true) => Input.GetKeyUp(key);
-
     public static Vector2 pointerPosition
     {
         get
@@ -38,12 +36,6 @@ public class ZInput
             return new Vector2(mouse.x, mouse.y);
         }
     }
-
-    public void Bind(string name, KeyCode key) => m_buttons[name] = key;
-
-    public bool GetButtonDown(string name) => m_buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyDown(key);
-
-    public bool GetButton(string name) => m_buttons.TryGetValue(name, out KeyCode key) && Input.GetKey(key);
 
     public string GetBoundKeyString(string name, bool emptyStringOnMissing = false)
     {

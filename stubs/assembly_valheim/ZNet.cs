@@ -15,8 +15,6 @@ public class ZNet : MonoBehaviour
     {
         public string m_name;
         public ZDOID m_characterID;
-        public Vector3 m_position;
-        public long m_uid;
     }
 
     // What travels over the wire: every message starts with its kind and the sending session.
@@ -73,8 +71,6 @@ public class ZNet : MonoBehaviour
     // The last player state told to the other games, so it is only sent again when it changed.
     private ZDOID m_sentCharacter = ZDOID.None;
     private string m_sentName = "";
-    private Vector3 m_sentPosition;
-    private float m_nextPositionSend;
 
     private void Awake()
     {
@@ -119,7 +115,6 @@ public class ZNet : MonoBehaviour
     public long GetUID() => m_uid;
     public long GetWorldUID() => m_worldUID;
     public string GetWorldName() => m_worldName;
-    public bool IsConnected() => m_connected;
 
     // ---- admins: the server's list, told to the client it names ----
     public bool LocalPlayerIsAdmin() => m_isServer || m_localAdmin;
@@ -160,20 +155,16 @@ public class ZNet : MonoBehaviour
 
     public List<ZNetPeer> GetPeers() => m_peers.FindAll(p => p.IsReady());
 
-    public int GetNrOfPlayers() => GetPlayerList().Count;
-
     // This game's own player first, then each connected game's.
     public List<PlayerInfo> GetPlayerList()
     {
         var list = new List<PlayerInfo>();
         Player local = Player.m_localPlayer;
         if (local)
-            list.Add(new PlayerInfo { m_name = local.GetPlayerName(), m_characterID = local.GetZDOID(),
-                m_position = local.transform.position, m_uid = m_uid });
+            list.Add(new PlayerInfo { m_name = local.GetPlayerName(), m_characterID = local.GetZDOID() });
         foreach (ZNetPeer peer in m_peers)
             if (peer.IsReady() && !peer.m_characterID.IsNone())
-                list.Add(new PlayerInfo { m_name = peer.m_playerName, m_characterID = peer.m_characterID,
-                    m_position = peer.m_refPos, m_uid = peer.m_uid });
+                list.Add(new PlayerInfo { m_name = peer.m_playerName, m_characterID = peer.m_characterID });
         return list;
     }
 
@@ -223,26 +214,20 @@ public class ZNet : MonoBehaviour
         Send(pkg);
     }
 
-    // Tells the other games who this game's player is and where it stands: at once on a change of character,
-    // and its position at most once a second.
+    // Tells the other games who this game's player is, at once when that changed.
     private void SendPlayerInfo(bool force)
     {
         if (!HasPeers()) return;
         Player local = Player.m_localPlayer;
         ZDOID character = local ? local.GetZDOID() : ZDOID.None;
         string name = local ? local.GetPlayerName() : "";
-        Vector3 position = local ? local.transform.position : Vector3.zero;
         bool changed = character != m_sentCharacter || name != m_sentName;
-        bool moved = position != m_sentPosition && Time.unscaledTime >= m_nextPositionSend;
-        if (!force && !changed && !moved) return;
+        if (!force && !changed) return;
         m_sentCharacter = character;
         m_sentName = name;
-        m_sentPosition = position;
-        m_nextPositionSend = Time.unscaledTime + 1f;
         ZPackage pkg = NewMessage(MessageKind.PlayerInfo);
         pkg.Write(character);
         pkg.Write(name);
-        pkg.Write(position);
         Send(pkg);
     }
 
@@ -281,7 +266,6 @@ public class ZNet : MonoBehaviour
             case MessageKind.PlayerInfo:
                 peer.m_characterID = pkg.ReadZDOID();
                 peer.m_playerName = pkg.ReadString();
-                peer.m_refPos = pkg.ReadVector3();
                 break;
             case MessageKind.RoutedRPC:
                 m_routedRpc.HandleRoutedRPC(pkg);

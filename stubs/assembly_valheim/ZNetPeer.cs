@@ -1,14 +1,11 @@
 // Stand-in for the game's ZNetPeer: another game connected to this one, as ZNet knows it from that game's hello
 // and its player updates.
-using UnityEngine;
-
 public class ZNetPeer
 {
     public long m_uid;
     public bool m_server;
     public string m_playerName = "";
     public ZDOID m_characterID = ZDOID.None;
-    public Vector3 m_refPos;
     // Set once the peer's hello has been taken in; a peer is only listed while it is ready.
     internal bool m_ready;
 

@@ -70,8 +70,6 @@ public class ZNetScene : MonoBehaviour
         return view.gameObject;
     }
 
-    public bool HaveInstance(ZDO zdo) => FindInstance(zdo) != null;
-
     internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
 
     internal void RemoveInstance(ZDO zdo, ZNetView view)

@@ -89,8 +89,6 @@ public class ZNetView : MonoBehaviour
 
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
 
-    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
-
     public void ClaimOwnership()
     {
         if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID());
@@ -103,35 +101,11 @@ public class ZNetView : MonoBehaviour
     public void Register<T>(string name, Action<long, T> f) =>
         m_functions[name] = (sender, args) => f(sender, ZRoutedRpc.Read<T>(args));
 
-    public void Register<T, U>(string name, Action<long, T, U> f) =>
-        m_functions[name] = (sender, args) =>
-        {
-            T t = ZRoutedRpc.Read<T>(args);
-            f(sender, t, ZRoutedRpc.Read<U>(args));
-        };
-
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) =>
-        m_functions[name] = (sender, args) =>
-        {
-            T t = ZRoutedRpc.Read<T>(args);
-            U u = ZRoutedRpc.Read<U>(args);
-            f(sender, t, u, ZRoutedRpc.Read<V>(args));
-        };
-
-    public void Unregister(string name) => m_functions.Remove(name);
-
     // Runs the call on the game that owns this object.
     public void InvokeRPC(string method, params object[] parameters)
     {
         if (!IsValid() || ZRoutedRpc.instance == null) return;
         ZRoutedRpc.instance.InvokeRoutedRPC(m_zdo.GetOwner(), m_zdo.m_uid, method, parameters);
-    }
-
-    // Runs the call on the game with that session id (ZRoutedRpc.Everybody: on every game).
-    public void InvokeRPC(long targetID, string method, params object[] parameters)
-    {
-        if (!IsValid() || ZRoutedRpc.instance == null) return;
-        ZRoutedRpc.instance.InvokeRoutedRPC(targetID, m_zdo.m_uid, method, parameters);
     }
 
     internal void HandleRoutedRPC(long sender, string method, ZPackage args)

@@ -1,6 +1,5 @@
 // Stand-in for the game's ZPackage: a byte buffer that really packs values and reads them back in the same order.
 // It is what routed calls carry, what a ZDO is sent as, and what a character or a chest saves into.
-using System;
 using System.IO;
 using System.Text;
 using UnityEngine;
@@ -20,17 +19,6 @@ public class ZPackage
     public ZPackage(byte[] data) : this()
     {
         Load(data);
-    }
-
-    public ZPackage(string base64) : this()
-    {
-        if (!string.IsNullOrEmpty(base64)) Load(Convert.FromBase64String(base64));
-    }
-
-    public ZPackage(byte[] data, int dataSize) : this()
-    {
-        m_writer.Write(data, 0, dataSize);
-        m_stream.Position = 0;
     }
 
     // Replaces the content with these bytes and rewinds to the start.
@@ -61,22 +49,11 @@ public class ZPackage
         m_writer.Write(array);
     }
 
-    public void Write(byte[] array, int dataSize)
-    {
-        m_writer.Write(dataSize);
-        m_writer.Write(array, 0, dataSize);
-    }
-
     public void Write(byte data) => m_writer.Write(data);
-    public void Write(sbyte data) => m_writer.Write(data);
-    public void Write(char data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
     public void Write(int data) => m_writer.Write(data);
     public void Write(uint data) => m_writer.Write(data);
-    public void Write(short data) => m_writer.Write(data);
-    public void Write(ushort data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
-    public void Write(ulong data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
     public void Write(double data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
@@ -115,15 +92,10 @@ public class ZPackage
     }
 
     public byte ReadByte() => m_reader.ReadByte();
-    public sbyte ReadSByte() => m_reader.ReadSByte();
-    public char ReadChar() => m_reader.ReadChar();
     public bool ReadBool() => m_reader.ReadBoolean();
     public int ReadInt() => m_reader.ReadInt32();
     public uint ReadUInt() => m_reader.ReadUInt32();
-    public short ReadShort() => m_reader.ReadInt16();
-    public ushort ReadUShort() => m_reader.ReadUInt16();
     public long ReadLong() => m_reader.ReadInt64();
-    public ulong ReadULong() => m_reader.ReadUInt64();
     public float ReadSingle() => m_reader.ReadSingle();
     public double ReadDouble() => m_reader.ReadDouble();
     public string ReadString() => m_reader.ReadString();
@@ -159,8 +131,6 @@ public class ZPackage
             throw new EndOfStreamException("ZPackage: " + length + " bytes asked, " + (m_stream.Length - m_stream.Position) + " left");
         return m_reader.ReadBytes(length);
     }
-
-    public string GetBase64() => Convert.ToBase64String(GetArray());
 
     public byte[] GetArray()
     {

@@ -22,42 +22,10 @@ public class ZRoutedRpc
     }
 
     // ---- handlers: each reads its arguments back in the order and types it names ----
-    public void Register(string name, Action<long> f) =>
-        m_functions[name] = (sender, args) => f(sender);
-
     public void Register<T>(string name, Action<long, T> f) =>
         m_functions[name] = (sender, args) => f(sender, Read<T>(args));
 
-    public void Register<T, U>(string name, Action<long, T, U> f) =>
-        m_functions[name] = (sender, args) =>
-        {
-            T t = Read<T>(args);
-            f(sender, t, Read<U>(args));
-        };
-
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) =>
-        m_functions[name] = (sender, args) =>
-        {
-            T t = Read<T>(args);
-            U u = Read<U>(args);
-            f(sender, t, u, Read<V>(args));
-        };
-
-    public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) =>
-        m_functions[name] = (sender, args) =>
-        {
-            T t = Read<T>(args);
-            U u = Read<U>(args);
-            V v = Read<V>(args);
-            f(sender, t, u, v, Read<B>(args));
-        };
-
-    public void Unregister(string name) => m_functions.Remove(name);
-
     // ---- calls ----
-    public void InvokeRoutedRPC(string methodName, params object[] parameters) =>
-        InvokeRoutedRPC(Everybody, ZDOID.None, methodName, parameters);
-
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) =>
         InvokeRoutedRPC(targetPeerID, ZDOID.None, methodName, parameters);
 

@@ -19,8 +19,6 @@ namespace BepInEx.Bootstrap
         /// <summary>The loaded plug-ins by GUID.</summary>
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
 
-        public static List<BaseUnityPlugin> Load(Assembly assembly) => LoadPlugins(new[] { assembly });
-
         public static List<BaseUnityPlugin> LoadPlugins(IEnumerable<Assembly> assemblies)
         {
             var waiting = new List<PluginInfo>();
@@ -120,7 +118,6 @@ namespace BepInEx.Bootstrap
         {
             Metadata = metadata,
             Dependencies = type.GetCustomAttributes<BepInDependency>().ToList(),
-            Location = type.Assembly.Location,
             PluginType = type,
         };
     }

@@ -15,8 +15,6 @@ namespace BepInEx.Configuration
         /// <summary>The nearest acceptable value to the given one.</summary>
         public abstract object Clamp(object value);
 
-        public abstract bool IsValid(object value);
-
         /// <summary>The comment line written above the setting in the .cfg file.</summary>
         public abstract string ToDescriptionString();
     }

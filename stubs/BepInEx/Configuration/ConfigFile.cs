@@ -28,13 +28,6 @@ namespace BepInEx.Configuration
         /// <summary>Raised after a setting of this file changed.</summary>
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
-        /// <summary>Raised after Reload read the file.</summary>
-        public event EventHandler ConfigReloaded;
-
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
-        {
-        }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             if (configPath == null) throw new ArgumentNullException(nameof(configPath));
@@ -44,13 +37,9 @@ namespace BepInEx.Configuration
             else if (saveOnInit) Save();
         }
 
-        public int Count => entries.Count;
-
         public bool ContainsKey(ConfigDefinition key) => entries.ContainsKey(key);
 
         public ConfigEntryBase this[ConfigDefinition key] => entries[key];
-
-        public ConfigEntryBase this[string section, string key] => entries[new ConfigDefinition(section, key)];
 
         public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
         {
@@ -151,7 +140,6 @@ namespace BepInEx.Configuration
             {
                 reloading = false;
             }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         internal void OnSettingChanged(object sender, ConfigEntryBase changedEntry)

@@ -30,10 +30,6 @@ namespace BepInEx.Configuration
             return Convert.ChangeType(value.Trim(), valueType, CultureInfo.InvariantCulture);
         }
 
-        public static string ConvertToString<T>(T value) => ConvertToString(value, typeof(T));
-
-        public static T ConvertToValue<T>(string value) => (T)ConvertToValue(value, typeof(T));
-
         private static bool IsNumber(Type type) =>
             type == typeof(int) || type == typeof(long) || type == typeof(short) || type == typeof(byte) ||
             type == typeof(uint) || type == typeof(ulong) || type == typeof(ushort) || type == typeof(sbyte) ||

@@ -1,5 +1,5 @@
 // Stand-in for Jotunn's GUIManager: a plug-in showing a window blocks the player's game input while it
-// is open. IsInputBlocked tells the host (and the game's input checks) whether input is blocked now.
+// is open. BlockInput records in IsInputBlocked whether input is blocked now.
 namespace Jotunn.Managers
 {
     public static class GUIManager

@@ -7,26 +7,20 @@ namespace Jotunn.Managers
 {
     public class SyncingConfigurationEventArgs : EventArgs
     {
-        /// <summary>True for the settings a server sends when a client joins.</summary>
-        public bool InitialSynchronization { get; }
         public HashSet<string> UpdatedPluginGUIDs { get; }
 
-        public SyncingConfigurationEventArgs(bool initialSynchronization, HashSet<string> updatedPluginGUIDs)
+        public SyncingConfigurationEventArgs(HashSet<string> updatedPluginGUIDs)
         {
-            InitialSynchronization = initialSynchronization;
             UpdatedPluginGUIDs = updatedPluginGUIDs;
         }
     }
 
     public class ConfigurationSynchronizationEventArgs : EventArgs
     {
-        /// <summary>True for the settings a server sends when a client joins.</summary>
-        public bool InitialSynchronization { get; }
         public HashSet<string> UpdatedPluginGUIDs { get; }
 
-        public ConfigurationSynchronizationEventArgs(bool initialSynchronization, HashSet<string> updatedPluginGUIDs)
+        public ConfigurationSynchronizationEventArgs(HashSet<string> updatedPluginGUIDs)
         {
-            InitialSynchronization = initialSynchronization;
             UpdatedPluginGUIDs = updatedPluginGUIDs;
         }
     }

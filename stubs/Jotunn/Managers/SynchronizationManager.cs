@@ -174,7 +174,7 @@ namespace Jotunn.Managers
             }
             var guids = new HashSet<string>(rows.Select(r => r.Guid).Where(g => ConfigOf(g) != null));
 
-            Raise(() => OnSyncingConfiguration?.Invoke(this, new SyncingConfigurationEventArgs(initial, new HashSet<string>(guids))), "OnSyncingConfiguration");
+            Raise(() => OnSyncingConfiguration?.Invoke(this, new SyncingConfigurationEventArgs(new HashSet<string>(guids))), "OnSyncingConfiguration");
             int applied = 0;
             foreach (var (guid, definition, value) in rows)
             {
@@ -188,7 +188,7 @@ namespace Jotunn.Managers
                 applied++;
             }
             Logger.LogDebug("Applied " + applied + " of " + rows.Count + " received setting(s)" + (initial ? " (initial sync)" : ""));
-            Raise(() => OnConfigurationSynchronized?.Invoke(this, new ConfigurationSynchronizationEventArgs(initial, new HashSet<string>(guids))), "OnConfigurationSynchronized");
+            Raise(() => OnConfigurationSynchronized?.Invoke(this, new ConfigurationSynchronizationEventArgs(new HashSet<string>(guids))), "OnConfigurationSynchronized");
             return guids;
         }
 

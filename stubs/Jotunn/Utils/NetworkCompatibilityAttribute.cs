@@ -20,17 +20,12 @@ namespace Jotunn.Utils
     /// <summary>Which side of a connection must have the plug-in.</summary>
     public enum CompatibilityLevel
     {
-        NotEnforced,
-        VersionCheckOnly,
         EveryoneMustHaveMod,
     }
 
     /// <summary>How much of the version number must match on both sides.</summary>
     public enum VersionStrictness
     {
-        None,
-        Major,
-        Minor,
         Patch,
     }
 }

@@ -3,6 +3,5 @@ namespace UnityEngine.EventSystems
 {
     public abstract class BaseRaycaster : UIBehaviour
     {
-        public virtual Camera eventCamera => null;
     }
 }

@@ -1,10 +1,10 @@
-// Stand-in for Unity's EventSystem: the current uGUI input owner and its selected object.
+// Stand-in for Unity's EventSystem: the current uGUI input owner and its selected object (nothing here
+// selects one).
 namespace UnityEngine.EventSystems
 {
     public class EventSystem : UIBehaviour
     {
         private static EventSystem currentValue;
-        private GameObject selected;
 
         public static EventSystem current
         {
@@ -12,22 +12,7 @@ namespace UnityEngine.EventSystems
             set => currentValue = value;
         }
 
-        public GameObject currentSelectedGameObject => selected ? selected : null;
-
-        public GameObject firstSelectedGameObject { get; set; }
-
-        public bool sendNavigationEvents { get; set; } = true;
-
-        public bool alreadySelecting { get; private set; }
-
-        public void SetSelectedGameObject(GameObject selected)
-        {
-            if (alreadySelecting)
-                return;
-            alreadySelecting = true;
-            this.selected = selected;
-            alreadySelecting = false;
-        }
+        public GameObject currentSelectedGameObject { get; private set; }
 
         // Unity makes an enabled event system the current one.
         private void OnEnable()

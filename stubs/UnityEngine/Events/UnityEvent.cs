@@ -13,8 +13,6 @@ namespace UnityEngine.Events
 
         internal List<Delegate> Listeners => listeners ??= new List<Delegate>();
 
-        public void RemoveAllListeners() => Listeners.Clear();
-
         // Calls each listener present when the call starts; one that throws is logged (Frames.Errors) and the
         // rest still run.
         internal void Call(Action<Delegate> call)
@@ -38,28 +36,6 @@ namespace UnityEngine.Events
     {
         public void AddListener(UnityAction call) => Listeners.Add(call);
 
-        public void RemoveListener(UnityAction call) => Listeners.Remove(call);
-
         public void Invoke() => Call(d => ((UnityAction)d)());
-    }
-
-    [Serializable]
-    public class UnityEvent<T0> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0> call) => Listeners.Add(call);
-
-        public void RemoveListener(UnityAction<T0> call) => Listeners.Remove(call);
-
-        public void Invoke(T0 arg0) => Call(d => ((UnityAction<T0>)d)(arg0));
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0, T1> call) => Listeners.Add(call);
-
-        public void RemoveListener(UnityAction<T0, T1> call) => Listeners.Remove(call);
-
-        public void Invoke(T0 arg0, T1 arg1) => Call(d => ((UnityAction<T0, T1>)d)(arg0, arg1));
     }
 }

@@ -1,10 +1,9 @@
-// Stand-in for TextMeshPro's TMP_FontAsset: a named font for TextMeshPro texts, with its material.
+// Stand-in for TextMeshPro's TMP_FontAsset: a named font for TextMeshPro texts.
 using UnityEngine;
 
 namespace TMPro
 {
     public class TMP_FontAsset : Object
     {
-        public Material material { get; set; }
     }
 }

@@ -19,7 +19,7 @@ namespace UnityEngine.UI
             set => m_OnClick = value;
         }
 
-        // A click delivered by the host (Frames.ClickUi) or by the event system.
+        // A click delivered by the host (Frames.Click) or by the event system.
         internal void ClickFromHost()
         {
             if (!this || !IsActive() || !IsInteractable())

@@ -1,18 +1,10 @@
-// Stand-in for uGUI's ContentSizeFitter: sizes its rect to the content's minimum or preferred size.
+// Stand-in for uGUI's ContentSizeFitter: the component that sizes its rect to its content (no layout runs
+// here).
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
     public class ContentSizeFitter : UIBehaviour
     {
-        public enum FitMode
-        {
-            Unconstrained = 0,
-            MinSize = 1,
-            PreferredSize = 2
-        }
-
-        public FitMode horizontalFit { get; set; } = FitMode.Unconstrained;
-        public FitMode verticalFit { get; set; } = FitMode.Unconstrained;
     }
 }

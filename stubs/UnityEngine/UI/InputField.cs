@@ -3,26 +3,7 @@ namespace UnityEngine.UI
 {
     public class InputField : Selectable
     {
-        private string value = "";
-
-        public string text
-        {
-            get => value;
-            set => this.value = value ?? "";
-        }
-
         public bool isFocused { get; private set; }
-
-        public void ActivateInputField()
-        {
-            if (isActiveAndEnabled && IsInteractable())
-            {
-                isFocused = true;
-                Select();
-            }
-        }
-
-        public void DeactivateInputField() => isFocused = false;
 
         private void OnDisable() => isFocused = false;
     }

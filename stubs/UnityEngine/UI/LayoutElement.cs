@@ -1,17 +1,10 @@
-// Stand-in for uGUI's LayoutElement: size wishes for a layout group (-1 = none).
+// Stand-in for uGUI's LayoutElement: the component that holds size wishes for a layout group (no layout runs
+// here).
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
     public class LayoutElement : UIBehaviour
     {
-        public bool ignoreLayout { get; set; }
-        public float minWidth { get; set; } = -1f;
-        public float minHeight { get; set; } = -1f;
-        public float preferredWidth { get; set; } = -1f;
-        public float preferredHeight { get; set; } = -1f;
-        public float flexibleWidth { get; set; } = -1f;
-        public float flexibleHeight { get; set; } = -1f;
-        public int layoutPriority { get; set; } = 1;
     }
 }

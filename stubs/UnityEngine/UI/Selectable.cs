@@ -9,9 +9,7 @@ namespace UnityEngine.UI
         public enum Transition
         {
             None = 0,
-            ColorTint = 1,
-            SpriteSwap = 2,
-            Animation = 3
+            ColorTint = 1
         }
 
         private Navigation navigationValue = Navigation.defaultNavigation;
@@ -24,12 +22,6 @@ namespace UnityEngine.UI
         {
             get => navigationValue;
             set => navigationValue = value;
-        }
-
-        public Image image
-        {
-            get => targetGraphic as Image;
-            set => targetGraphic = value;
         }
 
         public virtual bool IsInteractable()
@@ -48,12 +40,6 @@ namespace UnityEngine.UI
                 }
             }
             return true;
-        }
-
-        public virtual void Select()
-        {
-            if (EventSystem.current != null)
-                EventSystem.current.SetSelectedGameObject(gameObject);
         }
     }
 }
