@@ -45,11 +45,8 @@ public sealed class Game
         ZNet.Outgoing = send;
 
         // BepInEx loads the plug-ins at the game's start, before any world.
-        string here = Path.GetDirectoryName(typeof(Game).Assembly.Location);
-        var plugins = new List<Assembly> { typeof(Jotunn.Main).Assembly, typeof(Plugin).Assembly };
-        foreach (string extra in new[] { "Computer-Storage", "Computer-Alchemy" })
-            if (File.Exists(Path.Combine(here, extra + ".dll"))) plugins.Add(Assembly.Load(extra));
-        Chainloader.LoadPlugins(plugins);
+        Chainloader.LoadPlugins(new[] { typeof(Jotunn.Main).Assembly, typeof(Plugin).Assembly,
+            Assembly.Load("Computer-Storage"), Assembly.Load("Computer-Alchemy") });
 
         var main = new GameObject("_GameMain");
         foreach (Type type in new[] { typeof(ZNetScene), typeof(ObjectDB), typeof(global::Game), typeof(ZNet) })
@@ -296,10 +293,10 @@ public sealed class Game
     // What is drawn now: IMGUI's last Repaint and uGUI's texts, as (kind, text, rect).
     static IEnumerable<(string kind, string text, Rect rect)> Drawn() =>
         Frames.Drawn.Select(d => (d.Kind, d.Text ?? "", d.Rect))
-            .Concat(Frames.Ui().Where(u => u.Kind == "text").Select(u => ("ui", u.Text ?? "", u.Rect)))
-            // A uGUI button without a caption goes by its object's name.
-            .Concat(Frames.Ui().Where(u => u.Kind == "image" && u.GameObject.GetComponent<UnityEngine.UI.Button>())
-                .Select(u => ("button", u.GameObject.name, u.Rect)))
+            .Concat(Frames.Ui().Select(u => u.Kind == "text" ? ("ui", u.Text ?? "", u.Rect)
+                // A uGUI button without a caption goes by its object's name.
+                : u.Kind == "image" && u.GameObject.GetComponent<UnityEngine.UI.Button>() ? ("button", u.GameObject.name, u.Rect)
+                : ("texture", "", u.Rect)))
             .Where(d => d.Item1 != "texture" && (d.Item2.Length > 0 || d.Item1 == "button"));
 
     static Vector2 Center(Rect rect) => new(rect.x + rect.width / 2f, rect.y + rect.height / 2f);

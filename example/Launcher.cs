@@ -117,7 +117,7 @@ public sealed class Launcher
     public string Do(string game, string command) => games[game].Do(command);
 
     // Runs frames on every game, each at most the given step.
-    public void Frames(float seconds, float step = 0.25f)
+    public void Frames(float seconds, float step)
     {
         do
         {
