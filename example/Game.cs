@@ -58,7 +58,8 @@ public sealed class Game
         GameObject body = Object.Instantiate(Prefab("Player"), Vector3.zero, Quaternion.identity);
         Player player = body.GetComponent<Player>();
         player.SetLocalPlayer();
-        player.SetPlayerID(name == "A" ? 1001L : 1002L, name);
+        // The game gives each character a random 64-bit id, as often negative as not.
+        player.SetPlayerID(name == "A" ? -1001L : 1002L, name);
         // The game loads every character from its profile; a new one from what a fresh character saves.
         player.Load(new ZPackage(character ?? Save()));
         Frame(0.02f);

@@ -97,8 +97,8 @@ namespace Computer.AutoLootbag
                     // repeated token, a zero owner or carrier, or a record that is not exactly one
                     // row.
                     if (f.Length != 7 || (f[0] != "E" && f[0] != "C") || !Guid.TryParseExact(f[1], "N", out _) || !tokens.Add(f[1]) ||
-                        !long.TryParse(f[2], out var owner) || owner == 0 ||
-                        !long.TryParse(f[3], out var carrier) || carrier == 0 ||
+                        !long.TryParse(f[2], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var owner) || owner == 0 ||
+                        !long.TryParse(f[3], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var carrier) || carrier == 0 ||
                         !LeftBags.TryParse(Decode(f[6]), out var rows) || rows.Count != 1) return false;
                     entries.Add(new SealedBag { Escrow = f[0] == "E", Token = f[1], Owner = owner, Carrier = carrier, OwnerName = Decode(f[4]), CarrierName = Decode(f[5]), Record = rows[0] });
                 }

@@ -59,16 +59,23 @@ public class TwoGameTests
     [Fact]
     public void AFriendCarriesTheCorpseBagAndTheOwnerRecallsIt()
     {
-        var game = Joined();
-        game.Run("A api give Wood 40", "A key J", "A click 10 row Wood", "A key J", "A die", "A respawn", "A walk 5 5");
-        Assert.Contains("Hold Shift", game.Run("B use Player_tombstone", "B screen"));
-        game.Run("B use Player_tombstone shift", "B click Take Computer Lootbag", "B key J");
-        Assert.Contains("Sealed bag for A (10 pieces; timers paused) | Return to owner", game.Run("B screen"));
-        Assert.Contains("Your sealed bag with B (10 pieces; timers paused) | Recall bag", game.Run("A key J", "A screen"));
-        game.Run("A click Recall bag");
-        Assert.Equal("  Wood x10", game.Run("A bag"));
-        Assert.Contains("already returned or recalled", game.Run("B click Return to owner"));
-        Assert.DoesNotContain("Sealed bag for A", game.Run("B screen"));
+        // A's player id is negative; the sealed-bag records are read the same in a locale whose minus sign differs.
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("ar-SA");
+        try
+        {
+            var game = Joined();
+            game.Run("A api give Wood 40", "A key J", "A click 10 row Wood", "A key J", "A die", "A respawn", "A walk 5 5");
+            Assert.Contains("Hold Shift", game.Run("B use Player_tombstone", "B screen"));
+            game.Run("B use Player_tombstone shift", "B click Take Computer Lootbag", "B key J");
+            Assert.Contains("Sealed bag for A (10 pieces; timers paused) | Return to owner", game.Run("B screen"));
+            Assert.Contains("Your sealed bag with B (10 pieces; timers paused) | Recall bag", game.Run("A key J", "A screen"));
+            game.Run("A click Recall bag");
+            Assert.Equal("  Wood x10", game.Run("A bag"));
+            Assert.Contains("already returned or recalled", game.Run("B click Return to owner"));
+            Assert.DoesNotContain("Sealed bag for A", game.Run("B screen"));
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
     }
 
     [Fact]
