@@ -8,12 +8,12 @@ namespace Computer.AutoLootbag
   {
     private static void Prefix(TreeLog __instance, HitData hitData, out DropScope.Saved __state)
     {
-      __state = default(DropScope.Saved);
+      __state = default;
       try
       {
         // The log passes its hit as the conversion hit, so items are converted as the game would
         // before counting.
-        __state = DropScope.Enter(LootSource.Tree, ((Component) __instance).transform.position, hitData, Plugin.Trees.Value, LootAttribution.PlayerId(hitData));
+        __state = DropScope.Enter(LootSource.Tree, __instance.transform.position, hitData, Plugin.Trees.Value, LootAttribution.PlayerId(hitData));
       }
       catch (Exception ex)
       {

@@ -24,13 +24,13 @@ namespace Computer.AutoLootbag
         Path = MonsterContext.Path,
         EarnedBy = MonsterContext.EarnedBy
       };
-      MonsterContext.Prefab = (UnityEngine.Object) owner != (UnityEngine.Object) null ? Utils.GetPrefabName(owner) : "";
+      MonsterContext.Prefab = owner != null ? Utils.GetPrefabName(owner) : "";
       MonsterContext.Path = path;
       CharacterDrop characterDrop;
       ZNetView view;
       // The earner comes from the CharacterDrop killer when the object has one. Otherwise it comes
       // from the id stored in its ZDO, and otherwise it is 0.
-      MonsterContext.EarnedBy = (UnityEngine.Object) owner != (UnityEngine.Object) null && owner.TryGetComponent<CharacterDrop>(out characterDrop) ? LootAttribution.Killer(characterDrop) : ((UnityEngine.Object) owner != (UnityEngine.Object) null && owner.TryGetComponent<ZNetView>(out view) && view.IsValid() ? view.GetZDO().GetLong("ComputerAutoLootbag_earnedBy_v1", 0L) : 0L);
+      MonsterContext.EarnedBy = owner != null && owner.TryGetComponent<CharacterDrop>(out characterDrop) ? LootAttribution.Killer(characterDrop) : (owner != null && owner.TryGetComponent<ZNetView>(out view) && view.IsValid() ? view.GetZDO().GetLong(LootAttribution.RagdollOwnerKey, 0L) : 0L);
       return saved;
     }
 
@@ -76,10 +76,10 @@ namespace Computer.AutoLootbag
     private static void Prefix(CharacterDrop __instance, out MonsterContext.Saved __state)
     {
       // Stays invalid if Enter throws, so the finalizer restores nothing.
-      __state = default(MonsterContext.Saved);
+      __state = default;
       try
       {
-        __state = MonsterContext.Enter(((Component) __instance).gameObject, "death");
+        __state = MonsterContext.Enter(__instance.gameObject, "death");
       }
       catch (Exception ex)
       {
@@ -101,11 +101,11 @@ namespace Computer.AutoLootbag
   {
     private static void Prefix(Ragdoll __instance, out MonsterContext.Saved __state)
     {
-      __state = default(MonsterContext.Saved);
+      __state = default;
       try
       {
         // SpawnLoot running inside DestroyNow is labelled "ragdoll", and "instant" otherwise.
-        __state = MonsterContext.Enter(((Component) __instance).gameObject, MonsterContext.InDestroy ? "ragdoll" : "instant");
+        __state = MonsterContext.Enter(__instance.gameObject, MonsterContext.InDestroy ? "ragdoll" : "instant");
       }
       catch (Exception ex)
       {

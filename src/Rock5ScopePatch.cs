@@ -8,11 +8,11 @@ namespace Computer.AutoLootbag
   {
     private static void Prefix(MineRock5 __instance, HitData hit, out DropScope.Saved __state)
     {
-      __state = default(DropScope.Saved);
+      __state = default;
       try
       {
         // As for single rocks: the hit point when known, the rock's position otherwise.
-        __state = DropScope.Enter(LootSource.Rock, hit != null ? hit.m_point : ((Component) __instance).transform.position, (HitData) null, Plugin.Rocks.Value, LootAttribution.PlayerId(hit));
+        __state = DropScope.Enter(LootSource.Rock, hit != null ? hit.m_point : __instance.transform.position, null, Plugin.Rocks.Value, LootAttribution.PlayerId(hit));
       }
       catch (Exception ex)
       {

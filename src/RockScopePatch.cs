@@ -8,12 +8,12 @@ namespace Computer.AutoLootbag
   {
     private static void Prefix(MineRock __instance, HitData hit, out DropScope.Saved __state)
     {
-      __state = default(DropScope.Saved);
+      __state = default;
       try
       {
         // The struck point is the loot position when known, so range is measured from the hit;
         // otherwise the rock's position is used.
-        __state = DropScope.Enter(LootSource.Rock, hit != null ? hit.m_point : ((Component) __instance).transform.position, (HitData) null, Plugin.Rocks.Value, LootAttribution.PlayerId(hit));
+        __state = DropScope.Enter(LootSource.Rock, hit != null ? hit.m_point : __instance.transform.position, null, Plugin.Rocks.Value, LootAttribution.PlayerId(hit));
       }
       catch (Exception ex)
       {

@@ -31,11 +31,11 @@ namespace Computer.AutoLootbag
   {
     private static void Prefix(TreeBase __instance, HitData hit, out DropScope.Saved __state)
     {
-      __state = default(DropScope.Saved);
+      __state = default;
       try
       {
         // Tree loot needs no conversion hit and is placed at the tree's position.
-        __state = DropScope.Enter(LootSource.Tree, ((Component) __instance).transform.position, (HitData) null, Plugin.Trees.Value, LootAttribution.PlayerId(hit));
+        __state = DropScope.Enter(LootSource.Tree, __instance.transform.position, null, Plugin.Trees.Value, LootAttribution.PlayerId(hit));
       }
       catch (Exception ex)
       {
