@@ -12,16 +12,16 @@ namespace Computer.AutoLootbag
   {
     private static void Prefix(DropOnDestroyed __instance, out DropScope.Saved __state)
     {
-      __state = default(DropScope.Saved);
+      __state = default;
       try
       {
         Destructible destructible;
         // A destructible of tree type is tree loot and follows the Trees setting.
-        bool isTree = ((Component) __instance).TryGetComponent<Destructible>(out destructible) && destructible.m_destructibleType == DestructibleType.Tree;
+        bool isTree = __instance.TryGetComponent<Destructible>(out destructible) && destructible.m_destructibleType == DestructibleType.Tree;
         Piece piece;
         // Player-placed pieces enter the scope inactive, so their drops are never captured.
-        bool placed = ((Component) __instance).TryGetComponent<Piece>(out piece) && piece.IsPlacedByPlayer();
-        __state = DropScope.Enter(isTree ? LootSource.Tree : LootSource.Breakable, ((Component) __instance).transform.position, (HitData) null, !placed && (isTree ? Plugin.Trees.Value : Plugin.Breakables.Value), LootAttribution.DestructibleActor);
+        bool placed = __instance.TryGetComponent<Piece>(out piece) && piece.IsPlacedByPlayer();
+        __state = DropScope.Enter(isTree ? LootSource.Tree : LootSource.Breakable, __instance.transform.position, null, !placed && (isTree ? Plugin.Trees.Value : Plugin.Breakables.Value), LootAttribution.DestructibleActor);
       }
       catch (Exception ex)
       {
@@ -46,58 +46,56 @@ namespace Computer.AutoLootbag
 
     private static void Prefix(Destructible __instance, HitData hit, out GameObject __state)
     {
-      __state = (GameObject) null;
+      __state = null;
       try
       {
-        GameObject gameObject = (Object) __instance != (Object) null ? __instance.m_spawnWhenDestroyed : (GameObject) null;
+        GameObject gameObject = __instance != null ? __instance.m_spawnWhenDestroyed : null;
         ItemDrop component;
         // Only spawns that carry an ItemDrop are handled.
-        if ((Object) gameObject == (Object) null || !gameObject.TryGetComponent<ItemDrop>(out component))
+        if (gameObject == null || !gameObject.TryGetComponent<ItemDrop>(out component))
           return;
         Piece piece;
-        bool flag1 = ((Component) __instance).TryGetComponent<Piece>(out piece) && piece.IsPlacedByPlayer();
+        bool builtByPlayer = __instance.TryGetComponent<Piece>(out piece) && piece.IsPlacedByPlayer();
         ZNetView view;
         // Whether this client owns the object, passed to SpawnedSkip.
-        bool onlyMine = ((Component) __instance).TryGetComponent<ZNetView>(out view) && view.IsValid() && view.IsOwner();
-        bool flag2 = Plugin.Enabled.Value && Plugin.Breakables.Value;
+        bool onlyMine = __instance.TryGetComponent<ZNetView>(out view) && view.IsValid() && view.IsOwner();
+        bool breakablesOn = Plugin.Enabled.Value && Plugin.Breakables.Value;
         // At least 1, and missing item data counts as a single piece.
         int pieces = Math.Max(1, component.m_itemData != null ? component.m_itemData.m_stack : 1);
         // The hit's player is preferred, with DestructibleActor as the fallback.
-        long num = hit != null ? LootAttribution.PlayerId(hit) : 0L;
-        if (num == 0L)
-          num = LootAttribution.DestructibleActor;
-        string reason = LootRules.SpawnedSkip(flag2, flag1, onlyMine);
-        bool flag3 = false;
-        LootEvent lootEvent = (LootEvent) null;
+        long earnedBy = hit != null ? LootAttribution.PlayerId(hit) : 0L;
+        if (earnedBy == 0L)
+          earnedBy = LootAttribution.DestructibleActor;
+        string reason = LootRules.SpawnedSkip(breakablesOn, builtByPlayer, onlyMine);
+        bool taken = false;
+        LootEvent lootEvent = null;
         if (reason.Length == 0)
         {
-          lootEvent = new LootEvent(((Component) __instance).transform.position, LootSource.Breakable, num);
-          flag3 = lootEvent.Take(gameObject, pieces);
-          if (!flag3)
-            reason = lootEvent.Refusal.Length > 0 ? lootEvent.Refusal : "no player with a bag around (bag off or dead)";
+          lootEvent = new LootEvent(__instance.transform.position, LootSource.Breakable, earnedBy);
+          taken = lootEvent.Take(gameObject, pieces);
+          if (!taken)
+            reason = lootEvent.Refusal.Length > 0 ? lootEvent.Refusal : LootRules.NobodyCounted;
         }
         // At most 60 lines are ever logged.
-        if (Computer.AutoLootbag.SpawnedItemPatch.lines < 60)
+        if (lines < LootRules.SpawnedLines)
         {
-          ++Computer.AutoLootbag.SpawnedItemPatch.lines;
-          Plugin.Diag("spawned", new ValueTuple<string, object>[]
-          {
-            new ValueTuple<string, object>("object", (object) Utils.GetPrefabName(((Component) __instance).gameObject)),
-            new ValueTuple<string, object>("item", (object) ((Object) gameObject).name),
-            new ValueTuple<string, object>("pieces", (object) pieces),
-            new ValueTuple<string, object>("taken", (object) flag3),
-            new ValueTuple<string, object>("why", (object) (flag3 ? "into the bags" : reason)),
-            new ValueTuple<string, object>("earner", (object) LootSplit.Earner(num)),
-            new ValueTuple<string, object>("receivers", (object) (lootEvent != null ? lootEvent.ReceiverNames() : "none")),
-            new ValueTuple<string, object>("at", (object) ((Component) __instance).transform.position.ToString("F0"))
-          });
+          ++lines;
+          Plugin.Diag("spawned",
+            ("object", Utils.GetPrefabName(__instance.gameObject)),
+            ("item", gameObject.name),
+            ("pieces", pieces),
+            ("taken", taken),
+            ("why", taken ? "into the bags" : reason),
+            ("earner", LootSplit.Earner(earnedBy)),
+            ("receivers", lootEvent != null ? lootEvent.ReceiverNames() : "none"),
+            ("at", __instance.transform.position.ToString("F0")));
         }
-        if (!flag3)
+        if (!taken)
           return;
         // Kept for the finalizer, which puts the prefab back once the original has run with
         // nothing to spawn.
         __state = gameObject;
-        __instance.m_spawnWhenDestroyed = (GameObject) null;
+        __instance.m_spawnWhenDestroyed = null;
         try
         {
           lootEvent.Commit();
@@ -116,7 +114,7 @@ namespace Computer.AutoLootbag
     private static void Finalizer(Destructible __instance, GameObject __state)
     {
       // A null state means nothing was cleared, so there is nothing to restore.
-      if (!((Object) __state != (Object) null) || !((Object) __instance != (Object) null))
+      if (__state == null || __instance == null)
         return;
       __instance.m_spawnWhenDestroyed = __state;
     }
@@ -132,7 +130,7 @@ namespace Computer.AutoLootbag
       try
       {
         // The picker is the player owned by the sending peer and within reach, or 0.
-        PickContext.Picker = (Object) __instance != (Object) null ? PickContext.Find(sender, ((Component) __instance).transform.position) : 0L;
+        PickContext.Picker = __instance != null ? PickContext.Find(sender, __instance.transform.position) : 0L;
       }
       catch (Exception ex)
       {
@@ -159,7 +157,7 @@ namespace Computer.AutoLootbag
       foreach (Player allPlayer in Player.GetAllPlayers())
       {
         ZNetView component;
-        if ((Object) allPlayer != (Object) null && allPlayer.TryGetComponent<ZNetView>(out component) && component.IsValid() && component.GetZDO().GetOwner() == peer)
+        if (allPlayer != null && allPlayer.TryGetComponent<ZNetView>(out component) && component.IsValid() && component.GetZDO().GetOwner() == peer)
         {
           Vector3 position = allPlayer.transform.position;
           return LootRules.PickerInReach(position.x - at.x, position.y - at.y, position.z - at.z) ? allPlayer.GetPlayerID() : 0L;
@@ -185,23 +183,21 @@ namespace Computer.AutoLootbag
         if (!Plugin.Enabled.Value || !Plugin.Pickables.Value)
           return true;
         long picker = PickContext.Picker;
-        LootEvent lootEvent = new LootEvent(((Component) __instance).transform.position, LootSource.Pickable, picker);
-        bool flag = lootEvent.Take(prefab, stack);
-        if (Computer.AutoLootbag.PickableLootPatch.lines < 60)
+        LootEvent lootEvent = new LootEvent(__instance.transform.position, LootSource.Pickable, picker);
+        bool taken = lootEvent.Take(prefab, stack);
+        if (lines < LootRules.PickLines)
         {
-          ++Computer.AutoLootbag.PickableLootPatch.lines;
-          Plugin.Diag("pick", new ValueTuple<string, object>[]
-          {
-            new ValueTuple<string, object>("item", (object) ((Object) prefab ? ((Object) prefab).name : "none")),
-            new ValueTuple<string, object>("pieces", (object) stack),
-            new ValueTuple<string, object>("picker", (object) LootSplit.Earner(picker)),
-            new ValueTuple<string, object>("decidedOn", (object) "plant owner"),
-            new ValueTuple<string, object>("taken", (object) flag),
-            new ValueTuple<string, object>("receivers", (object) lootEvent.ReceiverNames()),
-            new ValueTuple<string, object>("share", (object) lootEvent.Share)
-          });
+          ++lines;
+          Plugin.Diag("pick",
+            ("item", prefab ? prefab.name : "none"),
+            ("pieces", stack),
+            ("picker", LootSplit.Earner(picker)),
+            ("decidedOn", "plant owner"),
+            ("taken", taken),
+            ("receivers", lootEvent.ReceiverNames()),
+            ("share", lootEvent.Share));
         }
-        if (!flag)
+        if (!taken)
           return true;
         try
         {
