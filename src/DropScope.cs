@@ -67,21 +67,21 @@ namespace Computer.AutoLootbag
         UnityEngine.GameObject gameObject = list[index];
         int amount = 1;
         ItemDrop component;
-        if ((UnityEngine.Object) gameObject != (UnityEngine.Object) null && DropScope.Hit != null && (UnityEngine.Object) Game.instance != (UnityEngine.Object) null && gameObject.TryGetComponent<ItemDrop>(out component))
+        if (gameObject != null && DropScope.Hit != null && Game.instance != null && gameObject.TryGetComponent<ItemDrop>(out component))
           gameObject = Game.instance.CheckDropConversion(DropScope.Hit, component, gameObject, ref amount);
         DropScope.converted.Add(gameObject);
-        if ((UnityEngine.Object) gameObject != (UnityEngine.Object) null)
+        if (gameObject != null)
         {
           // Entries of the same prefab merge into one count, so three entries of amount 1 are
           // taken as one stack of 3.
-          int index1 = DropScope.prefabs.IndexOf(gameObject);
-          if (index1 < 0)
+          int existing = DropScope.prefabs.IndexOf(gameObject);
+          if (existing < 0)
           {
             DropScope.prefabs.Add(gameObject);
             DropScope.counts.Add(amount);
           }
           else
-            DropScope.counts[index1] += amount;
+            DropScope.counts[existing] += amount;
         }
       }
       LootEvent lootEvent = new LootEvent(DropScope.At, DropScope.Source, DropScope.EarnedBy);
@@ -91,12 +91,12 @@ namespace Computer.AutoLootbag
         {
           // The loop walks backwards so RemoveAt does not shift entries not yet visited. It
           // removes from both lists to keep them aligned.
-          for (int index2 = list.Count - 1; index2 >= 0; --index2)
+          for (int listIndex = list.Count - 1; listIndex >= 0; --listIndex)
           {
-            if ((UnityEngine.Object) DropScope.converted[index2] == (UnityEngine.Object) DropScope.prefabs[index])
+            if (DropScope.converted[listIndex] == DropScope.prefabs[index])
             {
-              list.RemoveAt(index2);
-              DropScope.converted.RemoveAt(index2);
+              list.RemoveAt(listIndex);
+              DropScope.converted.RemoveAt(listIndex);
             }
           }
         }

@@ -31,14 +31,14 @@ namespace Computer.AutoLootbag
       LootSplit.distances.Clear();
       foreach (Player allPlayer in Player.GetAllPlayers())
       {
-        if ((UnityEngine.Object) allPlayer != (UnityEngine.Object) null && !((Character) allPlayer).IsDead())
+        if (allPlayer != null && !allPlayer.IsDead())
         {
           long playerId = allPlayer.GetPlayerID();
           // Id 0 is used throughout as "no player", so such a player is never a receiver.
           if (playerId != 0L)
           {
-            Receiver receiver = (Receiver) null;
-            if ((UnityEngine.Object) allPlayer == (UnityEngine.Object) Player.m_localPlayer)
+            Receiver receiver = null;
+            if (allPlayer == Player.m_localPlayer)
             {
               // The local player counts only while the bag is switched on and the store is ready.
               if (Plugin.UseBag.Value && BagStore.Ready)
@@ -51,30 +51,30 @@ namespace Computer.AutoLootbag
             else
             {
               ZNetView component;
-              if (((UnityEngine.Component) allPlayer).TryGetComponent<ZNetView>(out component) && component.IsValid())
+              if (allPlayer.TryGetComponent<ZNetView>(out component) && component.IsValid())
               {
                 ZDO zdo = component.GetZDO();
                 // A remote player counts only if its ZDO flag is exactly 3. Its ZDO owner must
                 // also be another session that LootNet reports reachable, because that owner is
                 // the peer the share is sent to.
-                long num = zdo != null && zdo.GetInt("ComputerAutoLootbag_on", 0) == 3 ? zdo.GetOwner() : 0L;
-                if (num != 0L && num != ZDOMan.GetSessionID() && LootNet.Reachable(num))
+                long peer = zdo != null && zdo.GetInt(LootNet.FlagKey, 0) == 3 ? zdo.GetOwner() : 0L;
+                if (peer != 0L && peer != ZDOMan.GetSessionID() && LootNet.Reachable(peer))
                   receiver = new Receiver()
                   {
                     Id = playerId,
-                    Peer = num
+                    Peer = peer
                   };
               }
             }
             if (receiver != null)
             {
-              UnityEngine.Vector3 position = ((UnityEngine.Component) allPlayer).transform.position;
+              UnityEngine.Vector3 position = allPlayer.transform.position;
               // The distance is horizontal and kept squared, with height ignored. For example,
               // offsets of 3 and 4 store 25.
-              float num1 = position.x - at.x;
-              float num2 = position.z - at.z;
+              float dx = position.x - at.x;
+              float dz = position.z - at.z;
               LootSplit.counted.Add(receiver);
-              LootSplit.distances.Add(num1 * num1 + num2 * num2);
+              LootSplit.distances.Add(dx * dx + dz * dz);
             }
           }
         }
@@ -83,7 +83,7 @@ namespace Computer.AutoLootbag
       foreach (int sharerIndex in LootRules.Sharers(LootSplit.distances, range, out nearestOnly))
         newReceivers.Add(LootSplit.counted[sharerIndex]);
       // Sorting by id makes the order independent of the order Player.GetAllPlayers returns.
-      newReceivers.Sort((System.Comparison<Receiver>) ((a, b) => a.Id.CompareTo(b.Id)));
+      newReceivers.Sort((a, b) => a.Id.CompareTo(b.Id));
       return newReceivers;
     }
     /// <summary>
@@ -96,13 +96,13 @@ namespace Computer.AutoLootbag
         if (id == 0L)
           return "none";
         Player player = Player.GetPlayer(id);
-        if ((UnityEngine.Object) player == (UnityEngine.Object) null)
+        if (player == null)
           return "unknown player";
-        bool flag = (UnityEngine.Object) player == (UnityEngine.Object) Player.m_localPlayer;
-        ZNetView component = ((UnityEngine.Component) player).GetComponent<ZNetView>();
+        bool isLocal = player == Player.m_localPlayer;
+        ZNetView component = player.GetComponent<ZNetView>();
         // The local player's keep flag comes from its own config, and a remote player's from its
         // ZDO.
-        bool noShare = flag ? Plugin.DoNotShare.Value : (UnityEngine.Object) component != (UnityEngine.Object) null && component.IsValid() && component.GetZDO().GetBool("ComputerAutoLootbag_doNotShare_v1", false);
+        bool noShare = isLocal ? Plugin.DoNotShare.Value : component != null && component.IsValid() && component.GetZDO().GetBool(LootNet.DoNotShareKey, false);
         return player.GetPlayerName() + (noShare ? " (keeps)" : " (shares)");
       }
       catch (System.Exception)
@@ -117,21 +117,21 @@ namespace Computer.AutoLootbag
     /// </summary>
     internal static bool PrivateOwner(long id, out Receiver receiver)
     {
-      receiver = (Receiver) null;
+      receiver = null;
       if (id == 0L)
         return false;
       Player player = Player.GetPlayer(id);
-      if ((UnityEngine.Object) player == (UnityEngine.Object) null)
+      if (player == null)
         return false;
-      bool flag = (UnityEngine.Object) player == (UnityEngine.Object) Player.m_localPlayer;
-      ZNetView component = ((UnityEngine.Component) player).GetComponent<ZNetView>();
-      bool noShare = flag ? Plugin.DoNotShare.Value : (UnityEngine.Object) component != (UnityEngine.Object) null && component.IsValid() && component.GetZDO().GetBool("ComputerAutoLootbag_doNotShare_v1", false);
+      bool isLocal = player == Player.m_localPlayer;
+      ZNetView component = player.GetComponent<ZNetView>();
+      bool noShare = isLocal ? Plugin.DoNotShare.Value : component != null && component.IsValid() && component.GetZDO().GetBool(LootNet.DoNotShareKey, false);
       if (!LootRules.PrivateLoot(id, noShare, false))
         return false;
       // A dead owner keeps the loot private but gets no receiver.
-      if (((Character) player).IsDead())
+      if (player.IsDead())
         return true;
-      if (flag)
+      if (isLocal)
       {
         if (BagStore.Ready && Plugin.UseBag.Value)
           receiver = new Receiver()
@@ -140,7 +140,7 @@ namespace Computer.AutoLootbag
             Local = true
           };
       }
-      else if ((UnityEngine.Object) component != (UnityEngine.Object) null && component.IsValid() && component.GetZDO().GetInt("ComputerAutoLootbag_on", 0) == 3 && component.GetZDO().GetOwner() != 0L && LootNet.Reachable(component.GetZDO().GetOwner()))
+      else if (component != null && component.IsValid() && component.GetZDO().GetInt(LootNet.FlagKey, 0) == 3 && component.GetZDO().GetOwner() != 0L && LootNet.Reachable(component.GetZDO().GetOwner()))
         receiver = new Receiver()
         {
           Id = id,
@@ -211,7 +211,7 @@ namespace Computer.AutoLootbag
     private static ConfigFile QolConfig()
     {
       PluginInfo pluginInfo;
-      return !Chainloader.PluginInfos.TryGetValue("com.computer.qol", out pluginInfo) || !((UnityEngine.Object) pluginInfo.Instance != (UnityEngine.Object) null) ? (ConfigFile) null : pluginInfo.Instance.Config;
+      return !Chainloader.PluginInfos.TryGetValue("com.computer.qol", out pluginInfo) || pluginInfo.Instance == null ? null : pluginInfo.Instance.Config;
     }
   }
 }
