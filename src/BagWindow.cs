@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using UnityEngine;
@@ -36,7 +37,7 @@ namespace Computer.AutoLootbag
             internal bool Rare;
         }
 
-        private static readonly System.Collections.Generic.List<Line> lines = new System.Collections.Generic.List<Line>();
+        private static readonly List<Line> lines = new List<Line>();
         private static readonly Vector3[] corners = new Vector3[4];
         private static string summary = "";
         private static string room = "";
@@ -44,7 +45,7 @@ namespace Computer.AutoLootbag
         private static string hint = "";
         private static string badge = "";
 
-        private static readonly System.Collections.Generic.List<string> strips = new System.Collections.Generic.List<string>();
+        private static readonly List<string> strips = new List<string>();
 
         private static int leftShown = -1;
 
@@ -274,7 +275,7 @@ namespace Computer.AutoLootbag
             // At most one log entry per second, so a held or repeated key cannot flood the log.
             if (Time.unscaledTime < nextIgnored) return;
             nextIgnored = Time.unscaledTime + 1f;
-            Plugin.Diag("bag key", new System.ValueTuple<string, object>("result", "ignored"), new System.ValueTuple<string, object>("why", why));
+            Plugin.Diag("bag key", ("result", "ignored"), ("why", why));
         }
 
         private static void Open(BagModel bag, bool beside)
@@ -294,8 +295,8 @@ namespace Computer.AutoLootbag
                 Jotunn.Managers.GUIManager.BlockInput(true);
             }
 
-            Plugin.Diag("window", new System.ValueTuple<string, object>("result", "opened"), new System.ValueTuple<string, object>("docked", docked),
-                new System.ValueTuple<string, object>("kinds", bag.Items.Count), new System.ValueTuple<string, object>("pieces", bag.Pieces));
+            Plugin.Diag("window", ("result", "opened"), ("docked", docked),
+                ("kinds", bag.Items.Count), ("pieces", bag.Pieces));
             Refresh(bag);
         }
 
@@ -516,7 +517,7 @@ namespace Computer.AutoLootbag
             // Records which left-bag revision these strips show, so Tick can tell when they are
             // stale.
             leftShown = BagStore.LeftRevision;
-            System.Collections.Generic.IReadOnlyList<LeftBag> all = BagStore.Left;
+            IReadOnlyList<LeftBag> all = BagStore.Left;
             if (all.Count == 0) return;
 
             ZNet network = ZNet.instance;
@@ -524,7 +525,7 @@ namespace Computer.AutoLootbag
             long world = network ? network.GetWorldUID() : 0L;
             Vector3 here = local ? local.transform.position : Vector3.zero;
 
-            System.Collections.Generic.List<LeftBag> order = new System.Collections.Generic.List<LeftBag>(all);
+            List<LeftBag> order = new List<LeftBag>(all);
             order.Sort((a, b) =>
             {
                 bool aHere = a.World == world;
@@ -674,8 +675,8 @@ namespace Computer.AutoLootbag
             for (int step = 0; step < 8 && !azothRun.Done; step++) azothRun.Step();
             if (!azothRun.Done) return;
             string summary = azothRun.Summary;
-            Plugin.Diag("azoth batch", new System.ValueTuple<string, object>("pieces", azothRun.Pieces), new System.ValueTuple<string, object>("azoth", azothRun.Azoth),
-                new System.ValueTuple<string, object>("skipped", azothRun.Skipped), new System.ValueTuple<string, object>("result", summary));
+            Plugin.Diag("azoth batch", ("pieces", azothRun.Pieces), ("azoth", azothRun.Azoth),
+                ("skipped", azothRun.Skipped), ("result", summary));
             if (azothPlayer) BagStore.EndAzothOperation(azothPlayer, azothRun.Uncertain, summary);
             Say(summary); Feed.Post(summary);
             azothRun = null;
