@@ -867,7 +867,7 @@ namespace Computer.AutoLootbag
                 float stripHeight = WindowRules.StripsHeight(strips.Count);
                 float contentHeight = WindowRules.Content(lines.Count) + BagStore.Seals.Count * 50f;
                 float scale = docked ? WindowRules.Scale(Screen.width, Screen.height)
-                    : BagGui.WindowScale(Screen.width, Screen.height, 824f, WindowRules.WindowHeight(contentHeight + stripHeight, 1080f));
+                    : BagGui.WindowScale(Screen.width, Screen.height, WindowRules.Width, WindowRules.WindowHeight(contentHeight + stripHeight, 1080f));
                 GUI.matrix = Matrix4x4.Scale(new Vector3(scale, scale, 1f));
 
                 // From here on, sizes are in scaled units. Physical pixels equal units times
