@@ -118,10 +118,10 @@ namespace Computer.AutoLootbag
             try
             {
                 BagModel bag = BagStore.Bag;
-                bool inventory = bag != null && InventoryGui.IsVisible();
+                bool inventoryShown = bag != null && InventoryGui.IsVisible();
                 // Hosts are created lazily and survive scene loads. Both start disabled, and the
                 // next lines enable them to match the state.
-                if ((open || inventory) && !host)
+                if ((open || inventoryShown) && !host)
                 {
                     GameObject holder = new GameObject("ComputerAutoLootbag_Window");
                     UnityEngine.Object.DontDestroyOnLoad(holder);
@@ -131,8 +131,8 @@ namespace Computer.AutoLootbag
                     buttonsHost.enabled = false;
                 }
                 if (host && host.enabled != open) host.enabled = open;
-                if (buttonsHost && buttonsHost.enabled != inventory) buttonsHost.enabled = inventory;
-                if (!inventory) BagButtonsUi.Hide();
+                if (buttonsHost && buttonsHost.enabled != inventoryShown) buttonsHost.enabled = inventoryShown;
+                if (!inventoryShown) BagButtonsUi.Hide();
 
                 if (open)
                 {
@@ -142,7 +142,7 @@ namespace Computer.AutoLootbag
                     // opens, and a docked one closes when another window hides the inventory
                     // panel.
                     if (bag == null || !player || player.IsDead() || Minimap.IsOpen() || Menu.IsVisible()
-                        || Game.IsPaused() || inventory != docked || (docked && !NativeInventoryPanelVisible()))
+                        || Game.IsPaused() || inventoryShown != docked || (docked && !NativeInventoryPanelVisible()))
                     {
                         Close();
                         return;
@@ -203,7 +203,7 @@ namespace Computer.AutoLootbag
 
                 // With the inventory up, the key docks the window beside it. Otherwise the window
                 // floats, but only when nothing else owns the screen.
-                if (inventory)
+                if (inventoryShown)
                 {
                     if (BagButtonsUi.SplitOpen) { Ignored("split stack window open"); return; }
                     if (!NativeInventoryPanelVisible()) { Ignored("inventory panel hidden by another window"); return; }
@@ -638,7 +638,7 @@ namespace Computer.AutoLootbag
             }
             // A null row means the whole bag and needs a positive total. A named row must have its
             // own entry with positive Azoth. Otherwise the call returns with no message.
-            if (selectedRow == null ? plan.Total <= 0 : (!plan.Rows.TryGetValue(selectedRow, out AzothPlan.Row only) || only.Azoth <= 0)) return;
+            if (selectedRow == null ? plan.Total <= 0 : (!plan.Rows.TryGetValue(selectedRow, out AzothPlan.Row planRow) || planRow.Azoth <= 0)) return;
             azothPlayer = Player.m_localPlayer;
             if (!azothPlayer || !BagStore.Ready)
             {
@@ -674,11 +674,11 @@ namespace Computer.AutoLootbag
             // At most 8 conversion steps per frame.
             for (int step = 0; step < 8 && !azothRun.Done; step++) azothRun.Step();
             if (!azothRun.Done) return;
-            string summary = azothRun.Summary;
+            string outcome = azothRun.Summary;
             Plugin.Diag("azoth batch", ("pieces", azothRun.Pieces), ("azoth", azothRun.Azoth),
-                ("skipped", azothRun.Skipped), ("result", summary));
-            if (azothPlayer) BagStore.EndAzothOperation(azothPlayer, azothRun.Uncertain, summary);
-            Say(summary); Feed.Post(summary);
+                ("skipped", azothRun.Skipped), ("result", outcome));
+            if (azothPlayer) BagStore.EndAzothOperation(azothPlayer, azothRun.Uncertain, outcome);
+            Say(outcome); Feed.Post(outcome);
             azothRun = null;
             azothPlayer = null;
             converting = false;
@@ -1014,10 +1014,10 @@ namespace Computer.AutoLootbag
                 // The footer text is given 200 units less when the Azoth or storage buttons are
                 // shown, and 120 less for the key hint.
                 float hintRight = close - 8f - (azothShown || overflow != null ? 200f : 120f);
-                OverflowStorage.Offer storedChoice = overflow;
+                OverflowStorage.Offer pendingOffer = overflow;
                 // Footer priority: a storage offer, then a recent note, then the bag switched off,
                 // then conversion progress, then the Azoth hint or the link status.
-                string foot = storedChoice != null ? "Send " + LootRules.Number(storedChoice.Amount) + " " + storedChoice.ItemLabel + " to " + storedChoice.Label + "?"
+                string foot = pendingOffer != null ? "Send " + LootRules.Number(pendingOffer.Amount) + " " + pendingOffer.ItemLabel + " to " + pendingOffer.Label + "?"
                     : noting ? note : !receive ? "Loot bag is off: your share of new loot drops on the ground. What is in the bag stays."
                     : converting ? "Converting active bag..." : azothShown ? "Row actions convert only that row. Whole-batch leftovers stay." : AzothLink.Status;
                 float footWidth = hintRight - window.x - 28f;
@@ -1091,8 +1091,8 @@ namespace Computer.AutoLootbag
                 BagGui.RoundPanel(new Rect(0f, cursorY, 774f, 46f), 12f, BagGui.RowFlat, BagGui.RowEdge);
                 // A bag held in escrow by its own owner counts as recovered.
                 bool recovered = seal.Escrow && seal.Owner == seal.Carrier;
-                string note = recovered ? "Recovered Computer Lootbag" : seal.Escrow ? "Your sealed bag with " + seal.CarrierName : "Sealed bag for " + seal.OwnerName;
-                BagGui.Label(new Rect(10f, cursorY, 609f, 46f), note + " (" + LootRules.Number(seal.Record.Bag.Pieces) + " pieces; timers paused)",
+                string caption = recovered ? "Recovered Computer Lootbag" : seal.Escrow ? "Your sealed bag with " + seal.CarrierName : "Sealed bag for " + seal.OwnerName;
+                BagGui.Label(new Rect(10f, cursorY, 609f, 46f), caption + " (" + LootRules.Number(seal.Record.Bag.Pieces) + " pieces; timers paused)",
                     BagGui.Style(14, true, TextAnchor.MiddleLeft, true), BagGui.Gold);
                 if (BagGui.Button(new Rect(629f, cursorY + 8f, 140f, 30f), recovered ? "Unseal" : seal.Escrow ? "Recall bag" : "Return to owner",
                     !CarryNet.Busy))
@@ -1127,7 +1127,7 @@ namespace Computer.AutoLootbag
                 BagGui.RoundPanel(slot, 9f, BagGui.Well, BagGui.WellEdge);
                 BagGui.Picture(new Rect(slot.x + 3f, slot.y + 3f, 32f, 32f), line.Icon, Color.white);
                 AzothPlan.Row azoth = null;
-                if (!askingRow && azothShown && line.Known && azothPreview != null && azothPreview.Current(BagStore.Bag) && azothPreview.Rows.TryGetValue(line.Name, out AzothPlan.Row row2) && row2.Azoth > 0) azoth = row2;
+                if (!askingRow && azothShown && line.Known && azothPreview != null && azothPreview.Current(BagStore.Bag) && azothPreview.Rows.TryGetValue(line.Name, out AzothPlan.Row planRow) && planRow.Azoth > 0) azoth = planRow;
                 // The name is split onto two lines only when just part of the stack is eligible
                 // for conversion.
                 if (azoth != null && azoth.Pieces < line.Total)
