@@ -93,22 +93,22 @@ namespace Computer.AutoLootbag
                 // palette and the fallback window scaling in place.
                 if (!(version != null && version.GetValue(null) is int v && v >= 2)) return;
 
-                Color P(string name, Color fallback) =>
+                Color HostColor(string name, Color fallback) =>
                     kit.GetProperty(name, BindingFlags.Public | BindingFlags.Static)?.GetValue(null) is Color c ? c : fallback;
 
-                Gold = P("Gold", Gold);
-                Text = P("Text", Text);
+                Gold = HostColor("Gold", Gold);
+                Text = HostColor("Text", Text);
                 // Soft always tracks Muted once a host palette is read.
-                Muted = Soft = P("Muted", Muted);
-                Dim = P("Dim", Dim);
-                Good = P("Ok", Good);
-                Warn = P("Warn", Warn);
-                Danger = P("DangerText", Danger);
+                Muted = Soft = HostColor("Muted", Muted);
+                Dim = HostColor("Dim", Dim);
+                Good = HostColor("Ok", Good);
+                Warn = HostColor("Warn", Warn);
+                Danger = HostColor("DangerText", Danger);
 
                 // The kit's own panel colour, at the opacity this frame is drawn with.
-                var p = P("Panel", Panel);
+                var hostPanel = HostColor("Panel", Panel);
                 // The host's alpha is discarded so the frame's translucency stays fixed at 0.98.
-                Panel = new Color(p.r, p.g, p.b, 0.98f);
+                Panel = new Color(hostPanel.r, hostPanel.g, hostPanel.b, 0.98f);
 
                 // If the host already sizes its own windows, use that rule so
                 // the two stay in step. Found as its own optional binding.
@@ -327,12 +327,12 @@ namespace Computer.AutoLootbag
             // One device pixel expressed in GUI units. At a GUI scale of 1.5 this is about 0.667,
             // so the border stays one screen pixel wide at any scale. A zero or negative scale
             // falls back to 1.
-            float div = m.m00 > 0f ? 1f / m.m00 : 1f;
-            float divY = m.m11 > 0f ? 1f / m.m11 : 1f;
+            float insetX = m.m00 > 0f ? 1f / m.m00 : 1f;
+            float insetY = m.m11 > 0f ? 1f / m.m11 : 1f;
             // The inner radius shrinks by the inset so the fill's curve follows the outline. It
             // never drops below one device pixel.
-            Round(new Rect(r.x + div, r.y + divY, r.width - 2 * div, r.height - 2 * divY),
-                Mathf.Max(div, radius - div), fill);
+            Round(new Rect(r.x + insetX, r.y + insetY, r.width - 2 * insetX, r.height - 2 * insetY),
+                Mathf.Max(insetX, radius - insetX), fill);
         }
 
         // Boundaries snapped the same way `WindowRules.Snap` treats an edge - to
@@ -496,7 +496,7 @@ namespace Computer.AutoLootbag
         // without the shadow. Inactive yellow falls back to the plain control.
         internal static bool Button(Rect r, string caption, bool enabled = true, bool primary = false, bool danger = false, bool yellow = false, int size = 14)
         {
-            bool hover = enabled && BagGui.Hover(r);
+            bool hover = enabled && Hover(r);
             Control(r, primary, danger, hover, enabled, yellow);
 
             // The yellow caption skips the shadow, and the repaint check keeps it in step with
@@ -592,12 +592,12 @@ namespace Computer.AutoLootbag
                 Slice(r, on ? "switch_track_on" : "switch_track_off", on ? Gold : ButtonFlat, tint);
                 // The knob is inset 3 units on every side. On a 54x28 track it is 22 square,
                 // sitting at xMax - 25 when on.
-                float knob = r.height - 6f;
-                var k = new Rect(on ? r.xMax - knob - 3f : r.x + 3f, r.y + 3f, knob, knob);
-                var sp = Kit(on ? "switch_knob_on" : "switch_knob_off");
+                float knobSize = r.height - 6f;
+                var knob = new Rect(on ? r.xMax - knobSize - 3f : r.x + 3f, r.y + 3f, knobSize, knobSize);
+                var sprite = Kit(on ? "switch_knob_on" : "switch_knob_off");
                 // Unity's object truth test, so a destroyed sprite falls back to the flat knob.
-                if (sp) Picture(k, sp, tint);
-                else Fill(k, on ? Text : Muted);
+                if (sprite) Picture(knob, sprite, tint);
+                else Fill(knob, on ? Text : Muted);
             }
             // Unlike drawing, the button runs on every event, because IMGUI needs the mouse events
             // to report a click.
@@ -618,9 +618,9 @@ namespace Computer.AutoLootbag
             // The label ends 8 units short of the switch and right-aligns against it.
             Label(new Rect(r.x, r.y, r.width - w - 8f, r.height), label, Style(size, true, TextAnchor.MiddleRight),
                 hover ? Gold : on ? Text : Muted);
-            bool sw_hit = Switch(sw, on);
+            bool switchHit = Switch(sw, on);
             // Either button's click is folded into one result, so the caller toggles once.
-            return GUI.Button(r, GUIContent.none, GUIStyle.none) || sw_hit;
+            return GUI.Button(r, GUIContent.none, GUIStyle.none) || switchHit;
         }
 
         // The plugin's own bag icon, loaded once from the embedded resource;
