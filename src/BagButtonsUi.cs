@@ -61,9 +61,9 @@ internal static class BagButtonsUi {
         // While the dialog is open, the buttons stay visible but take no clicks.
         bagEdge.raycastTarget = useEdge.raycastTarget = !split;
 
-        Canvas c = parent.GetComponentInParent<Canvas>();
+        Canvas canvas = parent.GetComponentInParent<Canvas>();
         // Screen-space overlay canvases convert points with a null camera.
-        Camera cam = c && c.renderMode != RenderMode.ScreenSpaceOverlay ? c.worldCamera : null;
+        Camera cam = canvas && canvas.renderMode != RenderMode.ScreenSpaceOverlay ? canvas.worldCamera : null;
         // The input rects have y growing downward, which is why y is flipped against
         // `Screen.height` below.
         Rect area = Rect.MinMaxRect(bag.x, bag.y, use.xMax, Mathf.Max(bag.yMax, use.yMax));
@@ -78,13 +78,13 @@ internal static class BagButtonsUi {
         // `k` converts screen pixels to local units. For example, an area 60 px tall in a root 30
         // units tall gives 0.5; zero height falls back to 1.
         float k = area.height > 0 ? root.sizeDelta.y / area.height : 1f;
-        float refPpu = c ? c.rootCanvas.referencePixelsPerUnit : 100f;
+        float refPpu = canvas ? canvas.rootCanvas.referencePixelsPerUnit : 100f;
 
-        Vector2 mouse = (Vector2)ZInput.pointerPosition;
-        bool b = RectTransformUtility.RectangleContainsScreenPoint(bagEdge.rectTransform, mouse, cam);
-        bool s = RectTransformUtility.RectangleContainsScreenPoint(useEdge.rectTransform, mouse, cam);
-        Paint(bagEdge, bagFill, bag, b || highlight, ref area, k, unit, refPpu);
-        Paint(useEdge, useFill, use, s, ref area, k, unit, refPpu);
+        Vector2 mouse = ZInput.pointerPosition;
+        bool bagHover = RectTransformUtility.RectangleContainsScreenPoint(bagEdge.rectTransform, mouse, cam);
+        bool switchHover = RectTransformUtility.RectangleContainsScreenPoint(useEdge.rectTransform, mouse, cam);
+        Paint(bagEdge, bagFill, bag, bagHover || highlight, ref area, k, unit, refPpu);
+        Paint(useEdge, useFill, use, switchHover, ref area, k, unit, refPpu);
 
         // Emblem + title, sharing the footer's headline size and ivory.
         float h = bag.height / unit;
@@ -103,19 +103,19 @@ internal static class BagButtonsUi {
         FitRect(badgeText, new Rect(bag.xMax - 82 * unit, bag.y, 72 * unit, bag.height), ref area, k);
 
         // Switch button (#6): green-over-grey supplied kit, gold/grey fallback.
-        float sh = Mathf.Min(22, h - 10), sw = sh * 54f / 28f, read = sh - 6;
+        float sh = Mathf.Min(22, h - 10), sw = sh * 54f / 28f, knobSize = sh - 6;
         Rect sr = new Rect(use.center.x - sw * unit / 2, use.center.y - sh * unit / 2, sw * unit, sh * unit);
-        Color tint = s ? new Color(1f, 0.93f, 0.78f, 1f) : Color.white;
+        Color tint = switchHover ? new Color(1f, 0.93f, 0.78f, 1f) : Color.white;
         Skin(track, on ? "switch_track_on" : "switch_track_off", on ? BagGui.Gold : BagGui.ButtonFlat, tint);
         Skin(knob, on ? "switch_knob_on" : "switch_knob_off", on ? BagGui.Text : BagGui.Muted, tint);
         // Supplied art uses a multiplier of 1; the rounded fallback is recomputed below.
         track.pixelsPerUnitMultiplier = knob.pixelsPerUnitMultiplier = 1;
         FitRect(track, sr, ref area, k);
-        FitRect(knob, new Rect(on ? sr.xMax - (read + 3) * unit : sr.x + 3 * unit, sr.y + 3 * unit, read * unit, read * unit), ref area, k);
+        FitRect(knob, new Rect(on ? sr.xMax - (knobSize + 3) * unit : sr.x + 3 * unit, sr.y + 3 * unit, knobSize * unit, knobSize * unit), ref area, k);
         // This scales the fallback's 32 px corners to half the track height, which gives fully
         // round ends.
         if (track.sprite == round) track.pixelsPerUnitMultiplier = 32 * refPpu / 100f / Mathf.Max(0.01f, sh / 2 * unit * k);
-        if (knob.sprite == round) knob.pixelsPerUnitMultiplier = 32 * refPpu / 100f / Mathf.Max(0.01f, read / 2 * unit * k);
+        if (knob.sprite == round) knob.pixelsPerUnitMultiplier = 32 * refPpu / 100f / Mathf.Max(0.01f, knobSize / 2 * unit * k);
 
         if (!root.gameObject.activeSelf) root.gameObject.SetActive(true);
     }
@@ -215,7 +215,7 @@ internal static class BagButtonsUi {
     private static void Paint(Image edge, Image fill, Rect screen, bool hover, ref Rect area, float k, float unit, float refPpu) {
         // Corners have a 9-unit radius. Edge and fill share one multiplier so their slices line
         // up.
-        float ppm = 32f * refPpu / 100f / Mathf.Max(0.01f, 9 * unit * k);
+        float ppm = 32f * refPpu / 100f / Mathf.Max(0.01f, BagGui.ControlRadius * unit * k);
         edge.pixelsPerUnitMultiplier = fill.pixelsPerUnitMultiplier = ppm;
         FitRect(edge, screen, ref area, k);
         // Inset by one screen pixel on each side, so the edge shows as a 1 px border before
