@@ -159,11 +159,11 @@ namespace Computer.AutoLootbag
             announced.Clear();
             gains.Clear();
             spilled.Clear();
-            player.m_customData.TryGetValue(LeftKey, out string raw2);
-            if (!LeftBags.TryParse(raw2, out left))
+            player.m_customData.TryGetValue(LeftKey, out string leftRaw);
+            if (!LeftBags.TryParse(leftRaw, out left))
             {
                 if (!player.m_customData.ContainsKey(LeftKey + ".unreadable"))
-                    player.m_customData[LeftKey + ".unreadable"] = raw2 ?? "";
+                    player.m_customData[LeftKey + ".unreadable"] = leftRaw ?? "";
                 Plugin.Log.LogError("Computer Auto Lootbag: the bags this character left at its bodies could not be read. "
                     + "The text was kept under '" + LeftKey + ".unreadable'.");
             }
@@ -171,13 +171,13 @@ namespace Computer.AutoLootbag
             LeftRevision++;
             if (left.Count > 0)
             {
-                int left_pieces = 0;
-                foreach (LeftBag b in left) left_pieces += b.Bag.Pieces;
-                Plugin.Diag("left loaded", ("bags", left.Count), ("pieces", left_pieces));
+                int leftPieces = 0;
+                foreach (LeftBag b in left) leftPieces += b.Bag.Pieces;
+                Plugin.Diag("left loaded", ("bags", left.Count), ("pieces", leftPieces));
             }
-            int n = 0;
-            foreach (BagItem i in loaded.Items.Values) n += i.Total;
-            Plugin.Diag("loaded", ("kinds", loaded.Items.Count), ("pieces", n), ("playedMin", (int)(loaded.Clock / 60.0)));
+            int pieces = 0;
+            foreach (BagItem item in loaded.Items.Values) pieces += item.Total;
+            Plugin.Diag("loaded", ("kinds", loaded.Items.Count), ("pieces", pieces), ("playedMin", (int)(loaded.Clock / 60.0)));
         }
 
         internal static void Saving(Player player)
@@ -200,8 +200,8 @@ namespace Computer.AutoLootbag
         internal static void TombstoneMade(TombStone stone, long ownerId)
         {
             // Ignores stones of other players, and stones made before any bag is loaded.
-            if (bag == null || ownerId != owner || !stone.TryGetComponent(out ZNetView z) || !z.IsValid()) return;
-            var id = z.GetZDO().m_uid;
+            if (bag == null || ownerId != owner || !stone.TryGetComponent(out ZNetView view) || !view.IsValid()) return;
+            var id = view.GetZDO().m_uid;
             tombUser = id.UserID; tombId = id.ID; tombFrame = Time.frameCount;
         }
 
@@ -297,8 +297,8 @@ namespace Computer.AutoLootbag
             var stones = UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None);
             for (int i = 0; i < stones.Length; i++)
             {
-                if (!stones[i] || !stones[i].TryGetComponent(out ZNetView z) || !z.IsValid()) continue;
-                if (z.GetZDO().GetLong(ZDOVars.s_owner, 0) != owner) continue;
+                if (!stones[i] || !stones[i].TryGetComponent(out ZNetView view) || !view.IsValid()) continue;
+                if (view.GetZDO().GetLong(ZDOVars.s_owner, 0) != owner) continue;
                 Vector3 p = stones[i].transform.position;
                 float dx = p.x - record.X, dz = p.z - record.Z;
                 if (dx * dx + dz * dz <= MAX_GAP * MAX_GAP) return true;
@@ -311,19 +311,19 @@ namespace Computer.AutoLootbag
             bool bagging = Ready && Plugin.UseBag.Value;
             // The per-item cap is clamped to 1..100000 wherever it is used.
             int cap = Mathf.Clamp(Plugin.MaxPerItem.Value, 1, 100000);
-            int min = Plugin.Minutes.Value;
+            int minutes = Plugin.Minutes.Value;
             foreach (var kv in items)
             {
                 // With the bag off or not ready nothing is stored, so the whole stack drops on the
                 // ground.
-                int stored = bagging ? bag.Add(kv.Key, kv.Value, cap, min) : 0;
-                if (stored > 0) Count(gains, kv.Key, stored);
+                int stored = bagging ? bag.Add(kv.Key, kv.Value, cap, minutes) : 0;
+                if (stored > 0) Tally(gains, kv.Key, stored);
                 int spill = kv.Value - stored;
                 if (spill > 0)
                 {
                     Ground.Spawn(kv.Key, spill, at);
                     // Off-bag drops are the game, not overflow, so they are announced only when the bag was on.
-                    if (bagging) Count(spilled, kv.Key, spill);
+                    if (bagging) Tally(spilled, kv.Key, spill);
                 }
             }
         }
@@ -332,7 +332,7 @@ namespace Computer.AutoLootbag
         /// Merges amounts by name and keeps first-seen order. This is a linear scan, fine for the
         /// few kinds per batch.
         /// </summary>
-        private static void Count(List<KeyValuePair<string, int>> list, string name, int amount)
+        private static void Tally(List<KeyValuePair<string, int>> list, string name, int amount)
         {
             for (int i = 0; i < list.Count; i++)
                 if (list[i].Key == name) { list[i] = new KeyValuePair<string, int>(name, list[i].Value + amount); return; }
@@ -374,13 +374,13 @@ namespace Computer.AutoLootbag
             int accept = LootRules.Fit(want, bag.Count(name), room);
             if (accept <= 0) { note = InventoryFull; return 0; }
             int before = inventory.CountItems(shared.m_name, -1, true);
-            int left = accept;
-            while (left > 0)
+            int remaining = accept;
+            while (remaining > 0)
             {
-                int chunk = Math.Min(left, stackSize);
+                int chunk = Math.Min(remaining, stackSize);
                 // Stops at the first refused chunk. The count below decides what moved.
                 if (!inventory.AddItem(item.gameObject, chunk)) break;
-                left -= chunk;
+                remaining -= chunk;
             }
             // The inventory is the only source of truth.
             int moved = Mathf.Clamp(inventory.CountItems(shared.m_name, -1, true) - before, 0, accept);
@@ -500,15 +500,15 @@ namespace Computer.AutoLootbag
         private static void CommitCarry(BagModel active, List<LeftBag> remaining, List<SealedBag> entries)
         {
             Player player = Player.m_localPlayer;
-            string a = active.Serialize();
-            string l = LeftBags.Serialize(remaining);
-            string s = SealRules.Serialize(entries);
+            string activeText = active.Serialize();
+            string leftText = LeftBags.Serialize(remaining);
+            string carryText = SealRules.Serialize(entries);
             var snapshot = new Dictionary<string, string>(player.m_customData);
             try
             {
-                player.m_customData[SaveKey] = a;
-                player.m_customData[LeftKey] = l;
-                player.m_customData[CarryKey] = s;
+                player.m_customData[SaveKey] = activeText;
+                player.m_customData[LeftKey] = leftText;
+                player.m_customData[CarryKey] = carryText;
             }
             catch
             {
@@ -576,12 +576,12 @@ namespace Computer.AutoLootbag
         internal static bool AcceptReceipt(string receipt, long expectedOwner)
         {
             if (!Ready || !carryReadable || !SealRules.TryParse(receipt, out List<SealedBag> parsed) || parsed.Count != 1) return false;
-            SealedBag e = parsed[0];
-            if (e.Escrow || e.Owner != expectedOwner || e.Carrier != owner) return false;
+            SealedBag entry = parsed[0];
+            if (entry.Escrow || entry.Owner != expectedOwner || entry.Carrier != owner) return false;
             // The same token accepted twice succeeds without adding a second entry.
-            if (seals.Any(s => s.Token == e.Token)) return true; // a duplicate receipt is idempotent
+            if (seals.Any(s => s.Token == entry.Token)) return true; // a duplicate receipt is idempotent
             var bagsNext = new List<LeftBag>(left);
-            var sealsNext = new List<SealedBag>(seals) { e };
+            var sealsNext = new List<SealedBag>(seals) { entry };
             CommitCarry(bag, bagsNext, sealsNext); return true;
         }
 
@@ -637,14 +637,14 @@ namespace Computer.AutoLootbag
             // Only the ZDO owner of the corpse makes the change, so two clients cannot both take
             // the bag.
             if (!Ready || !carryReadable || !p || p.IsDead() || !container || !container.TryGetComponent(out TombStone _)
-                || !container.TryGetComponent(out ZNetView z) || !z.IsValid() || !z.IsOwner()
+                || !container.TryGetComponent(out ZNetView view) || !view.IsValid() || !view.IsOwner()
                 || !CarryNet.CanAccessCorpse(container, p)) return;
-            ZDO zdo = z.GetZDO(); long dead = zdo.GetLong(ZDOVars.s_owner, 0);
+            ZDO zdo = view.GetZDO(); long corpseOwner = zdo.GetLong(ZDOVars.s_owner, 0);
             ZDOID id = zdo.m_uid;
-            if (!SealRules.TryRecoverOwn(bag, left, owner, dead, ZNet.instance.GetWorldUID(),
+            if (!SealRules.TryRecoverOwn(bag, left, owner, corpseOwner, ZNet.instance.GetWorldUID(),
                 id.UserID, id.ID, Mathf.Clamp(Plugin.MaxPerItem.Value, 1, 100000), out BagModel activeNext, out List<LeftBag> bagsNext))
             {
-                if (dead == owner)
+                if (corpseOwner == owner)
                 {
                     int index = left.FindIndex(r => SealRules.SameCorpse(r, ZNet.instance.GetWorldUID(), id.UserID, id.ID));
                     if (index >= 0) Recover(index, "own native corpse (sealed)");
