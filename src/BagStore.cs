@@ -246,7 +246,7 @@ namespace Computer.AutoLootbag
             LeftBag record = left[index];
             // What fits goes into the active bag. Any remainder comes back as an escrow record
             // that this character both owns and carries, to be unsealed later.
-            SealRules.CollectDeath(bag, record, Mathf.Clamp(Plugin.MaxPerItem.Value, 1, 100000),
+            SealRules.CollectDeath(bag, record, Mathf.Clamp(Plugin.MaxPerItem.Value, 1, LootRules.HardCap),
                 out BagModel active, out LeftBag escrow);
             // Works on copies so that nothing in memory changes unless CommitCarry's save
             // succeeds.
@@ -293,7 +293,6 @@ namespace Computer.AutoLootbag
             // Horizontal distance only, compared squared: 8 × 8 = 64, so a stone 6 across and 5
             // along (36 + 25 = 61) counts. Any tombstone of this owner counts, not only the linked
             // one.
-            const float MAX_GAP = 8f;
             var stones = UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None);
             for (int i = 0; i < stones.Length; i++)
             {
@@ -301,7 +300,7 @@ namespace Computer.AutoLootbag
                 if (view.GetZDO().GetLong(ZDOVars.s_owner, 0) != owner) continue;
                 Vector3 p = stones[i].transform.position;
                 float dx = p.x - record.X, dz = p.z - record.Z;
-                if (dx * dx + dz * dz <= MAX_GAP * MAX_GAP) return true;
+                if (dx * dx + dz * dz <= LeftBags.OwnTombstoneNear * LeftBags.OwnTombstoneNear) return true;
             }
             return false;
         }
@@ -310,7 +309,7 @@ namespace Computer.AutoLootbag
         {
             bool bagging = Ready && Plugin.UseBag.Value;
             // The per-item cap is clamped to 1..100000 wherever it is used.
-            int cap = Mathf.Clamp(Plugin.MaxPerItem.Value, 1, 100000);
+            int cap = Mathf.Clamp(Plugin.MaxPerItem.Value, 1, LootRules.HardCap);
             int minutes = Plugin.Minutes.Value;
             foreach (var kv in items)
             {
@@ -541,7 +540,7 @@ namespace Computer.AutoLootbag
             if (carrier == owner)
             {
                 // Restoring is all or nothing, and a full bag leaves the corpse record in place.
-                if (!SealRules.TryRestore(bag, source.Bag, Mathf.Clamp(Plugin.MaxPerItem.Value, 1, 100000), out BagModel activeNext))
+                if (!SealRules.TryRestore(bag, source.Bag, Mathf.Clamp(Plugin.MaxPerItem.Value, 1, LootRules.HardCap), out BagModel activeNext))
                 {
                     note = "Loot bag full. Make room; all corpse loot stays sealed.";
                     Plugin.Diag("corpse button", ("owner", owner), ("carrier", carrier), ("pieces", source.Bag.Pieces),
@@ -594,7 +593,7 @@ namespace Computer.AutoLootbag
             note = "This sealed bag is no longer assigned to you (already returned or recalled)."; if (!Ready || !carryReadable || Player.m_localPlayer.IsDead()) { note = "Owner must be alive and have readable bag storage."; return 0; }
             SealedBag entry = seals.FirstOrDefault(e => e.Escrow && e.Token == token && e.Owner == owner && e.Carrier == carrier);
             if (entry == null) return 2;
-            if (!SealRules.TryRestore(bag, entry.Record.Bag, Mathf.Clamp(Plugin.MaxPerItem.Value, 1, 100000), out BagModel activeNext))
+            if (!SealRules.TryRestore(bag, entry.Record.Bag, Mathf.Clamp(Plugin.MaxPerItem.Value, 1, LootRules.HardCap), out BagModel activeNext))
             {
                 note = entry.Carrier == owner
                     ? "Your active bag is full. Make room; this recovered bag stays sealed with paused timers."
@@ -642,7 +641,7 @@ namespace Computer.AutoLootbag
             ZDO zdo = view.GetZDO(); long corpseOwner = zdo.GetLong(ZDOVars.s_owner, 0);
             ZDOID id = zdo.m_uid;
             if (!SealRules.TryRecoverOwn(bag, left, owner, corpseOwner, ZNet.instance.GetWorldUID(),
-                id.UserID, id.ID, Mathf.Clamp(Plugin.MaxPerItem.Value, 1, 100000), out BagModel activeNext, out List<LeftBag> bagsNext))
+                id.UserID, id.ID, Mathf.Clamp(Plugin.MaxPerItem.Value, 1, LootRules.HardCap), out BagModel activeNext, out List<LeftBag> bagsNext))
             {
                 if (corpseOwner == owner)
                 {
