@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using BepInEx.Configuration;
 using UnityEngine;
 
@@ -57,7 +58,7 @@ namespace Computer.AutoLootbag
             string full = bag.Serialize();
             azothInitial = "CAAZ1\nowner=" + player.GetPlayerID().ToString() + "\nworld="
                 + ZNet.instance.GetWorldUID().ToString() + "\nsource=active bag only\nselection="
-                + (selected ?? "all eligible") + "\noriginal=" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(full)) + "\n";
+                + (selected ?? "all eligible") + "\noriginal=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(full)) + "\n";
             // azothInitial is kept as the header that every later stage rewrites the marker from.
             player.m_customData[AzothIntentKey] = azothInitial + "state=started\n";
             azothOperationPlayer = player;
@@ -78,7 +79,7 @@ namespace Computer.AutoLootbag
                 throw new InvalidOperationException("Original active bag owner changed.");
             player.m_customData[AzothIntentKey] = azothInitial + "state=pending\nitem=" + item
                 + "\namount=" + amount.ToString() + "\nexpectedAzoth=" + value.ToString()
-                + "\nbefore=" + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(original.Serialize())) + "\n";
+                + "\nbefore=" + Convert.ToBase64String(Encoding.UTF8.GetBytes(original.Serialize())) + "\n";
         }
 
         /// <summary>
@@ -94,7 +95,7 @@ namespace Computer.AutoLootbag
             // Appends to the staged marker, so the committed record keeps the item, amount and
             // before-state written by StageAzothIntent.
             var marker = player.m_customData[AzothIntentKey] + "state=source committed\nafter="
-                + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(next)) + "\n";
+                + Convert.ToBase64String(Encoding.UTF8.GetBytes(next)) + "\n";
             player.m_customData[SaveKey] = next; player.m_customData[AzothIntentKey] = marker;
             bag = replacement; return true;
         }
@@ -471,7 +472,7 @@ namespace Computer.AutoLootbag
         /// <summary>
         /// Another character's sealed bags are never exposed; until ready this is empty.
         /// </summary>
-        internal static IReadOnlyList<SealedBag> Seals => Ready ? seals : System.Array.Empty<SealedBag>();
+        internal static IReadOnlyList<SealedBag> Seals => Ready ? seals : Array.Empty<SealedBag>();
 
         private static void LoadCarry(Player player)
         {
