@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Text;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;
@@ -69,11 +71,11 @@ namespace Computer.AutoLootbag
         /// </summary>
         internal static string Serialize(IReadOnlyList<SealedBag> entries)
         {
-            var sb = new System.Text.StringBuilder(Header + "\n");
+            var sb = new StringBuilder(Header + "\n");
             foreach (var e in entries)
                 sb.Append(e.Escrow ? "E" : "C").Append('\t').Append(e.Token).Append('\t')
-                    .Append(e.Owner.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append('\t')
-                    .Append(e.Carrier.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append('\t')
+                    .Append(e.Owner.ToString(CultureInfo.InvariantCulture)).Append('\t')
+                    .Append(e.Carrier.ToString(CultureInfo.InvariantCulture)).Append('\t')
                     .Append(Encode(e.OwnerName)).Append('\t').Append(Encode(e.CarrierName)).Append('\t')
                     .Append(Encode(LeftBags.Serialize(new[] { e.Record }))).Append('\n');
             return sb.ToString();
@@ -97,8 +99,8 @@ namespace Computer.AutoLootbag
                     // repeated token, a zero owner or carrier, or a record that is not exactly one
                     // row.
                     if (f.Length != 7 || (f[0] != "E" && f[0] != "C") || !Guid.TryParseExact(f[1], "N", out _) || !tokens.Add(f[1]) ||
-                        !long.TryParse(f[2], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var owner) || owner == 0 ||
-                        !long.TryParse(f[3], System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var carrier) || carrier == 0 ||
+                        !long.TryParse(f[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out var owner) || owner == 0 ||
+                        !long.TryParse(f[3], NumberStyles.Integer, CultureInfo.InvariantCulture, out var carrier) || carrier == 0 ||
                         !LeftBags.TryParse(Decode(f[6]), out var rows) || rows.Count != 1) return false;
                     entries.Add(new SealedBag { Escrow = f[0] == "E", Token = f[1], Owner = owner, Carrier = carrier, OwnerName = Decode(f[4]), CarrierName = Decode(f[5]), Record = rows[0] });
                 }
@@ -107,7 +109,7 @@ namespace Computer.AutoLootbag
             catch (FormatException) { return false; }
         }
 
-        private static string Encode(string text) => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(text));
-        private static string Decode(string text) => System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(text));
+        private static string Encode(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
+        private static string Decode(string text) => Encoding.UTF8.GetString(Convert.FromBase64String(text));
     }
 }
