@@ -231,7 +231,7 @@ internal sealed class BagModel
                 left += batch.Amount - taken;
                 if (taken <= 0) continue;
                 if (item == null) Items[entry.Key] = item = new BagItem(entry.Key);
-                long remaining = Math.Max(60L, batch.Expires - fromNow);
+                long remaining = Math.Max(LootRules.MinRecoveredSeconds, batch.Expires - fromNow);
                 Insert(item, taken, LootRules.StampFromRemaining(Clock, remaining));
                 added += taken;
             }
