@@ -134,10 +134,10 @@ internal static class LootNet
         Player? recipient = Player.GetPlayer(receiver.Id);
         string name = GrantRules.CleanName(recipient ? recipient.GetPlayerName() : "");
         // More kinds than one RPC allows: split along whole kinds. Each part has its own id.
-        for (int first = 0; first < items.Count; first += 64)
+        for (int first = 0; first < items.Count; first += MaxGrantEntries)
         {
             // For example, 130 kinds go out as three shares of 64, 64 and 2.
-            int count = Math.Min(64, items.Count - first);
+            int count = Math.Min(MaxGrantEntries, items.Count - first);
             var share = new GrantRules.Held {
                 Id = GrantRules.NewId(Guid.NewGuid()),
                 Recipient = receiver.Id,
@@ -153,7 +153,7 @@ internal static class LootNet
             // Trim keeps.
             GrantRules.Held? dropped = GrantRules.Trim(held);
             if (dropped != null)
-                Plugin.Log.LogWarning("Computer Auto Lootbag: more than " + 500 +
+                Plugin.Log.LogWarning("Computer Auto Lootbag: more than " + GrantRules.MaxHeld +
                     " shares wait for friends; the oldest (for " + dropped.Name + ") was given up.");
             Try(share);
         }
@@ -177,13 +177,13 @@ internal static class LootNet
             // Without a player id or object nothing is sent and Tries stays as it was. Tick tries
             // again on its next pass.
             if (sourceId == 0 || source.IsNone()) return;
-            if (Vector3.Distance(me.transform.position, at) > 350f)
+            if (Vector3.Distance(me.transform.position, at) > GrantRules.ResendSpotReach)
                 at = me.transform.position;
         }
         else if (net.IsServer())
         {
             Player? target = Player.GetPlayer(share.Recipient);
-            if (target && Vector3.Distance(target.transform.position, at) > 350f)
+            if (target && Vector3.Distance(target.transform.position, at) > GrantRules.ResendSpotReach)
                 at = target.transform.position;
         }
         else return;
@@ -191,7 +191,7 @@ internal static class LootNet
         var write = new ZPackage();
         // The layout must match Read field by field: protocol 3, id, reply-to session, actor,
         // sender, recipient, position, source, count, the entries, the total, then the end marker.
-        write.Write(3);
+        write.Write(GrantRules.Protocol);
         write.Write(share.Id);
         write.Write(ZDOMan.GetSessionID());
         write.Write(source);
@@ -210,7 +210,7 @@ internal static class LootNet
             expected += entry.Value;
         }
         write.Write(expected);
-        write.Write(1279411534);
+        write.Write(GrantRules.EndMarker);
 
         // Tries is counted before the delay is picked, so the first send asks ResendAfter for 1.
         share.Tries++;
@@ -241,7 +241,7 @@ internal static class LootNet
                 // Absence is timed from the first pass that finds no handle. After 10 seconds it
                 // is announced once per recipient, which toldAway guards.
                 if (share.AwaySince < 0f) share.AwaySince = now;
-                else if (now - share.AwaySince >= 10f &&
+                else if (now - share.AwaySince >= GrantRules.HeldNoticeSeconds &&
                          Player.m_localPlayer && toldAway.Add(share.Recipient))
                     TellWaiting(share);
             }
@@ -300,11 +300,11 @@ internal static class LootNet
         {
             // Receipt format 1. The marker and the exact end reject a package with extra or
             // missing fields.
-            if (package == null || package.ReadInt() != 1) return;
+            if (package == null || package.ReadInt() != GrantRules.ReceiptVersion) return;
             string id = package.ReadString();
             long recipient = package.ReadLong();
             string refusedText = package.ReadString();
-            if (package.ReadInt() != 1279411534 || package.GetPos() != package.Size() ||
+            if (package.ReadInt() != GrantRules.EndMarker || package.GetPos() != package.Size() ||
                 !GrantRules.ValidId(id) || !GrantRules.ValidIndexes(refusedText)) return;
             for (int i = 0; i < held.Count; i++)
             {
@@ -414,7 +414,7 @@ internal static class LootNet
         try
         {
             int protocol = package.ReadInt();
-            if (protocol != 3)
+            if (protocol != GrantRules.Protocol)
             {
                 why = "protocol " + protocol;
                 return false;
@@ -484,11 +484,11 @@ internal static class LootNet
     private static void Answer(Grant grant, string refusedText)
     {
         var write = new ZPackage();
-        write.Write(1);
+        write.Write(GrantRules.ReceiptVersion);
         write.Write(grant.Id);
         write.Write(grant.Recipient);
         write.Write(refusedText);
-        write.Write(1279411534);
+        write.Write(GrantRules.EndMarker);
         // The receipt goes to the session id the sender wrote into the package.
         ZRoutedRpc.instance?.InvokeRoutedRPC(grant.ReplyTo, ReceiptRpc, write);
     }
