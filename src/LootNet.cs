@@ -430,7 +430,7 @@ internal static class LootNet
             // Shape is checked before the entries are read, so the count is validated before it
             // drives the loop.
             if (!GrantRules.Shape(protocol, grant.Id, grant.ReplyTo, grant.Recipient, source, count)) return false;
-            grant.Source = (LootSource)(byte)source;
+            grant.Source = (LootSource)source;
             long total = 0;
             for (int n = 0; n < count; n++)
             {
