@@ -140,7 +140,7 @@ internal sealed class LootEvent
             return handed;
         }
 
-        int[] split = LootRules.Split(Math.Min(amount, 1000000), players.Count, ref rotation);
+        int[] split = LootRules.Split(Math.Min(amount, LootRules.MaxGrantAmount), players.Count, ref rotation);
         for (int i = 0; i < players.Count; i++)
         {
             if (split[i] > 0) players[i].Give(name, split[i]);
@@ -193,7 +193,7 @@ internal sealed class LootEvent
         }
 
         int index = (int)source;
-        if (source != LootSource.Monster && index < logged.Length && logged[index]++ < 12)
+        if (source != LootSource.Monster && index < logged.Length && logged[index]++ < LootRules.CaptureLinesPerSource)
         {
             Plugin.Diag("capture", new (string, object)[]
             {
