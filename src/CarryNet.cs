@@ -144,11 +144,9 @@ internal static class CarryNet
         // Target 0 reaches every peer, and only the game whose player ID equals Owner answers.
         ZRoutedRpc.instance.InvokeRoutedRPC(0L, RequestRpc, package);
         Feed.Post("Contacting the loot bag owner...");
-        Plugin.Diag("carry request", new (string, object)[]
-        {
+        Plugin.Diag("carry request",
             ("op", request.Op == 0 ? "take corpse bag" : "return sealed bag"),
-            ("owner", request.Owner)
-        });
+            ("owner", request.Owner));
     }
 
     static string Intent(Request request) =>
@@ -190,12 +188,10 @@ internal static class CarryNet
                 outgoing.Op == 0 && (!OpenCorpse(out Container open, out _) || open.GetComponent<ZNetView>().GetZDO().m_uid != outgoing.Tomb)))
             {
                 bool take = outgoing.Op == 0;
-                Plugin.Diag("carry request", new (string, object)[]
-                {
+                Plugin.Diag("carry request",
                     ("op", take ? "take corpse bag" : "return sealed bag"),
                     ("owner", outgoing.Owner),
-                    ("result", "not confirmed (owner away, timeout or corpse closed)")
-                });
+                    ("result", "not confirmed (owner away, timeout or corpse closed)"));
                 ClearIntent();
                 Feed.Post(take
                     ? "Transfer not confirmed. Open the corpse and retry while its owner is online; sealed contents remain safe."
@@ -336,11 +332,9 @@ internal static class CarryNet
             // intent stay until the timeout in Tick.
             if (result == 1 && pending.Op == 0 && owner != Player.m_localPlayer.GetPlayerID() && !BagStore.AcceptReceipt(receipt, owner))
             {
-                Plugin.Diag("carry result", new (string, object)[]
-                {
+                Plugin.Diag("carry result",
                     ("owner", owner),
-                    ("result", "failed: receipt not saved")
-                });
+                    ("result", "failed: receipt not saved"));
                 Feed.Post("Sealed receipt could not be saved. Owner retains escrow; retry the corpse button.");
                 return;
             }
@@ -351,13 +345,11 @@ internal static class CarryNet
                 if (pending.Op == 1) BagStore.ForgetReceipt(pending.Token);
             }
 
-            Plugin.Diag("carry result", new (string, object)[]
-            {
+            Plugin.Diag("carry result",
                 ("op", pending.Op == 0 ? "take corpse bag" : "return sealed bag"),
                 ("owner", owner),
                 ("result", result),
-                ("note", note)
-            });
+                ("note", note));
             ClearIntent();
             Feed.Post(note);
         }

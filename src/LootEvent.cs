@@ -195,15 +195,13 @@ internal sealed class LootEvent
         int index = (int)source;
         if (source != LootSource.Monster && index < logged.Length && logged[index]++ < LootRules.CaptureLinesPerSource)
         {
-            Plugin.Diag("capture", new (string, object)[]
-            {
+            Plugin.Diag("capture",
                 ("source", source),
                 ("pieces", taken),
                 ("players", receivers.Count),
                 ("share", Share),
                 ("earner", LootSplit.Earner(earnedBy)),
-                ("at", at.ToString("F0"))
-            });
+                ("at", at.ToString("F0")));
         }
     }
 }
