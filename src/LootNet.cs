@@ -381,15 +381,15 @@ internal static class LootNet
             // Decided per item: a name unknown here is refused on its own, and the sender puts it
             // back on the ground.
             var accepted = new List<KeyValuePair<string, int>>(grant.Items.Count);
-            var refused = new List<int>();
+            var refusedIndexes = new List<int>();
             for (int i = 0; i < grant.Items.Count; i++)
                 if (RareItems.Find(grant.Items[i].Key)) accepted.Add(grant.Items[i]);
-                else refused.Add(i);
+                else refusedIndexes.Add(i);
 
             if (accepted.Count > 0) BagStore.Receive(accepted, grant.At, grant.Source);
 
             // What the sender gets back names each refused kind by where it sits in this package.
-            string answer = GrantRules.Indexes(refused);
+            string answer = GrantRules.Indexes(refusedIndexes);
             // Recorded before answering, so if the receipt is lost the resend counts as a repeat
             // and is not added twice.
             delivered.Add(grant.Id, answer);
@@ -399,7 +399,7 @@ internal static class LootNet
                 int pieces = 0;
                 foreach (KeyValuePair<string, int> entry in accepted) pieces += entry.Value;
                 Plugin.Diag("received", ("id", ShortId(grant.Id)), ("source", grant.Source),
-                    ("kinds", accepted.Count), ("pieces", pieces), ("unknown", refused.Count),
+                    ("kinds", accepted.Count), ("pieces", pieces), ("unknown", refusedIndexes.Count),
                     ("from", grant.Actor.IsNone() ? "server" : "player"));
             }
         }
