@@ -80,24 +80,24 @@ namespace Computer.AutoLootbag
             var api = info.Instance.GetType().Assembly.GetType(lite
                 ? "Computer.StorageLite.StationHandoverApi"
                 : "Computer.Storage.StationHandoverApi", false);
-            int v = api?.GetField("Version",
-                System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
+            int version = api?.GetField("Version",
+                BindingFlags.Public | BindingFlags.Static)
                            ?.GetRawConstantValue() is int i
                 ? i
                 : 0;
             // Requires interface version 2 for the full mod and 1 for the lite mod. Older versions
             // count as absent.
-            if (v < (lite ? 1 : 2)) return null;
-            var m = api.GetMethod("Store",
-                System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static,
+            if (version < (lite ? 1 : 2)) return null;
+            var method = api.GetMethod("Store",
+                BindingFlags.Public | BindingFlags.Static,
                 null,
                 new[] { typeof(Container), typeof(long), typeof(string), typeof(string[]), typeof(int[]), typeof(Action<string>) },
                 null);
             // The Store method must return string: an empty string means queued, and any other
             // text is a refusal.
-            return m != null && m.ReturnType == typeof(string)
+            return method != null && method.ReturnType == typeof(string)
                 ? (Func<Container, long, string, string[], int[], Action<string>, string>)
-                    m.CreateDelegate(typeof(Func<Container, long, string, string[], int[], Action<string>, string>))
+                    method.CreateDelegate(typeof(Func<Container, long, string, string[], int[], Action<string>, string>))
                 : null;
         }
 
@@ -114,17 +114,17 @@ namespace Computer.AutoLootbag
             if (!player || player.IsDead() || player.IsTeleporting() || !chest ||
                 !chest.isActiveAndEnabled || CheckAccess == null ||
                 (chest.transform.position - player.transform.position).sqrMagnitude > Range * Range) return null;
-            var owner = chest.GetComponent<ZNetView>();
-            if (!owner || !owner.IsValid()) return null;
-            var zdo = owner.GetZDO();
+            var view = chest.GetComponent<ZNetView>();
+            if (!view || !view.IsValid()) return null;
+            var zdo = view.GetZDO();
             // A Heart skips the owner and in-use checks below. Only plain chests need local
             // ownership and an idle chest or wagon.
-            bool mod = HeartMod(zdo.GetPrefab()) != null;
-            if (!Chests.Contains(zdo.GetPrefab()) && !mod) return null;
+            bool heart = HeartMod(zdo.GetPrefab()) != null;
+            if (!Chests.Contains(zdo.GetPrefab()) && !heart) return null;
             // A plain chest owned by another game is counted as remote, so Preview can say why
             // nothing was offered.
-            if (!mod && !owner.IsOwner()) { remote = true; return null; }
-            if (!mod && (chest.IsInUse() || chest.m_wagon != null && chest.m_wagon.InUse())) return null;
+            if (!heart && !view.IsOwner()) { remote = true; return null; }
+            if (!heart && (chest.IsInUse() || chest.m_wagon != null && chest.m_wagon.InUse())) return null;
             if (!CheckAccess(chest, player.GetPlayerID()) ||
                 !PrivateArea.CheckAccess(chest.transform.position, 0f, false, false)) return null;
             return zdo;
@@ -145,12 +145,12 @@ namespace Computer.AutoLootbag
             var ordered = pieces
                 .Where(p => p && p.IsPlacedByPlayer())
                 .OrderBy(p => (p.transform.position - player.transform.position).sqrMagnitude);
-            int inReview = 0;
+            int remoteChests = 0;
             foreach (var piece in ordered)
             {
                 if (!piece.TryGetComponent<Container>(out var target)) continue;
                 var zdo = Accessible(player, target, out bool remote);
-                if (zdo == null) { inReview += remote ? 1 : 0; continue; }
+                if (zdo == null) { remoteChests += remote ? 1 : 0; continue; }
                 string mod = HeartMod(zdo.GetPrefab());
                 int space = mod != null
                     // A Heart offers only when its OWN interface is reachable and the item stacks.
@@ -163,8 +163,8 @@ namespace Computer.AutoLootbag
                     return new Offer(bag, name, itemLabel, space, target, zdo.m_uid, label, mod);
                 }
             }
-            Report(name, amount, 0, "none", inReview > 0
-                ? "no available nearby storage; " + inReview + " chest(s) held by another game (a write there cannot be confirmed)"
+            Report(name, amount, 0, "none", remoteChests > 0
+                ? "no available nearby storage; " + remoteChests + " chest(s) held by another game (a write there cannot be confirmed)"
                 : "no available nearby storage");
             return null;
         }
@@ -242,19 +242,19 @@ namespace Computer.AutoLootbag
             // The retry time is set before the call, so a record that stays waiting is not resent
             // before it.
             p.NextTry = Time.unscaledTime + ResendAfter;
-            string no;
-            try { no = store(heart, Player.m_localPlayer.GetPlayerID(), p.Token,
+            string refusal;
+            try { refusal = store(heart, Player.m_localPlayer.GetPlayerID(), p.Token,
                 new[] { p.Item }, new[] { p.Amount }, why => Answer(p, why)); }
-            catch (Exception ex) { Faults.Report("OverflowStorage.Heart", ex); no = "the Heart call failed"; }
+            catch (Exception ex) { Faults.Report("OverflowStorage.Heart", ex); refusal = "the Heart call failed"; }
             // An empty answer means the Heart queued the store and will answer through the
             // callback. A record already gone from the list was answered inside the call, and
             // Answer has reported it.
-            if (no.Length == 0 || !pending.Contains(p)) return; // queued for the ACK, or answered inside
+            if (refusal.Length == 0 || !pending.Contains(p)) return; // queued for the ACK, or answered inside
             // Only the first try's refusal is final and returns the items to the bag. Later
             // refusals keep the record for another try. Tries is not saved, so the first try after
             // a load also counts as a first try.
-            if (p.Tries == 1) Answer(p, no); else Plugin.Diag("heart store",
-                ("token", p.Token.Substring(8, 8)), ("tries", p.Tries), ("result", "not sent, will retry"), ("why", no));
+            if (p.Tries == 1) Answer(p, refusal); else Plugin.Diag("heart store",
+                ("token", p.Token.Substring(8, 8)), ("tries", p.Tries), ("result", "not sent, will retry"), ("why", refusal));
         }
 
         private static void Answer(Pending p, string why)
@@ -329,19 +329,19 @@ namespace Computer.AutoLootbag
             var inv = CultureInfo.InvariantCulture;
             foreach (string line in value.Split('\n'))
             {
-                var a = line.Split('\t');
+                var fields = line.Split('\t');
                 // Eight tab-separated fields. The token is "lootbag-" plus a 32-digit hex Guid: 8
                 // + 32 = 40 characters. The mod id must be one of the two known Heart mods, and
                 // the amount must be positive.
-                if (a.Length == 8 && a[0].StartsWith("lootbag-", StringComparison.Ordinal) && a[0].Length == 40
-                    && (a[1] == StorageGuid || a[1] == LiteGuid) && a[2].Length > 0
-                    && long.TryParse(a[3], NumberStyles.Integer, inv, out long world)
-                    && long.TryParse(a[4], NumberStyles.Integer, inv, out long user)
-                    && uint.TryParse(a[5], NumberStyles.Integer, inv, out uint id)
-                    && int.TryParse(a[6], NumberStyles.Integer, inv, out int amount) && amount > 0)
-                    pending.Add(new Pending { Token = a[0], Guid = a[1], Item = a[2],
+                if (fields.Length == 8 && fields[0].StartsWith("lootbag-", StringComparison.Ordinal) && fields[0].Length == 40
+                    && (fields[1] == StorageGuid || fields[1] == LiteGuid) && fields[2].Length > 0
+                    && long.TryParse(fields[3], NumberStyles.Integer, inv, out long world)
+                    && long.TryParse(fields[4], NumberStyles.Integer, inv, out long user)
+                    && uint.TryParse(fields[5], NumberStyles.Integer, inv, out uint id)
+                    && int.TryParse(fields[6], NumberStyles.Integer, inv, out int amount) && amount > 0)
+                    pending.Add(new Pending { Token = fields[0], Guid = fields[1], Item = fields[2],
                         World = world, Heart = new ZDOID(user, id), Amount = amount,
-                        Label = a[7].Length > 0 ? a[7] : "Heart" });
+                        Label = fields[7].Length > 0 ? fields[7] : "Heart" });
                 else if (line.Length > 0)
                 {
                     // A line that fails is left out of the list and would be lost on the next
@@ -423,25 +423,25 @@ namespace Computer.AutoLootbag
         {
             // The stack size is kept between 1 and 65535. A max stack of 0 counts as 1, so each
             // item takes its own cell.
-            int Size = Math.Min(65535, Math.Max(1, item.m_shared.m_maxStackSize));
+            int stackSize = Math.Min(65535, Math.Max(1, item.m_shared.m_maxStackSize));
             int left = amount;
-            if (Size > 1)
+            if (stackSize > 1)
                 foreach (var slot in inventory.GetAllItems())
-                    if (slot.m_stack > 0 && slot.m_stack < Size && Same(slot, item))
+                    if (slot.m_stack > 0 && slot.m_stack < stackSize && Same(slot, item))
                     {
-                        // Tops up partial stacks first. For example, with Size 50, a slot at 30
+                        // Tops up partial stacks first. For example, with stackSize 50, a slot at 30
                         // and 45 left: add 20, leaving 25.
-                        int add = Math.Min(left, Size - slot.m_stack);
+                        int add = Math.Min(left, stackSize - slot.m_stack);
                         plan?.Add((slot, slot.m_stack, add));
                         if ((left -= add) == 0) return amount;
                     }
             // Then fills empty cells row by row, each with up to one full stack. For example, 120
-            // with Size 50 fills three cells with 50, 50 and 20.
+            // with stackSize 50 fills three cells with 50, 50 and 20.
             for (int y = 0; y < inventory.GetHeight() && left > 0; y++)
                 for (int x = 0; x < inventory.GetWidth() && left > 0; x++)
                     if (inventory.GetItemAt(x, y) == null)
                     {
-                        int add = Math.Min(left, Size);
+                        int add = Math.Min(left, stackSize);
                         if (plan != null)
                         {
                             var fresh = item.Clone();
