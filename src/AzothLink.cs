@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
@@ -35,7 +36,7 @@ internal static class AzothLink {
             if (t == null) return;
             // The contract must be a public static int of at least 4. A missing field or one of
             // another type counts as too old.
-            if (!(t.GetField("ContractVersion", BindingFlags.Public | BindingFlags.Static)?.GetValue(null) is int c) || c < Contract) {
+            if (!(t.GetField("ContractVersion", BindingFlags.Public | BindingFlags.Static)?.GetValue(null) is int version) || version < Contract) {
                 Status = "Update Computer Alchemy to 0.0.55 or newer for safe lootbag conversion.";
                 return;
             }
@@ -58,7 +59,7 @@ internal static class AzothLink {
             // Bound last, so if an earlier CreateDelegate throws, `available` stays null and
             // `Available` reports false.
             available = (Func<bool>)Delegate.CreateDelegate(typeof(Func<bool>), avail);
-            Plugin.Diag("azothLink", ("contract", c), ("result", "checked v4 bound"));
+            Plugin.Diag("azothLink", ("contract", version), ("result", "checked v4 bound"));
         } catch (Exception e) { Status = "Could not bind Computer Alchemy. Your loot is unchanged."; Faults.Report("AzothLink.find", e); }
     }
 
@@ -66,7 +67,7 @@ internal static class AzothLink {
         get {
             Find();
             if (available == null) return false;
-            try { bool a = available(); Status = a ? "" : "Azoth conversion is off on this server or Alchemy isn't ready yet."; return a; }
+            try { bool ready = available(); Status = ready ? "" : "Azoth conversion is off on this server or Alchemy isn't ready yet."; return ready; }
             catch (Exception e) { Status = "Alchemy availability check failed. Your loot is unchanged; try again."; Faults.Report("AzothLink.available", e); return false; }
         }
     }
@@ -120,16 +121,16 @@ internal static class AzothLink {
 internal sealed class AzothPlan {
     internal sealed class Row {
         internal readonly int Held; internal int Pieces; internal long Azoth;
-        internal readonly System.Collections.Generic.List<AzothQuote> Batches = new();
-        internal readonly System.Collections.Generic.List<int> HeldBefore = new();
+        internal readonly List<AzothQuote> Batches = new();
+        internal readonly List<int> HeldBefore = new();
         internal Row(int held) { Held = held; }
     }
     internal readonly BagModel Source;
     internal readonly int Revision;
-    private readonly System.Collections.Generic.Queue<string> pending;
+    private readonly Queue<string> pending;
     private readonly Func<string, int, AzothQuote> quote;
     private int remaining;
-    internal readonly System.Collections.Generic.Dictionary<string, Row> Rows = new(StringComparer.Ordinal);
+    internal readonly Dictionary<string, Row> Rows = new(StringComparer.Ordinal);
     internal long Total { get; private set; }
     internal bool Done { get; private set; }
     internal bool Valid { get; private set; } = true;
