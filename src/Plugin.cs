@@ -44,7 +44,7 @@ namespace Computer.AutoLootbag
                 Breakables = Admin("Other breakable loot", true, "Drops of other world objects that break (small rocks, bushes, crates) go into the loot bags. Things players built are never touched.");
                 Pickables = Admin("Pickable loot", true, "Picked berries, mushrooms, flint, crops and the like go into the loot bags.");
                 ShareRange = Config.Bind(Synced, "Share range", 100f, new ConfigDescription("Players within this many meters of the drop share the loot evenly. When nobody is that close, the nearest player with the loot bag on gets it. Server controlled; applies live.", new AcceptableValueRange<float>(10f, 300f), new ConfigurationManagerAttributes { IsAdminOnly = true }));
-                MaxPerItem = Config.Bind(Synced, "Max per item", 1000, new ConfigDescription("The most of one item a loot bag holds. What does not fit falls on the ground. Server controlled; applies live.", new AcceptableValueRange<int>(1, 100000), new ConfigurationManagerAttributes { IsAdminOnly = true }));
+                MaxPerItem = Config.Bind(Synced, "Max per item", LootRules.DefaultMaxPerItem, new ConfigDescription("The most of one item a loot bag holds. What does not fit falls on the ground. Server controlled; applies live.", new AcceptableValueRange<int>(1, LootRules.HardCap), new ConfigurationManagerAttributes { IsAdminOnly = true }));
                 var capDefault = Config.Bind("Internal", "Max per item 1,000 default applied", false, new ConfigDescription("Set automatically once. Do not edit.", null, new ConfigurationManagerAttributes { Browsable = false }));
                 MaxPerItem.Value = LootRules.MigratedCap(MaxPerItem.Value, capDefault.Value);
                 capDefault.Value = true;
