@@ -142,10 +142,10 @@ namespace Computer.AutoLootbag
 
         internal static void Report(string site, Exception error)
         {
-            seen.TryGetValue(site, out var slot);
-            seen[site] = slot + 1;
-            if (slot == 0) Plugin.Log.LogError("[Diag] Failure: " + site + " | " + error);
-            else if (slot == 9) Plugin.Log.LogWarning("[Diag] Failure: " + site + " | repeated 10 times, further ones are not logged");
+            seen.TryGetValue(site, out var earlier);
+            seen[site] = earlier + 1;
+            if (earlier == 0) Plugin.Log.LogError("[Diag] Failure: " + site + " | " + error);
+            else if (earlier == 9) Plugin.Log.LogWarning("[Diag] Failure: " + site + " | repeated 10 times, further ones are not logged");
         }
     }
 
@@ -179,8 +179,8 @@ namespace Computer.AutoLootbag
             foreach (var prefab in scene.m_prefabs)
             {
                 if (!prefab || !prefab.TryGetComponent(out Character character) || !character.m_boss) continue;
-                if (!prefab.TryGetComponent(out CharacterDrop caught) || caught.m_drops == null) continue;
-                foreach (var drop in caught.m_drops)
+                if (!prefab.TryGetComponent(out CharacterDrop characterDrop) || characterDrop.m_drops == null) continue;
+                foreach (var drop in characterDrop.m_drops)
                     if (drop != null && drop.m_prefab)
                     {
                         bossDrops.Add(drop.m_prefab.name);
