@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Text;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
+using CyriTra.ConfigSync;
 using HarmonyLib;
 using Jotunn.Utils;
 using UnityEngine;
@@ -29,7 +31,7 @@ namespace Computer.AutoLootbag
         internal static ConfigEntry<string> NeverExpire, NeverBag;
         internal static ConfigEntry<bool> UseBag, DoNotShare, ShowGains, WarnExpiry;
         internal static ConfigEntry<KeyCode> BagKey, DeleteKey;
-        private CyriTra.ConfigSync.ServerConfigSync serverConfig;
+        private ServerConfigSync serverConfig;
         private Harmony harmony;
 
         private void Awake()
@@ -63,7 +65,7 @@ namespace Computer.AutoLootbag
                 WarnExpiry = Config.Bind(Personal, "Warn before loot expires", true, "Personal: a persistent red countdown in the loot-notification area during the final five minutes of the next expiring batch. Hidden with full-screen menus; no chat messages.");
                 harmony = new Harmony(Guid);
                 harmony.PatchAll(typeof(Plugin).Assembly);
-                serverConfig = CyriTra.ConfigSync.ServerConfigSync.Attach(this);
+                serverConfig = ServerConfigSync.Attach(this);
                 serverConfig.Applied += RareItems.Reset;
                 Logger.LogInfo("Computer Auto Lootbag " + Version + " loaded.");
             }
@@ -127,7 +129,7 @@ namespace Computer.AutoLootbag
 
         internal static void Diag(string evt, params (string, object)[] fields)
         {
-            var sb = new System.Text.StringBuilder("[Diag] Lootbag: ").Append(evt);
+            var sb = new StringBuilder("[Diag] Lootbag: ").Append(evt);
             foreach (var f in fields) sb.Append(" | ").Append(f.Item1).Append('=').Append(f.Item2);
             Log.LogDebug(sb.ToString());
         }
