@@ -42,10 +42,10 @@ internal static class Feed
     internal static string Display(string prefabName)
     {
         ItemDrop? item = RareItems.Find(prefabName);
-        string? entered = item ? item!.m_itemData?.m_shared?.m_name : null;
+        string? itemName = item ? item!.m_itemData?.m_shared?.m_name : null;
         // An unknown item, or one with no shown name, falls back to the prefab name.
-        if (string.IsNullOrEmpty(entered)) return prefabName;
-        return Localization.instance != null ? Localization.instance.Localize(entered) : entered!;
+        if (string.IsNullOrEmpty(itemName)) return prefabName;
+        return Localization.instance != null ? Localization.instance.Localize(itemName) : itemName!;
     }
 
     // The items with their shown names, as one sentence.
