@@ -254,11 +254,11 @@ namespace CyriTra.ConfigSync
                 // pushed.
                 if (client) row.Value.ReadOnly = synchronizeGameplay && !PlayerIsAdmin;
             }
-            ConfigurationManagerAttributes enabled = Tags(Enabled);
-            enabled.IsAdminOnly = true;
+            ConfigurationManagerAttributes enabledTag = Tags(Enabled);
+            enabledTag.IsAdminOnly = true;
             // Always read-only on a client: the settled server policy already applied when this
             // row rendered, and a client's own toggle must not change the real config file.
-            if (client) enabled.ReadOnly = true;
+            if (client) enabledTag.ReadOnly = true;
         }
         private static ConfigurationManagerAttributes Tags(ConfigEntryBase entry) =>
             entry.Description.Tags.OfType<ConfigurationManagerAttributes>().FirstOrDefault();
@@ -283,15 +283,15 @@ namespace CyriTra.ConfigSync
         /// </summary>
         private void Write(Action action)
         {
-            bool mirror = writing;
-            bool save = config.SaveOnConfigSet;
+            bool wasWriting = writing;
+            bool autoSave = config.SaveOnConfigSet;
             writing = true;
             config.SaveOnConfigSet = false;
             try { action(); }
             finally
             {
-                config.SaveOnConfigSet = save;
-                writing = mirror;
+                config.SaveOnConfigSet = autoSave;
+                writing = wasWriting;
             }
         }
         internal void BeginDisconnect()
