@@ -41,7 +41,7 @@ internal static class GrantRules
 	/// Every field must pass. A zero replyTo or recipient is refused.
 	/// </summary>
 	internal static bool Shape(int protocol, string id, long replyTo, long recipient, int source, int entries) =>
-		protocol == Protocol && ValidId(id) && replyTo != 0 && recipient != 0 && ValidSource(source) && LootRules.SaneGrant(3, entries);
+		protocol == Protocol && ValidId(id) && replyTo != 0 && recipient != 0 && ValidSource(source) && LootRules.SaneGrant(Protocol, entries);
 
 	internal static bool Entry(string name, int amount) => LootRules.ValidName(name) && LootRules.SaneAmount(amount);
 
@@ -76,7 +76,7 @@ internal static class GrantRules
 	internal static float ResendAfter(int tries) => tries switch
 	{
 		<= 1 => 5f,
-		2 => HeldNoticeSeconds,
+		2 => 10f,
 		3 => 20f,
 		_ => 30f
 	};
@@ -179,7 +179,7 @@ internal static class GrantRules
 				h.Items.Add(new KeyValuePair<string, int>(f[i], amount));
 			}
 			// At most 64 item kinds, matching the index limit below 64.
-			if (h.Items.Count == 0 || h.Items.Count > 64) return false;
+			if (h.Items.Count == 0 || h.Items.Count > LootRules.MaxGrantEntries) return false;
 			list.Add(h);
 		}
 		return true;
