@@ -74,7 +74,7 @@ internal static class LootRules
 
     // the stamp rounded up to whole minutes
     internal static long StampFromRemaining(double clock, long remaining)
-        => (long)Math.Ceiling((Math.Max(0, clock) + Math.Max(0, remaining)) / 60) * MinRecoveredSeconds;
+        => (long)Math.Ceiling((Math.Max(0, clock) + Math.Max(0, remaining)) / MinRecoveredSeconds) * MinRecoveredSeconds;
 
     // moves the old 10000 default to the current default, once. No other value is touched.
     internal static int MigratedCap(int value, bool applied) => applied || value != OldDefaultMaxPerItem ? value : DefaultMaxPerItem;
@@ -121,10 +121,10 @@ internal static class LootRules
         // Example: 2 among 3 from rotation 2 gives [1,0,1] and rotation 1. With at least as many
         // pieces as players everyone gets 1, the surplus is not in the result, and the rotation
         // ends where it started.
-        var n2 = Math.Min(Math.Max(0, amount), players);
+        var given = Math.Min(Math.Max(0, amount), players);
         var start = ((rotation % players) + players) % players;
-        for (int n = 0; n < n2; n++) parts[(start + n) % players] = 1;
-        rotation = (start + n2) % players;
+        for (int n = 0; n < given; n++) parts[(start + n) % players] = 1;
+        rotation = (start + given) % players;
         return parts;
     }
 
