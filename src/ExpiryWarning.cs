@@ -97,11 +97,11 @@ internal static class ExpiryWarning
 		RectTransform parent = (RectTransform)rect.parent;
 		Vector3 local = parent.InverseTransformPoint(corners[0]);
 		// The named feed is assumed to use a 14-point font.
-		bool v2 = feed;
+		bool namedFeed = feed;
 		// Scale is relative to the canvas and floored at 0.25 so a tiny scale cannot shrink the
 		// banner to nothing.
 		float rootScale = Mathf.Max(0.25f, Mathf.Abs(target.lossyScale.x / parent.lossyScale.x));
-		float sourceSize = v2 ? 14f : source ? source.fontSize : 14f;
+		float sourceSize = namedFeed ? 14f : source ? source.fontSize : 14f;
 		float width = Mathf.Min(parent.rect.width - 24f, 900f * rootScale);
 		// At 14-point text and scale 1, the font is 42 and the height is 14 × 3 × 2.5 + 20 = 125.
 		float height = sourceSize * ExpiryWarningRules.FontMultiplier * 2.5f * rootScale + 20f;
@@ -173,9 +173,9 @@ internal static class ExpiryWarning
 
 	private static TMP_Text Text(string name, Vector2 min, Vector2 max, TMP_Text source)
 	{
-		GameObject item = new GameObject(name, typeof(RectTransform), typeof(TextMeshProUGUI)) { layer = root.layer };
-		item.transform.SetParent(rect, false);
-		TextMeshProUGUI text = item.GetComponent<TextMeshProUGUI>();
+		GameObject label = new GameObject(name, typeof(RectTransform), typeof(TextMeshProUGUI)) { layer = root.layer };
+		label.transform.SetParent(rect, false);
+		TextMeshProUGUI text = label.GetComponent<TextMeshProUGUI>();
 		text.font = source.font;
 		text.color = BagGui.Danger;
 		text.fontStyle = FontStyles.Bold;
