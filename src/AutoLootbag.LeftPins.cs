@@ -25,8 +25,8 @@ internal static class LeftPins
     try
     {
       Minimap? minimap = Minimap.instance;
-      ZNet? instance = ZNet.instance;
-      long uid = instance ? instance.GetWorldUID() : 0;
+      ZNet? net = ZNet.instance;
+      long uid = net ? net.GetWorldUID() : 0;
       if (minimap != map || uid != world)
       {
         // The map was rebuilt, or the character is another world's: the pins in the old map are gone.
@@ -64,8 +64,8 @@ internal static class LeftPins
           Minimap.PinData pin = minimap.AddPin(new Vector3(found.X, found.Y, found.Z),
             Minimap.PinType.Icon3, "Loot bag", false, false, 0, new());
           // The mod's emblem tells these pins apart from other map markers.
-          Sprite? picture = Picture();
-          if (pin is not null && picture) pin.m_icon = picture;
+          Sprite? icon = Picture();
+          if (pin is not null && icon) pin.m_icon = icon;
           // A pin the map did not return is not recorded, so that bag is tried again at the next
           // revision.
           if (pin is not null) pins[found] = pin;
@@ -167,9 +167,9 @@ internal static class Ground
       // of 0.
       int maxStack = Math.Max(1, prefab!.m_itemData.m_shared.m_maxStackSize);
 
-      int left = GrantRules.Spill(spill.Amount, maxStack, budget, out stacks);
+      int placed = GrantRules.Spill(spill.Amount, maxStack, budget, out stacks);
       // For example, 250 pieces with a stack size of 100 become stacks of 100, 100 and 50.
-      for (int remaining = left; remaining > 0;)
+      for (int remaining = placed; remaining > 0;)
       {
         int stack = Math.Min(remaining, maxStack);
         remaining -= stack;
@@ -180,10 +180,10 @@ internal static class Ground
         if (drop.TryGetComponent(out ItemDrop component))
         {
           component.m_itemData.m_stack = stack;
-          ItemDrop.OnCreateNew(component!, false);
+          ItemDrop.OnCreateNew(component, false);
         }
       }
-      return left;
+      return placed;
     }
     catch (Exception error)
     {
