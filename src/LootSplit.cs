@@ -1,6 +1,9 @@
+using System;
+using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
+using UnityEngine;
 namespace Computer.AutoLootbag
 {
   /// <summary>
@@ -13,22 +16,22 @@ namespace Computer.AutoLootbag
     /// Scratch lists reused by every Near call. Index i in counted matches index i in distances.
     /// Both are cleared first, so only the returned list outlives a call.
     /// </summary>
-    private static readonly System.Collections.Generic.List<Receiver> counted = new System.Collections.Generic.List<Receiver>();
-    private static readonly System.Collections.Generic.List<float> distances = new System.Collections.Generic.List<float>();
+    private static readonly List<Receiver> counted = new List<Receiver>();
+    private static readonly List<float> distances = new List<float>();
     /// <summary>
     /// The text the leftAlone set was last built from. The set is rebuilt only when the setting's
     /// text changes.
     /// </summary>
     private static string leftAloneFrom;
-    private static System.Collections.Generic.HashSet<string> leftAlone = new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
+    private static HashSet<string> leftAlone = new HashSet<string>(StringComparer.Ordinal);
     /// <summary>
     /// Returns the players who may receive loot at this point, sorted by player id.
     /// LootRules.Sharers decides who is in range and sets nearestOnly.
     /// </summary>
-    internal static System.Collections.Generic.List<Receiver> Near(UnityEngine.Vector3 at, float range, out bool nearestOnly)
+    internal static List<Receiver> Near(Vector3 at, float range, out bool nearestOnly)
     {
-      LootSplit.counted.Clear();
-      LootSplit.distances.Clear();
+      counted.Clear();
+      distances.Clear();
       foreach (Player allPlayer in Player.GetAllPlayers())
       {
         if (allPlayer != null && !allPlayer.IsDead())
@@ -68,20 +71,20 @@ namespace Computer.AutoLootbag
             }
             if (receiver != null)
             {
-              UnityEngine.Vector3 position = allPlayer.transform.position;
+              Vector3 position = allPlayer.transform.position;
               // The distance is horizontal and kept squared, with height ignored. For example,
               // offsets of 3 and 4 store 25.
               float dx = position.x - at.x;
               float dz = position.z - at.z;
-              LootSplit.counted.Add(receiver);
-              LootSplit.distances.Add(dx * dx + dz * dz);
+              counted.Add(receiver);
+              distances.Add(dx * dx + dz * dz);
             }
           }
         }
       }
-      System.Collections.Generic.List<Receiver> newReceivers = new System.Collections.Generic.List<Receiver>();
-      foreach (int sharerIndex in LootRules.Sharers(LootSplit.distances, range, out nearestOnly))
-        newReceivers.Add(LootSplit.counted[sharerIndex]);
+      List<Receiver> newReceivers = new List<Receiver>();
+      foreach (int sharerIndex in LootRules.Sharers(distances, range, out nearestOnly))
+        newReceivers.Add(counted[sharerIndex]);
       // Sorting by id makes the order independent of the order Player.GetAllPlayers returns.
       newReceivers.Sort((a, b) => a.Id.CompareTo(b.Id));
       return newReceivers;
@@ -105,7 +108,7 @@ namespace Computer.AutoLootbag
         bool noShare = isLocal ? Plugin.DoNotShare.Value : component != null && component.IsValid() && component.GetZDO().GetBool(LootNet.DoNotShareKey, false);
         return player.GetPlayerName() + (noShare ? " (keeps)" : " (shares)");
       }
-      catch (System.Exception)
+      catch (Exception)
       {
         return "unknown";
       }
@@ -156,16 +159,16 @@ namespace Computer.AutoLootbag
     {
       try
       {
-        ConfigFile configFile = LootSplit.QolConfig();
+        ConfigFile configFile = QolConfig();
         ConfigEntry<float> configEntry;
         if (configFile != null && configFile.TryGetEntry<float>("Boss drops", "Boss key items player range", out configEntry))
           return configEntry.Value;
       }
-      catch (System.Exception ex)
+      catch (Exception ex)
       {
-        Faults.Report("LootSplit.KeyRange", ex);
+        Faults.Report("KeyRange", ex);
       }
-      return UnityEngine.Mathf.Max(100f, Plugin.ShareRange.Value);
+      return Mathf.Max(100f, Plugin.ShareRange.Value);
     }
     internal static bool KeyLeftAlone(string name)
     {
@@ -174,34 +177,34 @@ namespace Computer.AutoLootbag
       string s = "DragonTear";
       try
       {
-        ConfigFile configFile = LootSplit.QolConfig();
+        ConfigFile configFile = QolConfig();
         ConfigEntry<string> configEntry;
         if (configFile != null && configFile.TryGetEntry<string>("Boss drops", "Boss key items left alone", out configEntry))
           s = configEntry.Value ?? "";
       }
-      catch (System.Exception ex)
+      catch (Exception ex)
       {
-        Faults.Report("LootSplit.KeyLeftAlone", ex);
+        Faults.Report("KeyLeftAlone", ex);
       }
-      if (!string.Equals(s, LootSplit.leftAloneFrom, System.StringComparison.Ordinal))
+      if (!string.Equals(s, leftAloneFrom, StringComparison.Ordinal))
       {
-        LootSplit.leftAloneFrom = s;
-        LootSplit.leftAlone = LootRules.Names(s);
+        leftAloneFrom = s;
+        leftAlone = LootRules.Names(s);
       }
-      return LootSplit.leftAlone.Contains(name);
+      return leftAlone.Contains(name);
     }
     internal static bool TrophiesPerPlayer()
     {
       try
       {
-        ConfigFile configFile = LootSplit.QolConfig();
+        ConfigFile configFile = QolConfig();
         ConfigEntry<bool> configEntry;
         if (configFile != null && configFile.TryGetEntry<bool>("Boss drops", "Boss trophies one per player nearby", out configEntry))
           return configEntry.Value;
       }
-      catch (System.Exception ex)
+      catch (Exception ex)
       {
-        Faults.Report("LootSplit.TrophiesPerPlayer", ex);
+        Faults.Report("TrophiesPerPlayer", ex);
       }
       return false;
     }

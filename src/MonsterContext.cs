@@ -14,50 +14,50 @@ namespace Computer.AutoLootbag
     internal static string Prefab = "";
     internal static string Path = "";
 
-    internal static MonsterContext.Saved Enter(GameObject owner, string path)
+    internal static Saved Enter(GameObject owner, string path)
     {
-      MonsterContext.Saved saved = new MonsterContext.Saved()
+      Saved saved = new Saved()
       {
         Valid = true,
-        InDestroy = MonsterContext.InDestroy,
-        Prefab = MonsterContext.Prefab,
-        Path = MonsterContext.Path,
-        EarnedBy = MonsterContext.EarnedBy
+        InDestroy = InDestroy,
+        Prefab = Prefab,
+        Path = Path,
+        EarnedBy = EarnedBy
       };
-      MonsterContext.Prefab = owner != null ? Utils.GetPrefabName(owner) : "";
-      MonsterContext.Path = path;
+      Prefab = owner != null ? Utils.GetPrefabName(owner) : "";
+      Path = path;
       CharacterDrop characterDrop;
       ZNetView view;
       // The earner comes from the CharacterDrop killer when the object has one. Otherwise it comes
       // from the id stored in its ZDO, and otherwise it is 0.
-      MonsterContext.EarnedBy = owner != null && owner.TryGetComponent<CharacterDrop>(out characterDrop) ? LootAttribution.Killer(characterDrop) : (owner != null && owner.TryGetComponent<ZNetView>(out view) && view.IsValid() ? view.GetZDO().GetLong(LootAttribution.RagdollOwnerKey, 0L) : 0L);
+      EarnedBy = owner != null && owner.TryGetComponent<CharacterDrop>(out characterDrop) ? LootAttribution.Killer(characterDrop) : (owner != null && owner.TryGetComponent<ZNetView>(out view) && view.IsValid() ? view.GetZDO().GetLong(LootAttribution.RagdollOwnerKey, 0L) : 0L);
       return saved;
     }
 
-    internal static MonsterContext.Saved EnterDestroy()
+    internal static Saved EnterDestroy()
     {
-      MonsterContext.Saved saved = new MonsterContext.Saved()
+      Saved saved = new Saved()
       {
         Valid = true,
-        InDestroy = MonsterContext.InDestroy,
-        Prefab = MonsterContext.Prefab,
-        Path = MonsterContext.Path,
-        EarnedBy = MonsterContext.EarnedBy
+        InDestroy = InDestroy,
+        Prefab = Prefab,
+        Path = Path,
+        EarnedBy = EarnedBy
       };
       // Only InDestroy changes; the other fields keep the enclosing values.
-      MonsterContext.InDestroy = true;
+      InDestroy = true;
       return saved;
     }
 
-    internal static void Leave(MonsterContext.Saved saved)
+    internal static void Leave(Saved saved)
     {
       if (!saved.Valid)
         return;
-      MonsterContext.InDestroy = saved.InDestroy;
+      InDestroy = saved.InDestroy;
       // Null comes back as empty, so the Length checks in the loot patch never see null.
-      MonsterContext.Prefab = saved.Prefab ?? "";
-      MonsterContext.Path = saved.Path ?? "";
-      MonsterContext.EarnedBy = saved.EarnedBy;
+      Prefab = saved.Prefab ?? "";
+      Path = saved.Path ?? "";
+      EarnedBy = saved.EarnedBy;
     }
 
     internal struct Saved
