@@ -574,7 +574,7 @@ namespace Computer.AutoLootbag
                 long world = network ? network.GetWorldUID() : 0L;
                 // Only bags left in the current world count. Without a network session the world
                 // id is 0.
-                foreach (LeftBag left in BagStore.Left) if (left.World == world) { badge = "at body"; badgeUrgent = true; return; }
+                foreach (LeftBag left in BagStore.Left) if (left.World == world) { badge = LeftBags.BadgeAtBody; badgeUrgent = true; return; }
             }
         }
 
@@ -699,7 +699,7 @@ namespace Computer.AutoLootbag
                 : taken > 0 ? "Took " + LootRules.Number(taken) + " " + line.Label + " - " + refusal : refusal);
             // The offer is made only for this exact refusal text, and only for the part that did
             // not fit.
-            if (refusal == "Inventory full" && requested > taken)
+            if (refusal == BagStore.InventoryFull && requested > taken)
             {
                 BagModel bag = BagStore.Bag;
                 if (bag != null)

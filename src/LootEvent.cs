@@ -56,7 +56,7 @@ internal sealed class LootEvent
     internal int Players => receivers.Count;
     internal long EarnedBy => earnedBy;
     internal string Refusal { get; private set; } = "";
-    internal string Share { get; private set; } = "nobody";
+    internal string Share { get; private set; } = LootRules.ShareNobody;
 
     internal LootEvent(Vector3 at, LootSource source, long earnedBy = 0L)
     {
@@ -88,14 +88,14 @@ internal sealed class LootEvent
 
     int Hand(GameObject prefab, int amount, bool oneEach)
     {
-        Refusal = "not an item";
+        Refusal = LootRules.NotAnItem;
         // Refusal is preset for early returns and cleared once the item is accepted.
         if (!prefab || amount <= 0 || !prefab.TryGetComponent(out ItemDrop _)) return 0;
         string name = prefab.name;
         if (!LootRules.ValidName(name)) return 0;
         if (RareItems.NeverBagged(name))
         {
-            Refusal = "on the never-bag list";
+            Refusal = LootRules.NeverBagged;
             return 0;
         }
 
@@ -107,7 +107,7 @@ internal sealed class LootEvent
             : key ?? (key = PlayersIn(LootSplit.KeyRange(), false));
         if (players.Count == 0)
         {
-            Refusal = "no player with a bag around (bag off or dead)";
+            Refusal = LootRules.NobodyCounted;
             return 0;
         }
 
@@ -135,7 +135,7 @@ internal sealed class LootEvent
                     handed++;
                 }
             }
-            if (handed < amount) Refusal = "key item: one each to the players with a bag, the rest for players without";
+            if (handed < amount) Refusal = LootRules.KeyRest;
             taken += handed;
             return handed;
         }
@@ -161,7 +161,7 @@ internal sealed class LootEvent
             if (owner != null) found.Add(owner);
             Share = "ownerOnly";
         }
-        if (found.Count > 0 && Share != "ownerOnly") Share = nearest ? "nearestPlayer" : "inRange";
+        if (found.Count > 0 && Share != "ownerOnly") Share = nearest ? LootRules.ShareNearest : LootRules.ShareInRange;
 
         foreach (Receiver receiver in found)
         {
