@@ -166,7 +166,7 @@ namespace Computer.AutoLootbag
       }
       catch (Exception ex)
       {
-        Faults.Report("KeyRange", ex);
+        Faults.Report("LootSplit.KeyRange", ex);
       }
       return Mathf.Max(100f, Plugin.ShareRange.Value);
     }
@@ -184,7 +184,7 @@ namespace Computer.AutoLootbag
       }
       catch (Exception ex)
       {
-        Faults.Report("KeyLeftAlone", ex);
+        Faults.Report("LootSplit.KeyLeftAlone", ex);
       }
       if (!string.Equals(s, leftAloneFrom, StringComparison.Ordinal))
       {
@@ -204,7 +204,7 @@ namespace Computer.AutoLootbag
       }
       catch (Exception ex)
       {
-        Faults.Report("TrophiesPerPlayer", ex);
+        Faults.Report("LootSplit.TrophiesPerPlayer", ex);
       }
       return false;
     }
